@@ -1,0 +1,138 @@
+using System;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text.Json;
+using System.Threading.Tasks;
+using Microsoft.Web.WebView2.Core;
+using App;
+using App2;
+using Catalog;
+using Licensing;
+using Resources;
+
+namespace SceneHost;
+
+internal sealed partial class SceneHost2 : ISessionHost
+{
+    private async Task ReadFrameAsync()
+    {
+        SceneView link = activeLink;
+        if (link == null || compositionController == null) return;
+        string state = null;
+        try
+        {
+            state = await link.ReadStateAsync();
+        }
+        catch (Exception ex) when (ex is COMException || ex is InvalidOperationException) { }
+        // The await above can outlast a backdrop switch, so a state read from a link that is no
+        // longer active is dropped rather than overwriting the newer scene's manifest.
+        if (!ReferenceEquals(link, activeLink)) return;
+        // Null, empty or over-262145-character state falls back to PageConfig.None, so _events and
+        // the log still get values.
+        _manifest = state != null && state.Length > 0 && state.Length <= 262145
+            ? PageConfig.ParseJson(state, DelegateCache.Instance.LogUrl, ScriptSourceKind.Inline, true)
+            : PageConfig.None;
+        _events = _manifest.EventList.ToList();
+        // Cloned so setting Live below leaves the manifest's own light unchanged.
+        LightSetup light = _manifest.Light?.Clone();
+        if (light != null) light.Live = _manifest.FollowsPageLight;
+        // Live lighting applies only when the page gives no explicit light, follows page light,
+        // the caller option is on, and this is not a dev URL scene.
+        bool liveLighting = light == null && _manifest.FollowsPageLight && options.Caller && !_devUrlScene;
+        // Only COM and invalid-operation failures of the script are ignored, so the log line still
+        // runs.
+        try
+        {
+            CoreWebView2 wv = compositionController.CoreWebView2;
+            await wv.ExecuteScriptAsync(Strings.ut() + JsonSerializer.Serialize(light?.ToDictionary()) + Strings.Gl() + (liveLighting ? Strings.HX() : Strings.jW()) + Strings.bB());
+        }
+        catch (Exception ex) when (ex is COMException || ex is InvalidOperationException) { }
+        ConsoleLogger.WriteTimestamped($"{Strings.uU()}{(_manifest.Source == default ? Strings.FS() : Strings.uu())}{Strings.uV()}{(_events.Count == 0 ? Strings.FS() : string.Join(Strings.Gl(), _events.Select(DelegateCache.Instance.SelectSceneIdFromEvent)))}{Strings.uv()}{(light == null ? (liveLighting ? Strings.uW() : Strings.FS()) : (light.Live ? Strings.DT() : Strings.Dv()))}");
+        uiHost?.m();
+    }
+
+    private async Task ActivateBackdropAsync(string name)
+    {
+        CoreWebView2 wv = compositionController.CoreWebView2;
+        _bootCfg[Strings.dR()] = name;
+        // The previous boot script is removed first so that only one copy runs per document.
+        if (_bootId != null) { try { wv.RemoveScriptToExecuteOnDocumentCreated(_bootId); } catch { } }
+        // The script only runs on the next document creation, so it must be registered before
+        // ReloadPage.
+        _bootId = await wv.AddScriptToExecuteOnDocumentCreatedAsync(
+            _bootTemplate.Replace(Strings.uw(), JsonSerializer.Serialize(_bootCfg)));
+        if (uiHost != null)
+        {
+            await A(wv, uiHost.CallerWanted);
+            await B(wv, uiHost.SceneLighting);
+            await a(wv, uiHost.IncludeOthers);
+        }
+        ConsoleLogger.WriteTimestamped(Strings.uX() + name + Strings.ex());
+        ReloadPage();
+    }
+
+    private async Task<string> ExecuteCommandAsync2(string line)
+    {
+        LineContext context = new();
+        context.Result = await LicenseRouter.RouteCommandAsync(line, options.Licence, null);
+        if (context.Result == Strings.nZ())
+        {
+            context.Host = uiHost;
+            if (context.Host != null)
+            {
+                await A(new Func<Task<string>>(context.LoadTextAsync));
+                return context.Result;
+            }
+        }
+
+        OpenLineContext opener = new();
+        opener.Loader = context;
+        if (opener.Loader.Result == Strings.nU())
+        {
+            opener.open = uiHost;
+            if (opener.open != null)
+            {
+                await A(new Func<Task<string>>(opener.RunClosure));
+            }
+        }
+
+        return context.Result;
+    }
+
+    private async Task<string> DispatchLineAsync(string line)
+    {
+        ConsoleLogger.WriteTimestamped(Strings.qM() + LicenseRouter.MapCommand(line));
+        // Lines are routed in this order: scene lines, then the window-shown signal, and only then
+        // the licence router.
+        if (LineClassifier.A(line))
+        {
+            string reply = await RunSceneLineAsync(line);
+            ConsoleLogger.WriteTimestamped(Strings.uL() + reply);
+            return reply;
+        }
+        if (WindowSignals.IsWindowShown(line))
+        {
+            string shown = uiHost == null ? Strings.Uu() : await A(new Func<Task<string>>(ActivateUiAsync));
+            return shown;
+        }
+        string result = await ExecuteCommandAsync2(line);
+
+        return result;
+    }
+
+    private async Task<string> RunSceneLineAsync(string line)
+    {
+        string reply = await LineClassifier.A(line, Lib, new Func<string, Task<string>>(LoadSceneTextAsync), new Func<string>(GetOnAirSceneId));
+
+        return reply;
+    }
+
+    private async Task RunDeckCommandAsync(string cmd)
+    {
+        string reply;
+        // Any exception becomes the logged reply, and nothing is rethrown.
+        try { reply = await uiHost.f(cmd); } catch (Exception ex) { reply = Strings.RS() + ex.Message; }
+        ConsoleLogger.WriteTimestamped(Strings.ux() + reply);
+    }
+
+}
