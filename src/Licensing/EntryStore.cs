@@ -281,3 +281,5 @@ internal sealed class EntryStore
         List<TimedText> MachineSeen,
         Dictionary<uint, DateTime> First);
 }
+
+internal sealed record TimedText(string Text, DateTime Seen);

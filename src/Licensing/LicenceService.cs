@@ -99,7 +99,7 @@ internal static partial class LicenceService
         return $"{BaseUrl}{prefix}{path}?{TxnParameter}" + (TokenLedger.IsValidToken(nonce) ? "&nc=" + nonce : "");
     }
 
-    public static string BuildOpenCommand(string txn) => Scheme + ":" + Mutex.Argument + txn + OpenCommandSuffix;
+    public static string BuildOpenCommand(string txn) => "\"" + txn + "\" " + Mutex.Argument + OpenCommandSuffix;
 
     private static string ReadMachineCommand()
     {

@@ -56,10 +56,10 @@ sealed record LicenseKey(uint Id, byte Edition, ushort IssuedDay) {
         return b is not { Length: PayloadLength + SignatureLength } ? null : ((uint)b[1] << 24 | (uint)b[2] << 16 | (uint)b[3] << 8 | b[4]);
     }
 
-    public static (LicenseKey item, KeyFailure? memo) Validate(string line, byte[] vendor) => Validate(line, new[] { vendor });
+    public static (LicenseKey Key, KeyFailure? memo) Validate(string line, byte[] vendor) => Validate(line, new[] { vendor });
 
     /// <summary>A line signed by any of the accepted keys.</summary>
-    public static (LicenseKey item, KeyFailure? memo) Validate(string line, IEnumerable<byte[]> keys) {
+    public static (LicenseKey Key, KeyFailure? memo) Validate(string line, IEnumerable<byte[]> keys) {
         string t = new string(line.ToUpperInvariant().Where(c => !char.IsWhiteSpace(c) && c != '-').ToArray());
         if (!t.StartsWith("VB1", StringComparison.Ordinal)) return (null, KeyFailure.NotAKey);
         var body = DecodeBase32(t[3..]);
@@ -92,7 +92,7 @@ sealed record LicenseKey(uint Id, byte Edition, ushort IssuedDay) {
         return (null, memo);
     }
 
-    public static (LicenseKey item, KeyFailure? memo) ValidateWithDefaultKeys(string line) {
+    public static (LicenseKey Key, KeyFailure? memo) ValidateWithDefaultKeys(string line) {
         return Validate(line, AppConfig.LoadKeyBlobs());
     }
 

@@ -187,6 +187,8 @@ internal sealed class LicenseManager
         return true;
     }
 
+    public bool ApplySignedBatch(string signedBatch) => ImportRevocationList(signedBatch);
+
     public void ResetRefreshTimer() => Volatile.Write(ref _nextRefreshTick, 0);
 
     public void Refresh()
@@ -384,11 +386,14 @@ internal sealed class LicenseManager
 
     public bool IsNonceSpent(string source) => _returns.Redeem(source);
     public string CreateNonce() => _returns.Issue();
+    public string GetStatusText() => CreateNonce();
 
     internal int StoredKeyCount => _vault.GetUnseenEntries().Count;
 
     private string? _pendingKey;
     public string? PendingKey { get { lock (_lock) return _pendingKey; } }
+
+    public ActivationResult Import() => ConfirmPendingKey();
 
     public ActivationResult ConfirmPendingKey()
     {

@@ -3,6 +3,7 @@ namespace Licensing;
 internal enum ActivationResult
 {
     Ok = 0,
+    Activated = Ok,
     AlreadyLicensed = 1,
     Invalid = 2,
     NotAKey = 3,
@@ -46,6 +47,8 @@ internal enum LicenseState2
     Trial = 1,
     Grace = 2,
     Locked = 3,
+    None = 4,
+    Marked = 5,
 }
 
 internal enum MarkState
@@ -58,7 +61,9 @@ internal enum MarkState
 internal enum InsertMode
 {
     Paste = 0,
+    Normal = Paste,
     Link = 1,
     Replace = 2,
     Company = 3,
+    Extra = Company,
 }

@@ -186,4 +186,3 @@ internal static class SelfTestRunner
     }
 }
 
-internal sealed record TimedText(string Text, DateTime Seen);
