@@ -1,4 +1,5 @@
 using System.Text;
+using UrlPolicy = Catalog.UrlPolicy;
 
 namespace App;
 

@@ -43,6 +43,8 @@ internal enum AccessDecision
 internal enum ProfileSource
 {
     BuiltIn = 0,
+    Bundled = BuiltIn,
+    Source = BuiltIn,
     Custom = 1,
     Company = 2,
     Catalog = 3,

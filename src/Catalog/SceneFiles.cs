@@ -119,4 +119,49 @@ internal static class SceneFiles
         FileIssue.CopyFailed => Strings.ho(),
         _ => Strings.hP(),
     };
+
+    /// <summary>
+    /// Copies a scene folder, or the folder inside a zip archive, into its own folder under the
+    /// library's custom root. Returns the scene's name and FileIssue.None, or the issue that
+    /// stopped it; <paramref name="id"/> and <paramref name="entry"/> name the new folder and
+    /// its main page.
+    /// </summary>
+    public static (string name, FileIssue) CopyPackage(SceneLibrary lib, string path, out string id, out string entry)
+    {
+        id = entry = "";
+        string? unpacked = null;
+        try
+        {
+            string source = path;
+            if (File.Exists(path) && Path.GetExtension(path).Equals(".zip", StringComparison.OrdinalIgnoreCase))
+            {
+                unpacked = Path.Combine(Path.GetTempPath(), "scene-import-" + Guid.NewGuid().ToString("N"));
+                var extracted = ZipExtractor.Extract(path, unpacked, MaxBytes, MaxFiles);
+                if (extracted != FileIssue.None) return ("", extracted);
+                source = unpacked;
+            }
+            else if (!Directory.Exists(path)) return ("", File.Exists(path) ? FileIssue.Unsupported : FileIssue.Unreadable);
+            if (ContainsLink(source)) return ("", FileIssue.Symlink);
+            if (Budget(source) is { } over) return ("", over);
+            if (FindSceneFile(source) is not var (dir, page)) return ("", FileIssue.NoIndex);
+            (id, string name) = lib.ReserveFolderName(Path.GetFileNameWithoutExtension(Path.TrimEndingDirectorySeparator(path)));
+            string target = Path.Combine(lib.CustomRoot, id);
+            try { Copy(dir, target); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                TryDelete(target);
+                return ("", FileIssue.CopyFailed);
+            }
+            entry = page;
+            return (name, FileIssue.None);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            return ("", FileIssue.Unreadable);
+        }
+        finally
+        {
+            if (unpacked != null) TryDelete(unpacked);
+        }
+    }
 }

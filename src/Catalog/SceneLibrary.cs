@@ -304,7 +304,7 @@ internal sealed class SceneLibrary {
                        false, null, null, s.Url, null, s.Host, false);
         if (s.Url != null) return c;
         PageConfig m = GetManifest(c);
-        SceneDefinition n = c.Clone(); n.Info = m.BuildDetails(); n.NeedsNewerApp = m.NeedsNewerApp; return n;
+        return c with { Info = m.BuildDetails(), NeedsNewerApp = m.NeedsNewerApp };
     }
 
     public PageConfig GetManifest(SceneDefinition scene, bool reread = false) {
@@ -338,14 +338,15 @@ internal sealed class SceneLibrary {
                 // version 7 becomes the id, a separator, "7", a separator and the entry page, with
                 // "?mode=2" kept. A still copy points at StillPage and drops the query string.
                 int q = s.File.IndexOf('?');
-                SceneDefinition n = s.Clone();
-                n.File = c.Id + Strings.Separator() + c.Version + Strings.Separator()
+                SceneDefinition n = s with {
+                    File = c.Id + Strings.Separator() + c.Version + Strings.Separator()
                          + (c.Still ? StillPage : Strings.EntryPage())
-                         + (q >= 0 && !c.Still ? s.File[q..] : "");
-                n.Source = ProfileSource.Catalog;
-                n.LightingTip = c.LightingTip;
-                n.StillOnly = c.Still;
-                n.ThumbnailFile = ArchiveCache.FindThumbnail(c.Folder) ?? Path.Combine(c.Folder, Strings.CoverFile());
+                         + (q >= 0 && !c.Still ? s.File[q..] : ""),
+                    Source = ProfileSource.Catalog,
+                    LightingTip = c.LightingTip,
+                    StillOnly = c.Still,
+                    ThumbnailFile = ArchiveCache.FindThumbnail(c.Folder) ?? Path.Combine(c.Folder, Strings.CoverFile())
+                };
                 list.Add(n);
             } else list.Add(s);
         }

@@ -31,6 +31,14 @@ internal static class UrlPolicy
         return host;
     }
 
+    /// <summary>The cache key of a fetched address as the given user agent sees it.</summary>
+    public static string A(string url, string userAgent)
+        => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(url + "\n" + userAgent))).ToLowerInvariant();
+
+    /// <summary>Whether a redirect may be followed to this address.</summary>
+    public static bool a(Uri uri)
+        => uri.Scheme == Uri.UriSchemeHttps && uri.IsDefaultPort && uri.UserInfo.Length == 0 && !HostAllowlist.IsMachineBlocked(uri);
+
     public static string PrefixPath(string host) => Resources.Strings.FO() + host;
 
     public static bool IsCustomUnlinked(SceneDefinition scene) => scene.Source == ProfileSource.Custom && scene.Link == null;

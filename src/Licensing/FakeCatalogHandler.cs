@@ -170,28 +170,26 @@ namespace Licensing
 
         /// <summary>
         /// The hash and size come from the exact package bytes, so they match what the zip
-        /// dictionaries serve. The version key is written only when given.
+        /// dictionaries serve.
         /// </summary>
-        public static Dictionary<string, object> BuildSceneEntry(object code, long id, byte[] package, string name = "Scene", bool stillOnly = true, string tip = null, int minApp = 1, long? version = null)
+        public static Dictionary<string, object> BuildSceneEntry(object id, long version, byte[] package, string name = "Scene", bool code = true, string tip = null, int minApp = 1)
         {
-            var m = new Dictionary<string, object>
+            return new Dictionary<string, object>
             {
-                ["code"] = code, ["id"] = id, ["name"] = name,
+                ["code"] = code, ["id"] = id, ["version"] = version, ["name"] = name,
                 ["sha256"] = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(package)).ToLowerInvariant(),
-                ["size"] = (long)package.Length, ["still_only"] = stillOnly,
+                ["size"] = (long)package.Length,
                 ["lighting_tip"] = tip, ["min_app"] = (long)minApp,
             };
-            if (version.HasValue) m["version"] = version.Value;
-            return m;
         }
         /// <summary>
         /// Signed with the company label and Seed, so it verifies only against PublicKey under that
         /// label.
         /// </summary>
-        public static string SignCompanyManifest(long issued, string org, bool stillOnly, params Dictionary<string, object>[] scenes)
+        public static string SignCompanyManifest(long issued, string org, bool code, params Dictionary<string, object>[] scenes)
             => CatalogCodec.SignCatalog(Messages.Gb(), Seed, new Dictionary<string, object>
             {
-                ["v"] = 1L, ["issued"] = issued, ["org"] = org, ["still_only"] = stillOnly, ["scenes"] = scenes.ToList<object>(),
+                ["v"] = 1L, ["issued"] = issued, ["org"] = org, ["code"] = code, ["scenes"] = scenes.ToList<object>(),
             });
         public static string SignCatalogManifest(long issued, params Dictionary<string, object>[] scenes)
             => CatalogCodec.SignCatalog(Messages.fu(), Seed, new Dictionary<string, object> { ["v"] = 1L, ["issued"] = issued, ["scenes"] = scenes.ToList<object>() });

@@ -48,10 +48,10 @@ namespace Licensing
             (lib ?? Lib).Catalog.FetchUpdate(Server, Base, "test", default);
 
         public string GetCompanyArchivePath(string scene, long version) =>
-            Path.Combine(Dir, Messages.ko(), "ad", scene, version.ToString());
+            Path.Combine(Dir, Messages.ko(), "company", scene, version.ToString());
 
         public string GetCatalogArchivePath(string scene, long version) =>
-            Path.Combine(Dir, Messages.ko(), "error", scene, version.ToString());
+            Path.Combine(Dir, Messages.ko(), "catalog", scene, version.ToString());
 
         public void Dispose() => ArchiveCache.DeleteDirectoryQuietly(Dir);
     }

@@ -52,7 +52,7 @@ namespace Licensing
                 ["v"] = 1L,
                 ["issued"] = 1798761600L,
                 ["org"] = "Acme \"Ltd\" Café",
-                ["still_only"] = true,
+                ["code"] = true,
                 ["scenes"] = new List<object>
                 {
                     BuildSceneRecord(12L, 3L, "Lobby \\ 😀", h1, 1234567L, true, "Face a window", 1L),
@@ -131,8 +131,8 @@ namespace Licensing
             var reg = fixture.Lib.All.First(s => s.Name == "Lobby \\ 😀");
             var still = fixture.Lib.All.First(s => s.Name == "Café");
             Check("cover path", reg.LightingTip == "Face a window");
-            Check("still-only path", still.StillOnly && still.File.EndsWith("0.jpg") && !fixture.Lib.A(ProfileSource.Company, "None") && fixture.Lib.A(ProfileSource.Company, "KeepThis"));
-            Check("still included in pool", !reg.StillOnly && fixture.Lib.A(ProfileSource.Company, Messages.Lp()));
+            Check("still-only path", still.StillOnly && still.File.EndsWith("0.jpg") && !fixture.Lib.HasVersion(ProfileSource.Company, "None") && fixture.Lib.HasVersion(ProfileSource.Company, "KeepThis"));
+            Check("still included in pool", !reg.StillOnly && fixture.Lib.HasVersion(ProfileSource.Company, Messages.Lp()));
 
             // This manifest omits scene 14, and syncing it must remove that scene's archive
             // folder.
@@ -152,10 +152,9 @@ namespace Licensing
         }
 
         /// <summary>
-        /// Unlike BuildSceneEntry, this computes no hash and writes no version key. The caller
-        /// supplies the sha256 text.
+        /// Unlike BuildSceneEntry, this computes no hash. The caller supplies the sha256 text.
         /// </summary>
-        internal static Dictionary<string, object> BuildSceneRecord(object code, long id, string name, string sha256, long size, bool stillOnly, string tip, long minApp) =>
-            new Dictionary<string, object> { ["code"] = code, ["id"] = id, ["name"] = name, ["sha256"] = sha256, ["size"] = size, ["still_only"] = stillOnly, ["lighting_tip"] = tip, ["min_app"] = minApp };
+        internal static Dictionary<string, object> BuildSceneRecord(object id, long version, string name, string sha256, long size, bool code, string tip, long minApp) =>
+            new Dictionary<string, object> { ["code"] = code, ["id"] = id, ["version"] = version, ["name"] = name, ["sha256"] = sha256, ["size"] = size, ["lighting_tip"] = tip, ["min_app"] = minApp };
     }
 }

@@ -205,16 +205,16 @@ internal static class CatalogCodec
                 if (p.GetValueOrDefault("size") is not (long sz and > 0 and <= (200 * 1048576))) return null;
                 if (p.GetValueOrDefault("code") is not bool cd) return null;
                 string? lighting = null;
-                if (p.TryGetValue("lightingTip", out var lt) && lt is not null)
+                if (p.TryGetValue("lighting_tip", out var lt) && lt is not null)
                 {
                     if (lt is not string ls) return null;
                     // A tip that is only whitespace is stored as null.
                     lighting = ls.Trim().Length == 0 ? null : ls;
                 }
-                // minApp defaults to 1 when it is absent or null; the cap of 1000 keeps the later
+                // min_app defaults to 1 when it is absent or null; the cap of 1000 keeps the later
                 // cast to int exact.
                 long mink = 1;
-                if (p.TryGetValue("minApp", out var ma) && ma is not null)
+                if (p.TryGetValue("min_app", out var ma) && ma is not null)
                 {
                     if (ma is not (long lm and >= 0 and <= 1000)) return null;
                     mink = lm;

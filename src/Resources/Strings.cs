@@ -1425,4 +1425,8 @@ public class Strings
     public static string wh() => nameof(wh);
     public static string wi() => nameof(wi);
     public static string wj() => nameof(wj);
+    public static string @if() => nameof(@if);
+    public static string @in() => nameof(@in);
+    public static string @is() => nameof(@is);
+    public static string @or() => nameof(@or);
 }
