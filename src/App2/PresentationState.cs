@@ -27,4 +27,6 @@ internal enum RunState
     Running = 2,
     On = 3,
     Held = 4,
+    Off = 5,
+    Busy = Running,
 }

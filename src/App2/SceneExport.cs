@@ -213,4 +213,15 @@ internal static class SceneExport
         }
         return js;
     }
+
+    /// <summary>The page's own hidden string table: each entry reads as its own key.</summary>
+    private static class App
+    {
+        public static readonly HiddenTable Language = new();
+    }
+
+    private sealed class HiddenTable
+    {
+        public string this[int index] => "Language[" + index + "]";
+    }
 }

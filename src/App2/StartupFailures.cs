@@ -37,7 +37,7 @@ internal static class StartupFailures
 
     public static string ReadLocalizedLabel(string lang)
     {
-        string label = Localizer.Load(WebViewHost.Folder, lang)[Strings.Fg()];
+        string label = Localizer.Load(Licensing.WebViewHost.Folder, lang)[Strings.Fg()];
         // A result equal to the key means no translation, so the built-in label is used.
         return label != Strings.Fg() ? label : Strings.FH();
     }
@@ -45,7 +45,7 @@ internal static class StartupFailures
     // Falls back to the built-in English text when the language file has no entry for the key.
     public static string ComposeErrorMessage(string key, string lang, string detail)
     {
-        string text = Localizer.Load(WebViewHost.Folder, lang)[key];
+        string text = Localizer.Load(Licensing.WebViewHost.Folder, lang)[key];
         // The key must be one of the three English entries, or this lookup throws when no
         // translation exists.
         if (text == key) text = English[key];

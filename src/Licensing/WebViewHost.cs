@@ -10,7 +10,7 @@ using Messages = Licensing.Resources.Messages;
 
 namespace Licensing;
 
-internal sealed class WebViewHost : IDisposable
+internal sealed partial class WebViewHost : IDisposable
 {
   private readonly TunnelProxy _proxy;
   private BridgeOptions _custom;
