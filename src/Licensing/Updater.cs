@@ -8,6 +8,7 @@ using System.Text;
 using System.Text.Json;
 using App;
 using App2;
+using AppSettings = App2.AppSettings;
 
 /// <summary>
 /// Runs every self-test and reports each result through the callback. A test that throws counts as
