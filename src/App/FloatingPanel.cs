@@ -92,7 +92,7 @@ internal sealed class FloatingPanel
             Console.WriteLine(Resources.Strings.cB());
         }
 
-        _target = SceneHost2.A(comp, Hwnd);
+        _target = SceneHost2.CreateDesktopWindowTarget(comp, Hwnd);
         _root = comp.CreateContainerVisual();
         _root.RelativeSizeAdjustment = Vector2.One;
         _web = comp.CreateContainerVisual();
@@ -123,10 +123,10 @@ internal sealed class FloatingPanel
         // Transparent background, so only the page's own content is drawn over the desktop.
         _ctl.DefaultBackgroundColor = Color.FromArgb(0, 0, 0, 0);
         _ctl.CursorChanged += OnCursorChanged;
-        WebViewHost.ConfigureWebView(env, _ctl.CoreWebView2, scenesRoot, _onMessage);
+        Licensing.WebViewHost.ConfigureWebView(env, _ctl.CoreWebView2, scenesRoot, _onMessage);
         UpdateBounds();
         _ctl.IsVisible = true;
-        _ctl.CoreWebView2.Navigate(WebViewHost.Localize(_page));
+        _ctl.CoreWebView2.Navigate(Licensing.WebViewHost.Localize(_page));
     }
 
     // 表示を予約し、ページの準備完了（TryReveal）か 400ms 後の予備タイマーで見せる。
@@ -490,7 +490,7 @@ internal sealed class FloatingPanel
         // True when the window rect lies wholly inside the work area of the monitor at its top
         // left.
         var inScreen = map.left >= client.left && map.top >= client.top && map.right <= client.right && map.bottom <= client.bottom;
-        return $"{label}{Resources.Strings.au()}{map.right - map.left}{Resources.Strings.Cr()}{map.bottom - map.top}{Resources.Strings.cc()}{App2.NativeMethods.GetDpiForWindow(Hwnd)}{Resources.Strings.CT()}{_ctl?.RasterizationScale?.ToString(Resources.Strings.Ct())}{Resources.Strings.CU()}{map.left}{Resources.Strings.Cu()}{map.top}{Resources.Strings.CV()}{client.right - client.left}{Resources.Strings.Cr()}{client.bottom - client.top}{Resources.Strings.Cv()}{inScreen}{Resources.Strings.cD()}{_lastVw}{Resources.Strings.Cr()}{_lastVh}{Resources.Strings.CU()}{_left}{Resources.Strings.Cu()}{_top}{Resources.Strings.cd()}{_through}";
+        return $"{label}{Resources.Strings.au()}{map.right - map.left}{Resources.Strings.Cr()}{map.bottom - map.top}{Resources.Strings.cc()}{App2.NativeMethods.GetDpiForWindow(Hwnd)}{Resources.Strings.CT()}{_ctl?.RasterizationScale.ToString(Resources.Strings.Ct())}{Resources.Strings.CU()}{map.left}{Resources.Strings.Cu()}{map.top}{Resources.Strings.CV()}{client.right - client.left}{Resources.Strings.Cr()}{client.bottom - client.top}{Resources.Strings.Cv()}{inScreen}{Resources.Strings.cD()}{_lastVw}{Resources.Strings.Cr()}{_lastVh}{Resources.Strings.CU()}{_left}{Resources.Strings.Cu()}{_top}{Resources.Strings.cd()}{_through}";
     }
 
     // ---------- 窓メッセージ処理 ----------

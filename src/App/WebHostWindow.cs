@@ -181,12 +181,12 @@ internal sealed class WebHostWindow
     }
     _ctl.DefaultBackgroundColor = System.Drawing.Color.FromArgb(0, 0, 0, 0); // transparent until first paint
     _ctl.CursorChanged += OnCursorChanged;
-    App2.WebViewHost.ConfigureWebView(env, _ctl.CoreWebView2, scenesRoot, _onMessage);
+    Licensing.WebViewHost.ConfigureWebView(env, _ctl.CoreWebView2, scenesRoot, _onMessage);
     // Bounds are applied before the controller is shown and the page loads, because the client
     // size may already be final.
     ApplyBounds();
     _ctl.IsVisible = true;
-    _ctl.CoreWebView2.Navigate(App2.WebViewHost.Localize(Page));
+    _ctl.CoreWebView2.Navigate(Licensing.WebViewHost.Localize(Page));
   }
 
   public void MarkReady() => _ready = true;
@@ -549,7 +549,7 @@ internal sealed class WebHostWindow
       NativeMethods.SetWindowPos(h, 0, suggested.left, suggested.top, suggested.right - suggested.left, suggested.bottom - suggested.top, SWP_NOZORDER | SWP_NOACTIVATE);
       return 0;
     }
-    if (msg == WM_SETTINGCHANGE) TrayHost.Current?.CreateSolidBrush(lParam);
+    if (msg == WM_SETTINGCHANGE) TrayHost.Current?.OnSettingChange(lParam);
     if (msg == WM_SYSCOMMAND)
     {
       if (IsKeepOnTopCommand(wParam)) { _onMessage(Strings.KeepOnTopMessage()); return 0; }

@@ -48,4 +48,8 @@ internal sealed record class ContextAttributes
 /// <param name="Extensions">The WebGL extensions to enable.</param>
 /// <param name="VertexShader">The vertex shader source.</param>
 /// <param name="FragmentShader">The fragment shader source.</param>
-internal sealed record class ProgramSpec(bool UseWebGL2, ContextAttributes? Attrs, string[] Extensions, string VertexShader, string? FragmentShader);
+internal sealed record class ProgramSpec(bool UseWebGL2, ContextAttributes? Attrs, string[] Extensions, string VertexShader, string? FragmentShader)
+{
+    /// <summary>A short label for the log: the start of the program's key.</summary>
+    public string l => ProgramCache.ComputeKey("", 0, Extensions, VertexShader, FragmentShader ?? "")[..8];
+}

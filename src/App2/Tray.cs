@@ -229,7 +229,7 @@ static class Tray
 }
 
 /// <summary>The task dialog used for errors.</summary>
-static class MessageBox
+static partial class MessageBox
 {
     private const int HelpId = 100;
     private const int IDOK = 1;

@@ -9,10 +9,22 @@ namespace Catalog;
 /// </summary>
 internal static class ContentResolver
 {
+    /// <summary>Set when a machine policy blocks the program: then no scene file is read at all.</summary>
+    public static bool Withhold { get; set; }
+
+    /// <summary>The pack the bundled scenes may ship in, inside the scenes folder.</summary>
+    public static string BundledPack => Path.Combine(AppContext.BaseDirectory, global::Resources.Strings.Bc(), Licensing.Resources.Messages.hC());
+
+    /// <summary>Whether the bundled scenes ship packed.</summary>
+    public static bool BundledFromPack => File.Exists(BundledPack);
+
+    public static PackReader OpenPack(string path) => new(path);
+
     /// <summary>The loose file, else the pack and the entry inside it; null when neither exists.</summary>
     private static (string? Loose, PackReader? Pack, PackEntry? Entry) Locate(string path)
     {
         var full = Path.GetFullPath(path);
+        if (Withhold) return (null, null, null);
         if (File.Exists(full)) return (full, null, null);
         for (var dir = Path.GetDirectoryName(full); dir != null; dir = Path.GetDirectoryName(dir))
         {
@@ -25,7 +37,7 @@ internal static class ContentResolver
         return (null, null, null);
     }
 
-    public static bool Exists(string path) => Directory.Exists(path) || Locate(path) is { Loose: not null } or { Entry: not null };
+    public static bool Exists(string path) => !Withhold && Directory.Exists(path) || Locate(path) is { Loose: not null } or { Entry: not null };
 
     public static long? GetLength(string path) => Locate(path) switch
     {

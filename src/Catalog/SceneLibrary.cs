@@ -456,6 +456,17 @@ internal sealed class SceneLibrary {
         }
     }
 
+    // Puts a scene at the front of the recent list without choosing it.
+    public void Touch(string id) {
+        lock (_gate) {
+            if (Find(id) == null) return;
+            _store.Recent.RemoveAll(x => x == id);
+            _store.Recent.Insert(0, id);
+            if (_store.Recent.Count > RecentLimit) _store.Recent.RemoveRange(RecentLimit, _store.Recent.Count - RecentLimit);
+            Save();
+        }
+    }
+
     // Built-in scenes are part of the app and cannot be renamed. User scenes can be.
     public string? RenameScene(string id, string name) {
         name = name.Trim();

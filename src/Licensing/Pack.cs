@@ -41,6 +41,9 @@ internal sealed class PackReader
 
     public IEnumerable<PackEntry> Entries => _entries.Values;
 
+    /// <summary>The release channel the pack was made for, from its "channel" entry; empty without one.</summary>
+    public string Channel => A("channel") is { } entry ? new StreamReader(A(entry)).ReadToEnd().Trim() : "";
+
     public PackEntry? A(string relPath) => _entries.GetValueOrDefault(relPath.Replace('\\', '/'));
 
     public Stream A(PackEntry entry)

@@ -116,7 +116,7 @@ internal sealed partial class WindowCaptureSession : IDisposable
                 break; // re-pull at new size next tick
             }
 
-            using var tex = App.FrameConverter.A(frame.Surface);
+            using var tex = App.FrameConverter.FromSurface(frame.Surface);
             lock (_ctxLock)
             {
                 var desc = tex.Description;

@@ -52,7 +52,7 @@ internal sealed partial class SceneHost2 : ISessionHost
 		// At most one event query runs at a time. A poll is skipped while the previous one is
 		// still pending.
 		if (_eventsAsking is { IsCompleted: false }) return;
-		List<string> keys = _events.Select(z => z.ActionKey).ToList();
+		List<string> keys = _events.Select(z => z.Id).ToList();
 		int myGen = _navGen;
 		// A reply is dropped if it takes longer than 400 ms or a navigation happened meanwhile
 		// (generation changed). The fault continuation observes errors from abandoned tasks.
@@ -66,7 +66,7 @@ internal sealed partial class SceneHost2 : ISessionHost
 		catch { }
 	}
 
-	async Task InitializeAsync()
+	async Task StartAsync()
 	{
 		FeatureLevel[] levels = { FeatureLevel.Level_11_1, FeatureLevel.Level_11_0 };
 		// BGRA support lets the device work with the B8G8R8A8 surfaces that composition uses.
@@ -81,7 +81,7 @@ internal sealed partial class SceneHost2 : ISessionHost
 		// Multithread protection serializes their calls.
 		using (var mt = _ctx.QueryInterface<ID3D11Multithread>()) mt.SetMultithreadProtected(true);
 		Console.WriteLine(string.Concat(Strings.uG(), g));
-		_compositor = new Compositor(); _target = CreateWindowTarget(_compositor, windowHandle);
+		_compositor = new Compositor(); _target = CreateDesktopWindowTarget(_compositor, windowHandle);
 		// _page sits above _content inside _web. The browser draws into _page, and the backdrop
 		// under it starts hidden.
 		Vector2 size = new(W, H); _root = _compositor.CreateContainerVisual(); _root.Size = size;
@@ -138,7 +138,7 @@ internal sealed partial class SceneHost2 : ISessionHost
 			_pendingUrl = url;
 			if (_loading != null) Lib.Touch(_loading.Id);
 		}
-		else if (linkReplay) ReplayLink(_loading.Id);
+		else if (linkReplay) RequestScene(_loading.Id);
 		else NavigateTo(url);
 		StartMonitors();
 

@@ -24,7 +24,7 @@ internal sealed partial class SceneHost2 : ISessionHost
 
 	private string BuildSceneUrl(SceneDefinition bg) => BuildFileUrl(bg, JoinUrlParts(ResolveSceneUrl(bg), SceneQueryExtra));
 	private string ResolveSceneUrl(SceneDefinition bg)
-		=> bg.Link == null ? ChoiceResolver.BuildQueryString(bg.Info, uiHost?.Marks(bg.Id), uiHost?.CalmMode == true) : Strings.g();
+		=> bg.Link == null ? ChoiceResolver.BuildQueryString(bg.Info, uiHost?.SavedOptions(bg.Id), uiHost?.CalmMode == true) : Strings.g();
 	private static string JoinUrlParts(string search, string extra)
 		=> search.Length == 0 ? extra : extra.Length == 0 ? search : search + Strings.BT() + extra;
 	private static string SceneQueryExtra => Strings.g();
@@ -115,7 +115,7 @@ internal sealed partial class SceneHost2 : ISessionHost
 				if (!_live)
 					RunStopScript();
 				_events = new List<EffectDefinition>();
-				uiHost.Confirm();
+				uiHost.OnSceneChanged();
 			}
 			return;
 		}
@@ -134,15 +134,15 @@ internal sealed partial class SceneHost2 : ISessionHost
 			// reconciling.
 			if (_loading != null && !ok)
 			{
-				Lib.ResetCatalogEntry(_loading);
+				Lib.WhenLoaded(_loading);
 				_reconcile = true;
 			}
 		}
 		_switchStart = 0;
 		if (_loading?.Link != null)
-			_link?.Finished();
+			_link?.StopBridge();
 		else if (_loading is { } lv && UrlPolicy.IsCustomUnlinked(lv))
-			_custom?.Finished();
+			_custom?.StartBridge();
 		// TrySetResult tolerates a waiter that was already completed.
 		_switchDone?.TrySetResult(ok ? Strings.pH() + _loading?.Id : Strings.Hx());
 		FinishStart(ok ? Strings.pI() : Strings.ph(), false);
@@ -151,7 +151,7 @@ internal sealed partial class SceneHost2 : ISessionHost
 			if (!_live)
 				RunStopScript();
 			Present();
-			uiHost.Confirm();
+			uiHost.OnSceneChanged();
 		}
 	}
 
@@ -232,7 +232,7 @@ internal sealed partial class SceneHost2 : ISessionHost
 		_starting = false;
 		ConsoleLogger.WriteTimestamped(Strings.pJ() + (file ?? Strings.pj()) + Strings.pK() + (Environment.TickCount64 - _startingSince) + Strings.pk());
 		if (synthetic)
-			uiHost?.NotifyStateChanged();
+			uiHost?.PushState();
 	}
 
 	private Task<string> StartLoad(string because)
@@ -250,14 +250,14 @@ internal sealed partial class SceneHost2 : ISessionHost
 			_frameReady.Set();
 			return null;
 		}
-		if (FilterBlocked(Lib.FindScene(Lib.Selected)) is { } saved)
+		if (SwitchTarget(Lib.FindScene(Lib.Selected)) is { } saved)
 		{
 			// A selected scene that differs from the loaded one by id or URL is adopted. That
 			// navigation supersedes any pending reload.
 			if (saved.Id != _loading?.Id || BuildSceneUrl(saved) != _loadedUrl)
 			{
 				_pendingUrl = null;
-				return Adopt(saved.Id);
+				return RequestScene(saved.Id);
 			}
 		}
 		if (_pendingUrl != null) { NavigateTo(_pendingUrl); _pendingUrl = null; return Loads; }
@@ -275,9 +275,9 @@ internal sealed partial class SceneHost2 : ISessionHost
 		lock (_bufLock) _haveFrame = false;
 		if (!_onPresentPage)
 		{
-			_link?.Served(true);
-			_custom?.Served(true);
-			_customFront?.Served(true);
+			_link?.SetSuspended(true);
+			_custom?.SetVisible(true);
+			_customFront?.SetVisible(true);
 		}
 	}
 
@@ -304,21 +304,21 @@ internal sealed partial class SceneHost2 : ISessionHost
 				// Resting drops the cached frame and hides the view, so waking needs a fresh
 				// frame.
 				lock (_bufLock) _haveFrame = false;
-				_link?.Served(false);
-				_custom?.Served(false);
-				_customFront?.Served(false);
+				_link?.SetSuspended(false);
+				_custom?.SetVisible(false);
+				_customFront?.SetVisible(false);
 				((CoreWebView2Controller)compositionController).IsVisible = false;
 				ConsoleLogger.WriteTimestamped(Strings.pl() + _rest.After.ToString(Strings.pM()) + Strings.pm());
 				RunStopScript();
-				uiHost?.NotifyStateChanged();
+				uiHost?.PushState();
 				break;
 			case RestPolicy.RestState.Wake:
 				StartLoad(Strings.pN());
-				uiHost?.NotifyStateChanged();
+				uiHost?.PushState();
 				break;
 			case RestPolicy.RestState.WakePreview:
 				StartLoad(Strings.pn());
-				uiHost?.NotifyStateChanged();
+				uiHost?.PushState();
 				break;
 		}
 	}
@@ -331,13 +331,13 @@ internal sealed partial class SceneHost2 : ISessionHost
 		_starting = false;
 		_startWaitsFrame = false;
 		// Leaving live mode resets the idle timer and hides the view like resting does.
-		StartServicesAsync();
+		_ = RecompileProgramsAsync();
 		_rest.MarkActive(MonotonicSeconds());
 		lock (_bufLock)
 			_haveFrame = false;
-		_link?.Served(false);
-		_custom?.Served(false);
-		_customFront?.Served(false);
+		_link?.SetSuspended(false);
+		_custom?.SetVisible(false);
+		_customFront?.SetVisible(false);
 		if (compositionController != null)
 			((CoreWebView2Controller)compositionController).IsVisible = false;
 		ConsoleLogger.WriteTimestamped(Strings.pO());
@@ -361,7 +361,7 @@ internal sealed partial class SceneHost2 : ISessionHost
 		}
 		if (_live && !_onPresentPage)
 		{
-			Adopt(id);
+			RequestScene(id);
 			return;
 		}
 		Lib.SelectScene(id);
@@ -437,7 +437,7 @@ internal sealed partial class SceneHost2 : ISessionHost
 		// A camera path equal to the one in the boot config is ignored.
 		if (Equals(_bootCfg[Strings.dR()], scenePath))
 			return;
-		ApplyBootTemplateAsync(scenePath);
+		_ = ActivateBackdropAsync(scenePath);
 	}
 
 	void ISessionHost.Stop() => ReloadPage();
@@ -602,7 +602,7 @@ internal sealed partial class SceneHost2 : ISessionHost
 	{
 		if (compositionController == null)
 			return;
-		ApplyMuted(((CoreWebView2Controller)compositionController).CoreWebView2, on);
+		_ = SetCallerScriptAsync(((CoreWebView2Controller)compositionController).CoreWebView2, on);
 		// The mute setting is always applied. The page script runs only while live and awake.
 		if (_live && !_rest.Resting)
 			_ = ((CoreWebView2Controller)compositionController).CoreWebView2.ExecuteScriptAsync(Strings.QG() + (on ? Strings.HX() : Strings.jW()) + Strings.bB());
@@ -612,7 +612,7 @@ internal sealed partial class SceneHost2 : ISessionHost
 	{
 		if (compositionController == null)
 			return;
-		ApplyFullscreen(((CoreWebView2Controller)compositionController).CoreWebView2, on);
+		_ = InstallOthersScriptAsync(((CoreWebView2Controller)compositionController).CoreWebView2, on);
 		_ = ((CoreWebView2Controller)compositionController).CoreWebView2.ExecuteScriptAsync(Strings.Qg() + (on ? Strings.HX() : Strings.jW()) + Strings.bB());
 		ConsoleLogger.WriteTimestamped(Strings.QH() + (on ? Strings.Cl() : Strings.DU()));
 	}
@@ -621,7 +621,7 @@ internal sealed partial class SceneHost2 : ISessionHost
 	{
 		if (compositionController == null)
 			return;
-		ApplyCompact(((CoreWebView2Controller)compositionController).CoreWebView2, on);
+		_ = SetLightScriptAsync(((CoreWebView2Controller)compositionController).CoreWebView2, on);
 		_ = ((CoreWebView2Controller)compositionController).CoreWebView2.ExecuteScriptAsync(Strings.Qh() + (on ? Strings.HX() : Strings.jW()) + Strings.bB());
 		ConsoleLogger.WriteTimestamped(Strings.QI() + (on ? Strings.Cl() : Strings.DU()));
 	}

@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using App;
 using App2;
+using NativeMethods = App.NativeMethods;
 using Catalog;
 using Licensing;
 using Resources;
@@ -22,8 +23,6 @@ namespace SceneHost;
 
 internal sealed partial class SceneHost2 : ISessionHost
 {
-    [DllImport("avrt.dll", SetLastError = true, CharSet = CharSet.Unicode)] static extern IntPtr AvSetMmThreadCharacteristicsW(string taskName, ref uint taskIndex);
-    [DllImport("avrt.dll", SetLastError = true)] static extern bool AvSetMmThreadPriority(IntPtr handle, int priority);
 
     bool ISessionHost.IsReady()
     {
@@ -90,10 +89,10 @@ internal sealed partial class SceneHost2 : ISessionHost
             ResetFrameFlags();
             ConsoleLogger.WriteTimestamped(Strings.Qk());
         }
-        return SwitchToAsync(entry);
+        return SwitchSceneAsync(entry)!;
     }
 
-    void Reconcile()
+    void ReconcilePageSwitch()
     {
         if (compositionController == null || _devUrlScene || _onPresentPage) return;
         SceneDefinition loading = _loading;
@@ -271,7 +270,7 @@ internal sealed partial class SceneHost2 : ISessionHost
         }
     }
 
-    void StartCapture()
+    void StartMonitors()
     {
         var description = new Texture2DDescription
         {
@@ -350,7 +349,7 @@ internal sealed partial class SceneHost2 : ISessionHost
     /// <summary>
     /// Once _stop is set, exceptions are no longer reported through Die.
     /// </summary>
-    void MainLoop() { try { Loop(); } catch (Exception e) when (!_stop) { Die(Strings.Qx() + e.Message, e); } }
+    void RenderLoop() { try { Loop(); } catch (Exception e) when (!_stop) { Die(Strings.Qx() + e.Message, e); } }
 
     void Die(string reason, Exception e = null)
     {
@@ -409,5 +408,5 @@ internal sealed partial class SceneHost2 : ISessionHost
         }
     }
 
-    void WebLoop() { try { RunCaptureLoop(); } catch (Exception e) when (!_stop) { Die(Strings.Qy() + e.Message, e); } }
+    void PublishLoop() { try { RunCaptureLoop(); } catch (Exception e) when (!_stop) { Die(Strings.Qy() + e.Message, e); } }
 }

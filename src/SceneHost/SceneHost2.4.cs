@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using Microsoft.Web.WebView2.Core;
 using App;
 using App2;
+using NativeMethods = App.NativeMethods;
 using Catalog;
 using Licensing;
 using Resources;
@@ -18,12 +19,6 @@ namespace SceneHost;
 internal sealed partial class SceneHost2 : ISessionHost
 {
     // ---------- frame loop ----------
-    [DllImport("avrt.dll", EntryPoint = "AvSetMmThreadCharacteristicsW", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern IntPtr AvSetMmThreadCharacteristicsW(string taskName, ref uint taskIndex);
-
-    [DllImport("avrt.dll", EntryPoint = "AvSetMmThreadPriority", SetLastError = true)]
-    private static extern bool AvSetMmThreadPriority(IntPtr taskHandle, int priority);
-
     /// <summary>
     /// Extension lookups here and in Mime ignore case.
     /// </summary>
@@ -33,7 +28,7 @@ internal sealed partial class SceneHost2 : ISessionHost
         Strings.DocumentExtension3(), Strings.DocumentExtension4(), Strings.DocumentExtension5(),
     };
 
-    private static readonly Dictionary<string, string> Mime = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+    internal static readonly Dictionary<string, string> Mime = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
     {
         [Strings.Extension01()] = Strings.MimeType01(),
         [Strings.Extension02()] = Strings.MimeType01(),
@@ -413,17 +408,17 @@ internal sealed partial class SceneHost2 : ISessionHost
         // commands, and only then the fixed command words.
         if (options.Licence != null && LicenseRouter.IsLicenseCommand(command))
         {
-            ContinueLoadAsync(ExecuteCommandAsync2(command));
+            AwaitLoadAsync(ExecuteCommandAsync2(command));
             return;
         }
         if (LineClassifier.IsLineCommand(command))
         {
-            ContinueLoadAsync(RunLineAsync(command));
+            AwaitLoadAsync(RunSceneLineAsync(command));
             return;
         }
         if (uiHost != null && TrayHost.HasLogPrefix(command))
         {
-            ExecuteCommandAsync(command);
+            _ = RunDeckCommandAsync(command);
             return;
         }
 
@@ -591,7 +586,7 @@ internal sealed partial class SceneHost2 : ISessionHost
 
     private double? GetFrameStats()
     {
-        return _frames?.GetRate();
+        return _frames?.Age();
     }
 
     private void ApplyLicenceState(LicenseState state)
@@ -612,7 +607,7 @@ internal sealed partial class SceneHost2 : ISessionHost
 
     private Task<string> FetchTextAsync(string url)
     {
-        return ReadResponseAsync(url);
+        return DispatchLineAsync(url);
     }
 
     private void OnWebMessage(object message)
@@ -673,7 +668,7 @@ internal sealed partial class SceneHost2 : ISessionHost
 
     private void OnDevToolsEvent(object? sender, CoreWebView2DevToolsProtocolEventReceivedEventArgs args)
     {
-        HandleDevToolsPayload(args.ParameterObjectAsJson);
+        LogRequest(args.ParameterObjectAsJson);
     }
 
     private void OnDomContentLoaded(object? sender, CoreWebView2DOMContentLoadedEventArgs args)

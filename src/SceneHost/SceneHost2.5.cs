@@ -10,12 +10,6 @@ namespace SceneHost;
 
 internal sealed partial class SceneHost2 : ISessionHost
 {
-    [DllImport("avrt.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-    private static extern nint AvSetMmThreadCharacteristicsW(string taskName, ref uint taskIndex);
-
-    [DllImport("avrt.dll", SetLastError = true)]
-    private static extern bool AvSetMmThreadPriority(nint handle, int priority);
-
     private void OnNavigationStarting2(object sender, CoreWebView2NavigationStartingEventArgs args)
     {
         if (TryBlockNavigation(args.Uri))
@@ -76,7 +70,7 @@ internal sealed partial class SceneHost2 : ISessionHost
 
     private Task<string> LoadSceneTextAsync(string id)
     {
-        return EnqueueWork(() => SwitchToSceneAsync(id));
+        return RunOnUi(() => RequestScene(id));
     }
 
     private string GetOnAirSceneId()
@@ -154,7 +148,7 @@ internal sealed partial class SceneHost2 : ISessionHost
             // in-place set does not take.
             bool applied = await ChoiceResolver.RunWithReload(
                 () => TrySetValueAsync(id, value, at),
-                () => QueueUiAction(() => SwitchToSceneAsync(sceneId)));
+                () => QueueUiAction(() => RequestScene(sceneId)));
             if (applied)
             {
                 // The URL is recorded only when applied, so a later call with the same URL still

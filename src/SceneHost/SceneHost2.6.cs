@@ -152,7 +152,7 @@ namespace SceneHost
                 _content.Children.InsertAtTop(context.fsite.Visual);
             }
             _link?.SetSuspended(false);
-            uiHost?.d();
+            uiHost?.OnSceneChanged();
             // The bridge is wired last, once this page is the current one.
             context.site.ConfigureBridge(
                 context.ExecuteScriptAsync,
@@ -227,7 +227,7 @@ namespace SceneHost
             }
             // Failure handling is hooked up only after the view became current.
             context.site.Failed += context.RebindSite;
-            uiHost?.d();
+            uiHost?.OnSceneChanged();
             context.site.StartBridge(
                 context.ExecuteScript,
                 context.IsSceneLive,

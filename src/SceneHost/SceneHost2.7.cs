@@ -14,10 +14,10 @@ namespace SceneHost;
 
 internal sealed partial class SceneHost2 : ISessionHost
 {
-    private async Task ReadFrameAsync()
+    private async Task<string> ReadFrameAsync()
     {
-        SceneView link = activeLink;
-        if (link == null || compositionController == null) return;
+        SceneView link = _link;
+        if (link == null || compositionController == null) return compositionController?.CoreWebView2.DocumentTitle;
         string state = null;
         try
         {
@@ -26,7 +26,7 @@ internal sealed partial class SceneHost2 : ISessionHost
         catch (Exception ex) when (ex is COMException || ex is InvalidOperationException) { }
         // The await above can outlast a backdrop switch, so a state read from a link that is no
         // longer active is dropped rather than overwriting the newer scene's manifest.
-        if (!ReferenceEquals(link, activeLink)) return;
+        if (!ReferenceEquals(link, _link)) return compositionController.CoreWebView2.DocumentTitle;
         // Null, empty or over-262145-character state falls back to PageConfig.None, so _events and
         // the log still get values.
         _manifest = state != null && state.Length > 0 && state.Length <= 262145
@@ -34,8 +34,7 @@ internal sealed partial class SceneHost2 : ISessionHost
             : PageConfig.None;
         _events = _manifest.EventList.ToList();
         // Cloned so setting Live below leaves the manifest's own light unchanged.
-        LightSetup light = _manifest.Light?.Clone();
-        if (light != null) light.Live = _manifest.FollowsPageLight;
+        LightSetup light = _manifest.Light is { } copy ? copy with { Live = _manifest.FollowsPageLight } : null;
         // Live lighting applies only when the page gives no explicit light, follows page light,
         // the caller option is on, and this is not a dev URL scene.
         bool liveLighting = light == null && _manifest.FollowsPageLight && options.Caller && !_devUrlScene;
@@ -48,7 +47,8 @@ internal sealed partial class SceneHost2 : ISessionHost
         }
         catch (Exception ex) when (ex is COMException || ex is InvalidOperationException) { }
         ConsoleLogger.WriteTimestamped($"{Strings.uU()}{(_manifest.Source == default ? Strings.FS() : Strings.uu())}{Strings.uV()}{(_events.Count == 0 ? Strings.FS() : string.Join(Strings.Gl(), _events.Select(DelegateCache.Instance.SelectSceneIdFromEvent)))}{Strings.uv()}{(light == null ? (liveLighting ? Strings.uW() : Strings.FS()) : (light.Live ? Strings.DT() : Strings.Dv()))}");
-        uiHost?.m();
+        uiHost?.ResetStates();
+        return compositionController.CoreWebView2.DocumentTitle;
     }
 
     private async Task ActivateBackdropAsync(string name)
@@ -63,9 +63,9 @@ internal sealed partial class SceneHost2 : ISessionHost
             _bootTemplate.Replace(Strings.uw(), JsonSerializer.Serialize(_bootCfg)));
         if (uiHost != null)
         {
-            await A(wv, uiHost.CallerWanted);
-            await B(wv, uiHost.SceneLighting);
-            await a(wv, uiHost.IncludeOthers);
+            await SetCallerScriptAsync(wv, uiHost.CallerWanted);
+            await SetLightScriptAsync(wv, uiHost.SceneLighting);
+            await InstallOthersScriptAsync(wv, uiHost.IncludeOthers);
         }
         ConsoleLogger.WriteTimestamped(Strings.uX() + name + Strings.ex());
         ReloadPage();
@@ -80,7 +80,7 @@ internal sealed partial class SceneHost2 : ISessionHost
             context.Host = uiHost;
             if (context.Host != null)
             {
-                await A(new Func<Task<string>>(context.LoadTextAsync));
+                await RunOnUi(new Func<Task<string>>(context.LoadTextAsync));
                 return context.Result;
             }
         }
@@ -92,7 +92,7 @@ internal sealed partial class SceneHost2 : ISessionHost
             opener.open = uiHost;
             if (opener.open != null)
             {
-                await A(new Func<Task<string>>(opener.RunClosure));
+                await RunOnUi(new Func<Task<string>>(opener.RunClosure));
             }
         }
 
@@ -112,7 +112,7 @@ internal sealed partial class SceneHost2 : ISessionHost
         }
         if (WindowSignals.IsWindowShown(line))
         {
-            string shown = uiHost == null ? Strings.Uu() : await A(new Func<Task<string>>(ActivateUiAsync));
+            string shown = uiHost == null ? Strings.Uu() : await RunOnUi(new Func<Task<string>>(ActivateUiAsync));
             return shown;
         }
         string result = await ExecuteCommandAsync2(line);
@@ -131,7 +131,7 @@ internal sealed partial class SceneHost2 : ISessionHost
     {
         string reply;
         // Any exception becomes the logged reply, and nothing is rethrown.
-        try { reply = await uiHost.f(cmd); } catch (Exception ex) { reply = Strings.RS() + ex.Message; }
+        try { reply = await uiHost.RunCommandLineAsync(cmd); } catch (Exception ex) { reply = Strings.RS() + ex.Message; }
         ConsoleLogger.WriteTimestamped(Strings.ux() + reply);
     }
 

@@ -55,11 +55,11 @@ internal sealed partial class SceneHost2 : ISessionHost
    Lib.InUse = GetLoadingScene;
    Lib.Changed += RequestReconcile;
    // A library scene is used only when there is no query; any query forces the folder path below.
-   if (query.Length == 0 && Lib.b(req) is { } libScene)
+   if (query.Length == 0 && Lib.FindScene(req) is { } libScene)
    {
-    SceneDefinition scene = ResolveLinkedScene(libScene) ?? libScene;
+    SceneDefinition scene = SwitchTarget(libScene) ?? libScene;
     url = BuildSceneUrl(scene);
-    _loading = scene; _loadedUrl = url; _manifest = Lib.A(scene, true);
+    _loading = scene; _loadedUrl = url; _manifest = Lib.GetManifest(scene, true);
     await LoadSceneAsync(wv, scene);
    }
    else
@@ -141,7 +141,7 @@ internal sealed partial class SceneHost2 : ISessionHost
    _bootTemplate = File.ReadAllText(Path.Combine(callerSource, Strings.VQ()));
    _bootCfg = bootCfg;
    _bootId = await wv.AddScriptToExecuteOnDocumentCreatedAsync(_bootTemplate.Replace(Strings.uw(), JsonSerializer.Serialize(bootCfg)));
-   if (uiHost is not null) { await SetCallerScriptAsync(wv, uiHost.CallerWanted); await SetLightScriptAsync(wv, uiHost.SceneLighting); await SetOthersScriptAsync(wv, uiHost.IncludeOthers); }
+   if (uiHost is not null) { await SetCallerScriptAsync(wv, uiHost.CallerWanted); await SetLightScriptAsync(wv, uiHost.SceneLighting); await InstallOthersScriptAsync(wv, uiHost.IncludeOthers); }
    string mk = Strings.Vq();
    string note;
    if (clipEsc is null)

@@ -26,12 +26,12 @@ internal sealed partial class SceneHost2 : ISessionHost
     {
         // Only the latest scene's settings reach documents created later.
         if (this._placeScriptId is { } id) { try { wv.RemoveScriptToExecuteOnDocumentCreated(id); } catch { } this._placeScriptId = null; }
-        var folder = this.Lib.A(e);
+        var folder = this.Lib.GetSceneFolder(e);
         var manifest = this._manifest;
         string? frontImageUrl = null;
         if (manifest.FrontImage is { } frontName && ContentResolver.Exists(Path.Combine(folder, frontName)))
         {
-            if (UrlPolicy.IsCustomUnlinked(e)) frontImageUrl = this.A(wv, folder, frontName, Strings.UW(), true);
+            if (UrlPolicy.IsCustomUnlinked(e)) frontImageUrl = this.ResolveCustomFile(wv, folder, frontName, Strings.UW(), true);
             else
             {
                 // Strips the query and keeps the path up to its last slash, so
@@ -45,8 +45,7 @@ internal sealed partial class SceneHost2 : ISessionHost
         var mouth = e.NeedsMouth && this.options.Caller && !this._devUrlScene && !e.StillOnly;
         var point = manifest.Point && this.options.Caller && !this._devUrlScene && !e.StillOnly;
         // Cloned so setting Live does not change the manifest's own light.
-        var light = manifest.Light?.Clone();
-        if (light != null) light.Live = manifest.FollowsPageLight;
+        var light = manifest.Light is { } copy ? copy with { Live = manifest.FollowsPageLight } : null;
         // Page-light capability is requested only when the manifest has no light block of its own.
         var capability = light == null && manifest.FollowsPageLight && this.options.Caller && !this._devUrlScene && !e.StillOnly;
         ConsoleLogger.WriteTimestamped($"{Strings.oj()}{e.Id}{Strings.Vv()}{(manifest.Place is { } place ? $"{place.Scale}{Strings.Cu()}{place.X}{Strings.Cu()}{place.Bottom}" : Strings.Gu())}{Strings.VW()}{(frontImageUrl == null ? Strings.FS() : frontImageUrl.StartsWith(Strings.Fq()) ? Strings.Vw() : frontImageUrl)}{Strings.VX()}{(light != null ? (light.Live ? Strings.DT() : Strings.Dv()) : capability ? Strings.uW() : Strings.FS())}{Strings.Vx()}{(caller ? Strings.Vy() : Strings.VY())}{Strings.VZ()}{(mouth ? Strings.Cl() : Strings.DU())}");
@@ -68,7 +67,7 @@ internal sealed partial class SceneHost2 : ISessionHost
         if (point) placeJson[Strings.im()] = true;
         if (UrlPolicy.IsCustomUnlinked(e)) placeJson[Strings.vH()] = true;
         // Exact, case-sensitive match on the event name.
-        if (manifest.EventList.Any(ev => ev.Event == "Oneshot") && !e.StillOnly) placeJson[Strings.cv()] = true;
+        if (manifest.EventList.Any(ev => ev.Effect == "Oneshot") && !e.StillOnly) placeJson[Strings.cv()] = true;
         // Applies to documents created after this call, not to the page already loaded.
         this._placeScriptId = await wv.AddScriptToExecuteOnDocumentCreatedAsync(Strings.vh() + JsonSerializer.Serialize(placeJson) + Strings.vI());
     }
@@ -76,7 +75,7 @@ internal sealed partial class SceneHost2 : ISessionHost
     private async Task<string?> ReadControllerScriptAsync()
     {
         // Null until navigation finishes; script, JSON and COM failures also give null.
-        if (this.compositionController == null || !this.live || !this._navDone) return null;
+        if (this.compositionController == null || !this._live || !this._navDone) return null;
         try { return JsonSerializer.Deserialize<string>(await this.compositionController.CoreWebView2.ExecuteScriptAsync(Strings.vi()), (JsonSerializerOptions?)null); }
         catch (Exception ex) when (ex is JsonException or InvalidOperationException or System.Runtime.InteropServices.COMException) { return null; }
     }
@@ -87,25 +86,25 @@ internal sealed partial class SceneHost2 : ISessionHost
         var prev = this._show;
         // These layers are hidden before the capture is checked, so a request with no capture
         // still leaves them hidden.
-        this.activeLink?.A(false);
-        this._custom?.A(false);
-        this._customFront?.A(false);
+        this._link?.SetSuspended(false);
+        this._custom?.SetVisible(false);
+        this._customFront?.SetVisible(false);
         if (show.Capture == null) return Strings.lH();
         // An existing session is reused while the capture target is unchanged; prev is read before
         // _show is replaced below.
         if (this._screen == null || prev?.Capture != show.Capture)
         {
-            this.q();
+            this.RemoveScreen();
             try
             {
-                this._screen = new WindowCaptureSession(this._compositor, this.device, this.context, this._lock, this._winrtDevice, show.Capture, 1280, 720,
+                this._screen = new WindowCaptureSession(this._compositor, this._dev, this._ctx, this._lock, this._winrtDevice, show.Capture, 1280, 720,
                     this.RunOnHost, this.RaisePresentEnded);
                 this._content.Children.InsertAtTop(this._screen.Visual);
             }
             catch (Exception ex)
             {
                 ConsoleLogger.WriteTimestamped(Strings.vJ() + ex.Message);
-                this.q();
+                this.RemoveScreen();
                 return Strings.lH();
             }
         }
@@ -127,7 +126,7 @@ internal sealed partial class SceneHost2 : ISessionHost
         // tolerates a completion that happens at the same time.
         if (sd is { Task.IsCompleted: false })
         {
-            if (this._switchEntry != null) this.Lib.c(this._switchEntry.Id);
+            if (this._switchEntry != null) this.Lib.SelectScene(this._switchEntry.Id);
             sd.TrySetResult(Strings.hB());
         }
         // Removed so the scene settings are not injected into the present page.
@@ -137,7 +136,7 @@ internal sealed partial class SceneHost2 : ISessionHost
         this._events = new();
         ConsoleLogger.WriteTimestamped(Strings.vk());
         // When not live, the navigation is deferred through _pendingUrl.
-        if (this.live)
+        if (this._live)
         {
             this._switchStart = System.Diagnostics.Stopwatch.GetTimestamp();
             // Cleared so the status reads return null or false until the new page finishes
@@ -155,7 +154,7 @@ internal sealed partial class SceneHost2 : ISessionHost
     private async Task<bool> IsScriptFlagSetAsync()
     {
         // Compares the raw script result text, which comes back JSON-encoded.
-        try { return this.compositionController != null && this.live && this._navDone && await this.compositionController.CoreWebView2.ExecuteScriptAsync(Strings.vL()) == Strings.HX(); }
+        try { return this.compositionController != null && this._live && this._navDone && await this.compositionController.CoreWebView2.ExecuteScriptAsync(Strings.vL()) == Strings.HX(); }
         catch (Exception ex) when (ex is InvalidOperationException or System.Runtime.InteropServices.COMException) { return false; }
     }
 

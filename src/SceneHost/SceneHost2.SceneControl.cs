@@ -33,7 +33,7 @@ namespace SceneHost
         private async Task ActivateHostAsync(string host)
         {
             bool ok = await WebPage.NavigateHostAsync(windowHandle, host);
-            if (ok) Lib.D(host);
+            if (ok) Lib.AcknowledgePendingClear(host);
             ConsoleLogger.WriteTimestamped(Resources.Strings.UN() + host + Resources.Strings.au() + (ok ? Resources.Strings.UO() : Resources.Strings.Un()));
         }
 
@@ -64,14 +64,14 @@ namespace SceneHost
         {
             await Task.Delay(10000);
             if (navGen != _navGen || _stop) return;
-            await StartServicesAsync();
+            await RecompileProgramsAsync();
         }
 
         private async Task UpdateEventsAsync()
         {
-            if (_loading?.Link == null) { _events = _manifest.EventList.ToList(); ConsoleLogger.WriteTimestamped(Resources.Strings.US() + (_events.Count == 0 ? Resources.Strings.FS() : string.Join(Resources.Strings.Gl(), _events.Select(x => x.Id)))); uiHost?.m(); return; }
-            _link?.a();
-            await r();
+            if (_loading?.Link == null) { _events = _manifest.EventList.ToList(); ConsoleLogger.WriteTimestamped(Resources.Strings.US() + (_events.Count == 0 ? Resources.Strings.FS() : string.Join(Resources.Strings.Gl(), _events.Select(x => x.Id)))); uiHost?.ResetStates(); return; }
+            _link?.StopBridge();
+            await ReadFrameAsync();
         }
 
         private async Task<string?> SwitchSceneAsync(SceneDefinition entry)
@@ -79,14 +79,14 @@ namespace SceneHost
             _switchDone?.TrySetResult(Resources.Strings.hB());
             var done = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
             _switchDone = done; _switchEntry = entry;
-            Warm.A(); _ = StartServicesAsync();
-            var isCustom = UrlPolicy.IsCustomUnlinked(entry); var manifest = Lib.A(entry, true); var swT0 = Stopwatch.GetTimestamp();
-            if (isCustom) { var dead = await LoadCustomSceneAsync(entry, done, manifest); if (dead != null) { ConsoleLogger.WriteTimestamped(Resources.Strings.Us() + entry.Id + Resources.Strings.au() + dead); done.TrySetResult(dead == Resources.Strings.hB() ? dead : Resources.Strings.RS() + dead); return await done.Task; } }
-            else if (entry.Link != null) { var unsupported = await LoadLinkSceneAsync(entry, done); if (unsupported != null) { ConsoleLogger.WriteTimestamped(Resources.Strings.pP() + entry.Id + Resources.Strings.au() + unsupported); done.TrySetResult(unsupported == Resources.Strings.hB() ? unsupported : Resources.Strings.RS() + unsupported); return await done.Task; } }
+            Warm.Start(); _ = RecompileProgramsAsync();
+            var isCustom = UrlPolicy.IsCustomUnlinked(entry); var manifest = Lib.GetManifest(entry, true); var swT0 = Stopwatch.GetTimestamp();
+            if (isCustom) { var dead = await setCustom(entry, manifest, done!); if (dead != null) { ConsoleLogger.WriteTimestamped(Resources.Strings.Us() + entry.Id + Resources.Strings.au() + dead); done.TrySetResult(dead == Resources.Strings.hB() ? dead : Resources.Strings.RS() + dead); return await done.Task; } }
+            else if (entry.Link != null) { var unsupported = await setLink(entry, done!); if (unsupported != null) { ConsoleLogger.WriteTimestamped(Resources.Strings.pP() + entry.Id + Resources.Strings.au() + unsupported); done.TrySetResult(unsupported == Resources.Strings.hB() ? unsupported : Resources.Strings.RS() + unsupported); return await done.Task; } }
             if (done.Task.IsCompleted) return await done.Task;
             _loading = entry; _loadedUrl = BuildSceneUrl(entry); _manifest = manifest; _switchStart = isCustom ? swT0 : Stopwatch.GetTimestamp(); _navDone = false;
             compositionController!.DefaultBackgroundColor = entry.Link != null || isCustom ? Color.Transparent : _pageBg;
-            if (entry.Link == null) { s(); } if (!isCustom) T();
+            if (entry.Link == null) { RemoveLink(); } if (!isCustom) RemoveCustom();
 
             ConsoleLogger.WriteTimestamped(Resources.Strings.UT() + entry.Id);
             await LoadSceneAsync(compositionController.CoreWebView2, entry);

@@ -10,6 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using App;
 using App2;
+using NativeMethods = App.NativeMethods;
 using Catalog;
 using Licensing;
 using Resources;
@@ -345,7 +346,7 @@ namespace SceneHost
                         // ++_ticks must stay on the left of && so it runs on every tick. With the
                         // 500 ms timer, logs are trimmed every 5 s and the licence refresh is
                         // checked every 1 s.
-                        if (++_ticks % 10 == 0 && ConsoleAttach.OutputGoesSomewhere) TrimLogs();
+                        if (++_ticks % 10 == 0 && ConsoleAttach.OutputGoesSomewhere) PollStatsAsync();
                         if (_ticks % 2 == 0) options.Licence?.RefreshIfDue();
                         TickRest();
                         // A start still pending after 15 s is forced to finish.
@@ -403,7 +404,7 @@ namespace SceneHost
             string startCommand = options.StartCommand;
             if (startCommand != null)
             {
-                ContinueLoadAsync(ExecuteCommandAsync2(startCommand));
+                AwaitLoadAsync(ExecuteCommandAsync2(startCommand));
             }
         }
 
@@ -444,7 +445,7 @@ namespace SceneHost
             if (loading != null && onAirSceneId == loading.Id && UrlPolicy.IsCustomUnlinked(loading)
                 && _manifest.FrontLayer && (_customFront != null) != IsFrontLayerActive(loading, null))
             {
-                ReloadScene(loading.Id);
+                RequestScene(loading.Id);
             }
         }
 
@@ -573,7 +574,7 @@ namespace SceneHost
                 ConsoleLogger.WriteTimestamped(Strings.Pu() + Truncate(url, 200));
                 return true;
             }
-            if (!IsPageFile(sp.path) || Lib.IsPageAllowed(sp.source, sp.path)) return false;
+            if (!IsPageFile(sp.path) || Lib.HasVersion(sp.source, sp.path)) return false;
             ConsoleLogger.WriteTimestamped(Strings.PV() + Truncate(url, 200));
             return true;
         }
@@ -624,7 +625,7 @@ namespace SceneHost
             if (!IsPageFile(sp.path)) return ServeFileResource(args, sp);
 
             string headers = Strings.Pw();
-            if (!Lib.IsPageAllowed(sp.source, sp.path))
+            if (!Lib.HasVersion(sp.source, sp.path))
             {
                 _netBlocked++;
                 args.Response = _env.CreateWebResourceResponse(null, 403, Strings.gH(), Strings.g());
@@ -669,7 +670,7 @@ namespace SceneHost
             }
             string ext = Path.GetExtension(full);
             // Extensions in DocumentTypes are refused here even when the asset itself is allowed.
-            if (DocumentTypes.Contains(ext) || !Lib.IsAssetAllowed(sp.source, sp.path))
+            if (DocumentTypes.Contains(ext) || !Lib.HasStill(sp.source, sp.path))
             {
                 _netBlocked++;
                 args.Response = _env.CreateWebResourceResponse(null, 403, Strings.gH(), Strings.g());

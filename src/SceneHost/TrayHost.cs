@@ -161,7 +161,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
     /// </summary>
     public string? SetSceneOption(string folder, string optionId, string value)
     {
-        var opt = _cam.Library.b(folder)?.Info?.Options.FirstOrDefault(o => o.Id == optionId);
+        var opt = _cam.Library.FindScene(folder)?.Info?.Options.FirstOrDefault(o => o.Id == optionId);
         if (opt == null) return Strings.Rn();
         var canonical = ChoiceResolver.ResolveChoice(opt, value);
         if (canonical == null) return Strings.RO();
@@ -197,7 +197,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
         var (startPage, openNow) = StartupArguments.ResolveStartupMode(_opt.OpenWindow, _set.SetupDone, _set.Size);
         Console.WriteLine(Strings.Wc() + (startPage is { } label ? SizePresets.LabelFor(label) + (openNow ? Strings.WD() : Strings.g()) : Strings.Wd()));
         if (startPage is not { } open) return;
-        _one.A(open);
+        _one.choose(open);
         if (openNow) _ = OpenAfterMainAsync();
         else MaybeShowPin(false);
     }
@@ -219,7 +219,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
         main.Revealed += OnMainRevealed;
     }
 
-    public void Close() => _one.A();
+    public void Close() => _one.refresh();
 
     private static string Exe => Environment.ProcessPath;
     private bool AtLoginEligible => StartupRegistry.IsExecutablePath(Exe, _opt.TestStore);
@@ -238,14 +238,14 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
 
     private SceneSnapshot Snapshot() => new(
         _cam.Licence, _cam.Live, _cam.Current,
-        _cam.Library.Recent.Select(id => _cam.Library.b(id)).OfType<SceneDefinition>().ToList(),
+        _cam.Library.Recent.Select(id => _cam.Library.FindScene(id)).OfType<SceneDefinition>().ToList(),
         _cam.Library.All, _cam.Events, ResolveViews(), _set.GhostOut, _one?.Last ?? _set.Size, _dark,
         Environment.TickCount64, _pres.Showing ? Strings.DV() : Strings.Dv(), _pres.ToJson(_store), _set.CalmMode,
         _set.Watermark, _gate.IsActive(Environment.TickCount64), _prices, _cam.Starting, _cam.CompanyNoSeat, _set.IncludeOthers);
 
     private ViewSnapshot ResolveViews() => _states.ResolveAll(_cam.Events, _gate.IsActive(Environment.TickCount64));
 
-    public void ApplyStates(IReadOnlyDictionary<string, TimeWindow> r)
+    public void ApplyStates(IReadOnlyDictionary<string, App2.TimeWindow> r)
     {
         _states.ApplyReport(r);
         PushIfStatesChanged();
@@ -309,7 +309,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
         if (_tips.TryGetValue(r.Id, out var cached)) return cached;
         try
         {
-            cached = _cam.Library.A(r, false).Tip;
+            cached = _cam.Library.GetManifest(r, false).Tip;
         }
         catch (Exception e)
         {
@@ -405,7 +405,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
 
     private void ImportFile(string path)
     {
-        var (scene, issue) = _cam.Library.f(path);
+        var (scene, issue) = _cam.Library.ImportFromPackage(path);
         _importError = StateSerializer.ToNameOrNull(issue);
         ConsoleLogger.WriteTimestamped(Strings.Rr() + (scene != null ? Strings.Rs() + scene.Id : Strings.RS() + issue.ToString()));
         PushState();
@@ -453,7 +453,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
 
     private (SceneDefinition? Scene, ContentSecurity Security) ImportUrl(string url, bool select = false)
     {
-        var (scene, security) = _cam.Library.F(url);
+        var (scene, security) = _cam.Library.ImportFromUrl(url);
         if (scene != null) _importError = null;
         ConsoleLogger.WriteTimestamped(Strings.RT() + (scene != null ? Strings.Rs() + scene.Id : Strings.Rt() + security.ToString()));
         if (scene != null && (select || (!_cam.Live && _cam.Licence is not { Kind: LicenseState2.Locked })))
@@ -521,9 +521,9 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
 
     private void MaybeShowPin(bool force = false)
     {
-        var pinned = App2.aC.a(Exe);
+        var pinned = App2.Tray.Keeps(Exe);
         Console.WriteLine($"{Strings.RV()}{(pinned is { } p ? (p ? Strings.Rw() : Strings.RW()) : Strings.Rv())}{Strings.RX()}{_set.PinDone}{Strings.Cr()}");
-        if (!force && !App2.aC.A(pinned, _set.PinDone)) return;
+        if (!force && !App2.Tray.ShouldAppear(pinned, _set.PinDone)) return;
         _pinWanted = true;
         if (_pin == null)
         {
@@ -554,7 +554,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
         nint notify = tray == 0 ? 0 : App2.NativeMethods.FindWindowExW(tray, 0, Strings.RY(), null);
         App.NativeMethods.AccessPolicy? rect = notify != 0 && App2.NativeMethods.GetWindowRect(notify, out var r) ? r : null;
         var (work, monitor, monitorScale) = App2.NativeMethods.GetMonitorWorkArea(0, 0);
-        return App2.aC.A(App2.aC.A(rect, work, monitor, monitorScale), width, height, scale);
+        return App2.Tray.Lay(App2.Tray.Place(rect, work, monitor, monitorScale), width, height, scale);
     }
 
     private void HidePin(string why)
@@ -575,7 +575,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
             : running ? _s.Format(Strings.Rz(), Strings.Dv(), _s.Translate(_cam.Current))
             : _s[Strings.RZ()];
         var state = IconRenderer.ResolveState(running, !_cam.Starting, _pres.Showing, running && !_cam.Resting ? _problem : null);
-        _tray.A(state, IsSystemDark(), tip);
+        _tray.show(state, IsSystemDark(), tip);
     }
 
     public void OnTick()
@@ -584,7 +584,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
         if (!PushIfStatesChanged() & expired) PushState();
         _ticks++;
         if (_ticks % 4 == 0 && _cam.Live && !_cam.Resting) _ = RefreshProblemAsync(MainShown());
-        if (_ticks % 4 == 2 && _pinWanted && App2.aC.a(Exe).GetValueOrDefault()) HidePin(Strings.rB());
+        if (_ticks % 4 == 2 && _pinWanted && App2.Tray.Keeps(Exe).GetValueOrDefault()) HidePin(Strings.rB());
     }
 
     private bool MainShown() => _wins.TryGetValue(Strings.Cj(), out var main) && main.IsShown;
@@ -618,16 +618,16 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
             _statesScene = _cam.Current.Id;
             _states.Reset();
         }
-        _one?.b();
+        _one?.uncover();
         PushState();
     }
 
     public void OnSettingChange(nint lParam)
     {
         if ((lParam != 0 ? Marshal.PtrToStringUni(lParam) : null) != Strings.rb()) return;
-        App2.aA.A(null, null);
+        App2.PopupMenu.Flush(null, null);
         var dark = IsDarkTheme();
-        _tray?.a();
+        _tray?.recreate();
         if (dark != _dark)
         {
             _dark = dark;
@@ -721,7 +721,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
                 PushState();
             }
             win.HandleCommand(m.Arg);
-            if (m.Arg == Strings.CQ() && win.Page == Strings.Cj()) _one.a(PresentationSize.Full);
+            if (m.Arg == Strings.CQ() && win.Page == Strings.Cj()) _one.raise(PresentationSize.Full);
         }
         else if (type == Strings.dH()) ExecuteCommand(m.Cmd, m.Arg, win.Page);
     }
@@ -774,11 +774,11 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
         else if (command == Strings.dw())
         {
             if (!SizePresets.TryParse(value, out var size)) return Strings.rH();
-            _one.A(size);
+            _one.choose(size);
         }
         else if (command == Strings.Ef())
         {
-            _one.B();
+            _one.settle();
         }
         else if (command == Strings.dY() || command == Strings.dx())
         {
@@ -802,7 +802,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
         }
         else if (command == Strings.Eb())
         {
-            _one.A(PresentationSize.Full);
+            _one.choose(PresentationSize.Full);
             return command;
         }
         else if (command == Strings.CK())
@@ -830,12 +830,12 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
         }
         else if (command == Strings.dp())
         {
-            Console.WriteLine(Strings.rj() + (_cam.Library.a(value, _cam.OnAir) ?? Strings.rK()));
+            Console.WriteLine(Strings.rj() + (_cam.Library.RemoveScene(value, _cam.OnAir) ?? Strings.rK()));
         }
         else if (command == Strings.dQ())
         {
             if (HeaderParser.ParseHeader(value) is { } header)
-                Console.WriteLine(Strings.rk() + (_cam.Library.A(header.Item1, header.Item2) ?? Strings.rK()));
+                Console.WriteLine(Strings.rk() + (_cam.Library.RenameScene(header.Item1, header.Item2) ?? Strings.rK()));
         }
         else if (command == Strings.dS())
         {
@@ -890,7 +890,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
             _set.SetupDone = true;
             _set.Save(_settingsFile);
             if (_wins.TryGetValue(Strings.CK(), out var setup)) setup.Hide();
-            _one.A();
+            _one.refresh();
             MaybeShowPin(false);
             if (first) _cam.Initialize();
             return command;
@@ -1003,14 +1003,14 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
             {
                 _pres.Pick = true;
                 _pres.Error = null;
-                if (from == Strings.rr() && _one.Showing == default) _one.A(PresentationSize.Medium);
+                if (from == Strings.rr() && _one.Showing == default) _one.choose(PresentationSize.Medium);
             }
         }
         else if (command == Strings.lF())
         {
             _pres.Pick = value == Strings.Cl();
             _pres.Error = null;
-            if (_pres.Pick && from == Strings.rr() && _one.Showing == default) _one.A(PresentationSize.Medium);
+            if (_pres.Pick && from == Strings.rr() && _one.Showing == default) _one.choose(PresentationSize.Medium);
         }
         else if (command == Strings.lg())
         {
@@ -1216,7 +1216,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
         }
         if (msg == _taskbarCreated && _taskbarCreated != 0)
         {
-            _tray?.a();
+            _tray?.recreate();
             UpdateTray();
             foreach (var w in _wins.Values) w.BringToFront();
             return 0;
@@ -1227,13 +1227,13 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
                 OnSettingChange(lParam);
                 break;
             case 0x2E0: // WM_DPICHANGED
-                _tray?.a();
+                _tray?.recreate();
                 UpdateTray();
                 break;
             case 0x113: // WM_TIMER
                 if (wParam == 32002)
                 {
-                    _tray?.A();
+                    _tray?.advance();
                     return 0;
                 }
                 break;
@@ -1255,7 +1255,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
         _toggledAt = Stopwatch.GetTimestamp();
         var shown = _one.Shown;
         _focusOnShow = focus && !shown && _one.Showing != PresentationSize.Full;
-        _one.a();
+        _one.reshow();
         ConsoleLogger.WriteTimestamped(Strings.rW() + (_one.Shown ? SizePresets.LabelFor(_one.Showing) : Strings.rw()));
     }
 
@@ -1271,7 +1271,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
         var ready = update != null && _opt.Updates.IsCurrentVersionReady(update);
         var current = _cam.Current;
         var scenes = new[] { current }.Concat(SceneExport.MergeRelatedScenes(current,
-            _cam.Library.Recent.Select(id => _cam.Library.b(id)).OfType<SceneDefinition>().ToList(), _cam.Library.All, 5)).ToList();
+            _cam.Library.Recent.Select(id => _cam.Library.FindScene(id)).OfType<SceneDefinition>().ToList(), _cam.Library.All, 5)).ToList();
         var menu = App2.NativeMethods.CreatePopupMenu();
         var eventsMenu = App2.NativeMethods.CreatePopupMenu();
         var scenesMenu = App2.NativeMethods.CreatePopupMenu();
@@ -1327,7 +1327,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
             switch (picked)
             {
                 case MenuOpen:
-                    _one.A();
+                    _one.refresh();
                     break;
                 case MenuQuit:
                     _cam.Resume();
@@ -1368,12 +1368,12 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
 
         if (verb == Strings.WI())
         {
-            _one.A();
+            _one.refresh();
             return string.Concat(Strings.WO(), SizePresets.LabelFor(_one.Showing));
         }
         if (verb == Strings.CQ())
         {
-            _one.B();
+            _one.settle();
             return Strings.rI();
         }
         if (verb == Strings.CL())
@@ -1411,7 +1411,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
         {
             if (rest == Strings.qP())
             {
-                var pinned = App2.aC.a(Exe);
+                var pinned = App2.Tray.Keeps(Exe);
                 return $"{Strings.WV()}{Exe}{Strings.Wv()}{pinned?.ToString() ?? Strings.FS()}{Strings.WW()}{_set.PinDone}";
             }
             if (rest == Strings.Ww())
@@ -1480,7 +1480,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
             if (page[0] != Strings.Cj() && page[0] != Strings.CK() && page[0] != Strings.Cq()) return Strings.wc();
             if (page[0] == Strings.Cj())
             {
-                _one.A(PresentationSize.Full);
+                _one.choose(PresentationSize.Full);
                 return Strings.wD();
             }
             await OpenPageAsync(page[0], page.Length > 1 ? page[1] : null);
@@ -1489,7 +1489,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
         if (verb == Strings.Wl())
         {
             foreach (var w in _wins.Values) w.Hide();
-            _one.a(PresentationSize.Full);
+            _one.raise(PresentationSize.Full);
             return Strings.rI();
         }
         return Strings.we();
@@ -1588,7 +1588,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
         }
 
         var before = await ReportMemoryAsync();
-        _one.B();
+        _one.settle();
         for (var round = 0; round < count; round++)
         {
             if (_float != null)
@@ -1602,11 +1602,11 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
                 main.Revealed += RecordSample;
             }
             at = Stopwatch.GetTimestamp();
-            _one.A();
+            _one.refresh();
             for (var wait = 0; wait < 100 && at != 0; wait++)
                 await Task.Delay(10);
             await Task.Delay(250);
-            _one.B();
+            _one.settle();
             await Task.Delay(150);
         }
         if (_float != null) _float.Revealed -= RecordSample;
