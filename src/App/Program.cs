@@ -233,7 +233,7 @@ namespace App
                 // The mutex name comes from the pipe name, so one mutex guards one pipe. If
                 // another process holds it, wait for its pipe (10000 total, polling every 100) and
                 // forward a query. Exit 1 if nothing answers.
-                mutex = SingleInstance.TryAcquireMutex(pipeName);
+                mutex = SingleInstance.TryAcquireMutex(pipeName.Replace('\\', '/'));
                 if (mutex == null)
                 {
                     string sent = SingleInstance.WaitAndSend(() => NativeApi.IsPipeAvailable(pipeName), QueryPipe, 10000, 100, null);

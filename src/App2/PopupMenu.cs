@@ -42,7 +42,7 @@ namespace App2
     {
       try
       {
-        // Passing a resolver replaces the shell32 lookup; the ordinals asked for are the same
+        // Passing a resolver replaces the uxtheme lookup; the ordinals asked for are the same
         // either way.
         resolve ??= ResolveFromShell32;
         var set = resolve(135);
@@ -104,10 +104,10 @@ namespace App2
     /// <summary>Makes the setup usable again after a failure.</summary>
     internal static void Reset() => _failed = false;
 
-    /// <summary>Resolves a shell32 export by its ordinal.</summary>
+    /// <summary>Resolves a uxtheme export by its ordinal.</summary>
     private static IntPtr ResolveFromShell32(int ordinal)
     {
-      var shell32 = LoadLibraryW("shell32.dll");
+      var shell32 = LoadLibraryW("uxtheme.dll");
 
       // A zero module handle yields zero, which callers report as the API being absent.
       return shell32 == (IntPtr)0 ? IntPtr.Zero : GetProcAddress(shell32, ordinal);
