@@ -55,9 +55,9 @@ public class LicensingTests
     {
         string marker = LicenceService.Mutex.Argument;
         Assert.Equal(LicenceService.LinkStatus.NotALink, LicenceService.ClassifyArguments(new[] { "--other" }));
-        Assert.Equal(LicenceService.LinkStatus.WellFormed, LicenceService.ClassifyArguments(new[] { marker, "mivirio://activate/welcome?txn=txn_1" }));
-        Assert.Equal(LicenceService.LinkStatus.Refused, LicenceService.ClassifyArguments(new[] { "mivirio://activate/welcome?txn=txn_1" }));
-        Assert.Equal(LicenceService.LinkStatus.Refused, LicenceService.ClassifyArguments(new[] { marker, "mivirio://a b" }));
+        Assert.Equal(LicenceService.LinkStatus.WellFormed, LicenceService.ClassifyArguments(new[] { marker, LicenceService.Scheme + "://activate/welcome?txn=txn_1" }));
+        Assert.Equal(LicenceService.LinkStatus.Refused, LicenceService.ClassifyArguments(new[] { LicenceService.Scheme + "://activate/welcome?txn=txn_1" }));
+        Assert.Equal(LicenceService.LinkStatus.Refused, LicenceService.ClassifyArguments(new[] { marker, LicenceService.Scheme + "://a b" }));
         // The registered command passes the marker and the link as the two arguments.
         Assert.Equal("\"C:\\p\\Program.exe\" " + marker + " \"%1\"", LicenceService.BuildOpenCommand("C:\\p\\Program.exe"));
     }
@@ -70,7 +70,7 @@ public class LicensingTests
         int n = 0;
         var handler = new Responder(_ => ++n < 3 ? Answer(HttpStatusCode.Accepted) : Answer(HttpStatusCode.OK, "{\"key\":\"" + key + "\"}"));
         var manager = Manager();
-        Assert.Equal(Messages.nU(), await LicenceService.ResolveLinkAsync("mivirio://activate/welcome?txn=txn_abc", manager, () => handler, null));
+        Assert.Equal(Messages.nU(), await LicenceService.ResolveLinkAsync(LicenceService.Scheme + "://activate/welcome?txn=txn_abc", manager, () => handler, null));
         Assert.Equal(3, handler.Calls);
     }
 
@@ -78,7 +78,7 @@ public class LicensingTests
     public async Task PurchaseLinkFailuresAreTold()
     {
         LicenceService.PollDelay = _ => Task.CompletedTask;
-        const string link = "mivirio://activate/redeem?txn=txn_abc";
+        const string link = LicenceService.Scheme + "://activate/redeem?txn=txn_abc";
         var missing = new Responder(_ => Answer(HttpStatusCode.NotFound));
         Assert.Equal(Messages.nv(), await LicenceService.ResolveLinkAsync(link, Manager(), () => missing, null));
         var moved = new Responder(_ => new HttpResponseMessage(HttpStatusCode.Found) { Headers = { Location = new Uri("https://elsewhere.example/") } });
@@ -89,8 +89,8 @@ public class LicensingTests
         Assert.Equal(31, waiting.Calls);
         var huge = new Responder(_ => Answer(HttpStatusCode.OK, new string('x', 5000)));
         Assert.Equal(Messages.bl(), await LicenceService.ResolveLinkAsync(link, Manager(), () => huge, null));
-        Assert.Equal(Messages.bl(), await LicenceService.ResolveLinkAsync("mivirio://activate/other?txn=txn_abc", Manager(), () => missing, null));
-        Assert.Equal(Messages.bl(), await LicenceService.ResolveLinkAsync("mivirio://activate/welcome?txn=TXN_ABC", Manager(), () => missing, null));
+        Assert.Equal(Messages.bl(), await LicenceService.ResolveLinkAsync(LicenceService.Scheme + "://activate/other?txn=txn_abc", Manager(), () => missing, null));
+        Assert.Equal(Messages.bl(), await LicenceService.ResolveLinkAsync(LicenceService.Scheme + "://activate/welcome?txn=TXN_ABC", Manager(), () => missing, null));
         var pro = Manager(new HeldKeyStore(LicenseKey.CreateKey(12, _seed, LicenseKey.Pro)));
         Assert.Equal(Messages.nY(), await LicenceService.ResolveLinkAsync(link, pro, () => missing, null));
         Assert.Equal(1, missing.Calls);
