@@ -75,9 +75,22 @@ public sealed class SceneLibraryTests : IDisposable
         Assert.Equal("Bearer SEAT", fx.Server.Requests[0].Auth);
         Assert.Equal("Acme", fx.Lib.Company!.Org);
 
+        // Unpacked copies on disk are shown by the accepted feed: a scene whose code the feed
+        // doesn't allow is kept as a still picture.
+        foreach (var id in new[] { "12", "14" })
+        {
+            var dir = fx.GetCompanyArchivePath(id, 1);
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, Licensing.Resources.Messages.GD()), "x");
+            File.WriteAllText(Path.Combine(dir, Licensing.Resources.Messages.Id()), "x");
+        }
+        var group = fx.Lib.CompanyGroup!;
+        Assert.Equal("Acme", group.Name);
+        var lobby = group.Scenes.Single(x => x.Name == "Lobby");
+        Assert.False(lobby.StillOnly);
+        Assert.Equal("Face a window", lobby.LightingTip);
+        Assert.True(group.Scenes.Single(x => x.Name == "Cafe").StillOnly);
         // A scene the next feed leaves out is removed from disk; the other stays.
-        Directory.CreateDirectory(fx.GetCompanyArchivePath("14", 1));
-        Directory.CreateDirectory(fx.GetCompanyArchivePath("12", 1));
         fx.Server.CompanyBody = FakeCatalogHandler.SignCompanyManifest(2000, "Acme", true,
             FakeCatalogHandler.BuildSceneEntry(12L, 1L, one, "Lobby", true));
         Assert.Equal(SeatStore.SeatResult.Accepted, await fx.SyncCompany(null, "SEAT"));
@@ -179,5 +192,27 @@ public sealed class SceneLibraryTests : IDisposable
         Assert.Empty(level.Calm!);
         Assert.Equal(5, problems.Count);
         Assert.Null(ManifestParser.ParseScene(default, default, default, default, problems, default));
+    }
+
+    sealed class HeldKeyStore(string key) : SceneHost.IByteStore
+    {
+        public byte[] GetData() => Encoding.UTF8.GetBytes(key);
+        public void SetData(byte[] data) { }
+    }
+
+    [Fact]
+    public async Task ContentSyncAsksForTheSeatsScenesAndTheCatalogue()
+    {
+        using var fx = new LibraryFixture();
+        var seed = System.Security.Cryptography.RandomNumberGenerator.GetBytes(32);
+        LicenseManager Licence(string key) => new(new SceneHost.TrustStateManager(new SceneHost.MemoryStore()), new HeldKeyStore(key), new SceneHost.MemoryStore(),
+            null, () => new[] { LicenseKey.DerivePublicKey(seed) });
+        await new ContentSync(fx.Lib, Licence(LicenseKey.CreateKey(0x01000007, seed, LicenseKey.Pro)), () => fx.Server, LibraryFixture.Base, fx.Log.Add).SynchronizeAsync(default);
+        Assert.Equal(new[] { "/company", "/catalog" }, fx.Server.Requests.Select(r => r.Path));
+        Assert.StartsWith("Bearer ", fx.Server.Requests[0].Auth);
+        // A key that is not a seat's asks for the catalogue only.
+        await new ContentSync(fx.Lib, Licence(LicenseKey.CreateKey(0x80000007, seed, LicenseKey.Pro)), () => fx.Server, LibraryFixture.Base, fx.Log.Add).SynchronizeAsync(default);
+        Assert.Equal("/catalog", fx.Server.Requests[^1].Path);
+        Assert.Equal(3, fx.Server.Requests.Count);
     }
 }
