@@ -46,17 +46,20 @@ internal static class ContentResolver
         _ => null,
     };
 
-    public static Stream OpenRead(string path) => Locate(path) switch
+    private static Stream? Open((string? Loose, PackReader? Pack, PackEntry? Entry) found) => found switch
     {
         { Loose: { } loose } => File.OpenRead(loose),
         { Pack: { } pack, Entry: { } entry } => pack.A(entry),
-        _ => throw new FileNotFoundException(null, path),
+        _ => null,
     };
+
+    public static Stream OpenRead(string path) => Open(Locate(path)) ?? throw new FileNotFoundException(null, path);
 
     public static byte[]? ReadBytes(string path)
     {
-        if (!Exists(path) || Directory.Exists(path)) return null;
-        using var stream = OpenRead(path);
+        // One lookup: a directory or a missing file finds nothing.
+        using var stream = Open(Locate(path));
+        if (stream == null) return null;
         using var copy = new MemoryStream();
         stream.CopyTo(copy);
         return copy.ToArray();
