@@ -59,14 +59,7 @@ internal static partial class LicenceService
                 return Resources.Messages.nv();
             }
             if (body is null || ReadKey(body) is not { } key) return Resources.Messages.bl();
-            return license.Activate(key, InsertMode.Link, nonce ?? ExtractCheckoutId(link), false) switch
-            {
-                ActivationResult.NeedsConfirm => Resources.Messages.nZ(),
-                ActivationResult.Ok => Resources.Messages.nU(),
-                ActivationResult.AlreadyLicensed => Resources.Messages.nY(),
-                ActivationResult.Revoked => Resources.Messages.TX(),
-                _ => Resources.Messages.mg(),
-            };
+            return LicenseRouter.Reply(license.Activate(key, InsertMode.Link, nonce ?? ExtractCheckoutId(link), false));
         }
     }
 

@@ -25,14 +25,7 @@ internal static class LicenseRouter
             bool prefixed = rest.StartsWith(Resources.Messages.oN(), StringComparison.Ordinal);
             // A leading marker switches activation to Replace mode. Any result not listed maps to
             // the default message.
-            return license.Activate(prefixed ? rest.Substring(10) : rest, prefixed ? InsertMode.Replace : InsertMode.Normal, null, false) switch
-            {
-                ActivationResult.NeedsConfirm => Resources.Messages.nZ(),
-                ActivationResult.Ok => Resources.Messages.nU(),
-                ActivationResult.AlreadyLicensed => Resources.Messages.nY(),
-                ActivationResult.Revoked => Resources.Messages.TX(),
-                _ => Resources.Messages.mg(),
-            };
+            return Reply(license.Activate(prefixed ? rest.Substring(10) : rest, prefixed ? InsertMode.Replace : InsertMode.Normal, null, false));
         }
 
         if (line.StartsWith(Resources.Messages.MD(), StringComparison.Ordinal))
@@ -40,6 +33,16 @@ internal static class LicenseRouter
 
         return Resources.Messages.bl();
     }
+
+    /// <summary>The reply to an activation, by its result.</summary>
+    internal static string Reply(ActivationResult result) => result switch
+    {
+        ActivationResult.NeedsConfirm => Resources.Messages.nZ(),
+        ActivationResult.Ok => Resources.Messages.nU(),
+        ActivationResult.AlreadyLicensed => Resources.Messages.nY(),
+        ActivationResult.Revoked => Resources.Messages.TX(),
+        _ => Resources.Messages.mg(),
+    };
 
     /// <summary>
     /// Order matters: a line matching both prefixes takes the first branch. ME is tested only
