@@ -21,8 +21,8 @@ internal static class LineClassifier
 
     /// <summary>
     /// Runs a scene line against the library. <paramref name="load"/> puts the scene on screen in
-    /// a running host and answers null or an error; without it the scene is only selected for
-    /// the next start.
+    /// a running host and answers <c>Strings.pH()</c> and the id when it is shown, or another text;
+    /// without it the scene is only selected for the next start.
     /// </summary>
     public static async Task<string> A(string line, SceneLibrary lib, Func<string, Task<string>>? load, Func<string?> onAirId)
     {
@@ -44,7 +44,8 @@ internal static class LineClassifier
             lib.SelectScene(id);
             return Done + id;
         }
-        return await load(id) is { Length: > 0 } error ? Failed + error : Done + id;
+        var shown = await load(id);
+        return shown != null && shown.StartsWith(Strings.pH(), StringComparison.Ordinal) ? Done + id : Failed + shown;
     }
 
     /// <summary>Whether a reply tells of a failure.</summary>

@@ -54,7 +54,7 @@ public sealed class SceneLibraryTests : IDisposable
         var lib = new SceneLibrary(Path.Combine(_dir, "builtin"), Path.Combine(_dir, "custom"));
         await LineClassifier.A(Strings.oK() + Zip("Forest", (Strings.GD(), "x")), lib, null, () => null);
         var loaded = new List<string>();
-        Assert.False(LineClassifier.a(await LineClassifier.A(Strings.oj() + "forest", lib, id => { loaded.Add(id); return Task.FromResult<string>(null!); }, () => "other")));
+        Assert.False(LineClassifier.a(await LineClassifier.A(Strings.oj() + "forest", lib, id => { loaded.Add(id); return Task.FromResult(Strings.pH() + id); }, () => "other")));
         Assert.True(LineClassifier.a(await LineClassifier.A(Strings.oj() + "forest", lib, _ => Task.FromResult("page failed"), () => "other")));
         Assert.False(LineClassifier.a(await LineClassifier.A(Strings.oj() + "forest", lib, _ => throw new InvalidOperationException(), () => "forest")));
         Assert.Equal(new[] { "forest" }, loaded);
