@@ -107,7 +107,8 @@ internal sealed partial class SceneHost2 : ISessionHost
         // result is dropped instead of signalling or switching.
         int generation = _navGen;
         ConsoleLogger.WriteTimestamped($"{Resources.Strings.Uh()}{e.IsSuccess}{Resources.Strings.UI()}{e.WebErrorStatus}");
-        string loadedText = e.IsSuccess ? await ReadFrameAsync() : Resources.Strings.Ui();
+        if (e.IsSuccess) await UpdateEventsAsync();
+        string loadedText = e.IsSuccess ? compositionController?.CoreWebView2.DocumentTitle : Resources.Strings.Ui();
         // This is a short settle pause. The generation check after it also catches navigations
         // that start during the pause.
         await Task.Delay(120);
