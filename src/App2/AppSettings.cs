@@ -25,7 +25,9 @@ internal sealed class AppSettings
     public bool IncludeOthers { get; set; }
     public bool SceneLighting { get; set; } = true;
     public bool CalmMode { get; set; }
-    public bool Caller { get; set; }
+    /// <summary>The ghost setting as the scene host reads it.</summary>
+    [JsonIgnore]
+    public bool Caller => GhostOut;
     public string? Webcam { get; set; }
     public int RestSeconds { get; set; } = (int)App.RestPolicy.DefaultAfterSeconds;
     public bool? Watermark { get; set; }

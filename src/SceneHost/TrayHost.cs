@@ -769,7 +769,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
         {
             _set.GhostOut = value == Strings.Cl();
             _set.Save(_settingsFile);
-            _cam.SetMuted(_set.GhostOut);
+            _cam.SetMuted(_set.Caller);
         }
         else if (command == Strings.dw())
         {
