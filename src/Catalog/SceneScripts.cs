@@ -5,13 +5,13 @@ namespace Catalog;
 
 /// <summary>
 /// The scripts the host runs in scene pages, and the readers of what they answer. A scene page
-/// exposes <c>window.scene</c> with <c>configure</c>, <c>set</c> and <c>trigger</c>; each script
+/// exposes <c>window.vibeScene</c> with <c>configure</c>, <c>set</c> and <c>trigger</c>; each script
 /// answers true when the page took the call.
 /// </summary>
 internal static class SceneScripts
 {
     private static string Call(string method, params object?[] args) =>
-        "(() => { try { const s = window.scene; return !!(s && typeof s." + method + " === 'function' && s." + method + "("
+        "(() => { try { const s = window.vibeScene; return !!(s && typeof s." + method + " === 'function' && s." + method + "("
         + string.Join(",", args.Select(a => JsonSerializer.Serialize(a))) + ") !== false); } catch (e) { return false; } })()";
 
     /// <summary>Hands a configuration object, given as JSON, to the page.</summary>
@@ -37,7 +37,7 @@ internal static class SceneScripts
     });
 
     /// <summary>Sets a setting of a bundled scene.</summary>
-    public static string a(string id, object value, long at) => Call("set", id, value, at);
+    public static string a(string id, object value, long at) => A(id, value, at);
 
     /// <summary>The stands a page reports: each id with the time it took it, oldest first.</summary>
     public static IReadOnlyList<(string, long)> a(string json)

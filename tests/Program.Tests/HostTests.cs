@@ -97,7 +97,11 @@ public class HostTests
         Assert.Null(SceneScripts.B("not json"));
         Assert.Equal(new[] { ("tree", 10L), ("hedge", 20L) }, SceneScripts.a("""[{"id":"tree","at":10},{"id":"bad"},{"id":"hedge","at":20}]"""));
         Assert.Equal(new[] { """{"x":1}""", "2" }, SceneScripts.b("""[{"x":1},2]"""));
-        Assert.Contains("\"forest\"", SceneScripts.A("forest", 5L, true));
+        // A trigger calls the page object the program checks for, with the effect's id, time and choice.
+        string trigger = SceneScripts.A("forest", 5L, true);
+        Assert.Contains("const s = window.vibeScene;", trigger);
+        Assert.Contains(".trigger(\"forest\",5,true)", trigger);
+        Assert.DoesNotContain(".set(", trigger);
     }
 
     [Fact]
