@@ -153,7 +153,7 @@ internal sealed class SeatStore(string root, Func<byte[][]>? keys, Action<string
                 e => baseUrl + "/" + Licensing.Resources.Messages.iF() + "/" + Licensing.Resources.Messages.ke() + "/scenes/" + e.Id + "/package.zip",
                 _ => true, _ => null, ct).ConfigureAwait(false) ? SeatResult.Accepted : SeatResult.Failed;
         }
-        catch (HttpRequestException ex)
+        catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException && !ct.IsCancellationRequested)
         {
             Log?.Invoke("company feed: " + ex.GetType().Name);
             return SeatResult.Failed;
@@ -195,7 +195,7 @@ internal sealed class BundleStore(string root, Func<ISet<string>> builtInIds, Fu
             if (response.Headers.ETag is { } tag) ArchiveCache.WriteFileAtomic(EtagFile, tag.ToString());
             return UpdateResult.Updated;
         }
-        catch (HttpRequestException ex)
+        catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException && !ct.IsCancellationRequested)
         {
             Log?.Invoke("catalogue feed: " + ex.GetType().Name);
             return UpdateResult.Failed;

@@ -53,9 +53,9 @@ internal sealed partial class TeamClaimClient
                 noSeat = true;
             }
         }
-        catch (HttpRequestException)
+        catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException && !ct.IsCancellationRequested)
         {
-            // The server is unreachable: keep the seat flag and try again after the gate.
+            // The server is unreachable or timed out: keep the seat flag and try again after the gate.
         }
 
         if (noSeat is { } flag)
