@@ -53,7 +53,7 @@ namespace Licensing
         /// <summary>
         /// A fixed 32-byte seed makes the derived key and every signature identical on each run.
         /// </summary>
-        public static readonly byte[] Seed = Enumerable.Repeat((byte)1, 32).ToArray();
+        public static readonly byte[] Seed = Enumerable.Repeat((byte)7, 32).ToArray();
 
         public sealed record RecordedRequest(string Path, string Auth, string Build, string IfNoneMatch);
 
