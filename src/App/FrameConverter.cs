@@ -68,25 +68,14 @@ internal sealed class FrameConverter
     }
 
     /// <summary>The Direct3D texture behind a captured WinRT surface.</summary>
-    public static unsafe ID3D11Texture2D FromSurface(IDirect3DSurface surface)
-    {
-        nint inspectable = WinRT.MarshalInterface<IDirect3DSurface>.FromManaged(surface);
-        try
+    public static unsafe ID3D11Texture2D FromSurface(IDirect3DSurface surface) =>
+        Licensing.WindowCaptureSession.WithInterop(WinRT.MarshalInterface<IDirect3DSurface>.FromManaged(surface), IidDxgiInterfaceAccess, access =>
         {
-            Marshal.ThrowExceptionForHR(Marshal.QueryInterface(inspectable, in IidDxgiInterfaceAccess, out nint access));
-            try
-            {
-                // IDirect3DDxgiInterfaceAccess::GetInterface follows the three IUnknown methods.
-                var iid = typeof(ID3D11Texture2D).GUID;
-                nint texture;
-                var getInterface = (delegate* unmanaged[Stdcall]<nint, Guid*, nint*, int>)(*(nint**)access)[3];
-                Marshal.ThrowExceptionForHR(getInterface(access, &iid, &texture));
-                return new ID3D11Texture2D(texture);
-            }
-            finally { Marshal.Release(access); }
-        }
-        finally { Marshal.Release(inspectable); }
-    }
-
-    public static ID3D11Texture2D A(IDirect3DSurface surface) => FromSurface(surface);
+            // IDirect3DDxgiInterfaceAccess::GetInterface follows the three IUnknown methods.
+            var iid = typeof(ID3D11Texture2D).GUID;
+            nint texture;
+            var getInterface = (delegate* unmanaged[Stdcall]<nint, Guid*, nint*, int>)(*(nint**)access)[3];
+            Marshal.ThrowExceptionForHR(getInterface(access, &iid, &texture));
+            return new ID3D11Texture2D(texture);
+        });
 }

@@ -2,6 +2,8 @@ using System.Globalization;
 using Microsoft.Win32;
 using Resources;
 
+namespace App;
+
 /// <summary>What <c>on</c> prints: the program's version.</summary>
 internal static class Q
 {

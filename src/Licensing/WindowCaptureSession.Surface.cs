@@ -12,37 +12,34 @@ internal sealed partial class WindowCaptureSession
     private static readonly Guid IidDrawingSurfaceInterop = new("FD04E6E3-FE0C-4C3C-AB19-A07601A576EE");
 
     /// <summary>ICompositorInterop::CreateGraphicsDevice over the Direct3D device.</summary>
-    private static unsafe CompositionGraphicsDevice CreateGraphicsDevice(Compositor compositor, ID3D11Device device)
-    {
-        nint comp = WinRT.MarshalInspectable<Compositor>.FromManaged(compositor);
-        try
+    private static unsafe CompositionGraphicsDevice CreateGraphicsDevice(Compositor compositor, ID3D11Device device) =>
+        WithInterop(WinRT.MarshalInspectable<Compositor>.FromManaged(compositor), IidCompositorInterop, interop =>
         {
-            Marshal.ThrowExceptionForHR(Marshal.QueryInterface(comp, in IidCompositorInterop, out nint interop));
-            try
-            {
-                nint graphics;
-                var create = (delegate* unmanaged[Stdcall]<nint, nint, nint*, int>)(*(nint**)interop)[5];
-                Marshal.ThrowExceptionForHR(create(interop, device.NativePointer, &graphics));
-                try { return CompositionGraphicsDevice.FromAbi(graphics); }
-                finally { Marshal.Release(graphics); }
-            }
-            finally { Marshal.Release(interop); }
-        }
-        finally { Marshal.Release(comp); }
-    }
+            nint graphics;
+            var create = (delegate* unmanaged[Stdcall]<nint, nint, nint*, int>)(*(nint**)interop)[5];
+            Marshal.ThrowExceptionForHR(create(interop, device.NativePointer, &graphics));
+            try { return CompositionGraphicsDevice.FromAbi(graphics); }
+            finally { Marshal.Release(graphics); }
+        });
 
-    /// <summary>Calls the drawing-surface interop method at <paramref name="slot"/> with the surface's interface pointer.</summary>
-    private unsafe T WithSurfaceInterop<T>(Func<nint, T> call)
+    /// <summary>
+    /// Calls <paramref name="call"/> with the interface <paramref name="iid"/> of a WinRT object's
+    /// pointer, then releases both.
+    /// </summary>
+    internal static T WithInterop<T>(nint inspectable, Guid iid, Func<nint, T> call)
     {
-        nint surface = WinRT.MarshalInspectable<CompositionDrawingSurface>.FromManaged(_surface);
         try
         {
-            Marshal.ThrowExceptionForHR(Marshal.QueryInterface(surface, in IidDrawingSurfaceInterop, out nint interop));
+            Marshal.ThrowExceptionForHR(Marshal.QueryInterface(inspectable, in iid, out nint interop));
             try { return call(interop); }
             finally { Marshal.Release(interop); }
         }
-        finally { Marshal.Release(surface); }
+        finally { Marshal.Release(inspectable); }
     }
+
+    /// <summary>Calls a drawing-surface interop method with the surface's interface pointer.</summary>
+    private T WithSurfaceInterop<T>(Func<nint, T> call) =>
+        WithInterop(WinRT.MarshalInspectable<CompositionDrawingSurface>.FromManaged(_surface), IidDrawingSurfaceInterop, call);
 
     /// <summary>Gives the surface the captured window's new size.</summary>
     private unsafe void Resize(Windows.Graphics.SizeInt32 size) => WithSurfaceInterop(interop =>

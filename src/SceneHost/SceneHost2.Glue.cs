@@ -22,25 +22,15 @@ internal sealed partial class SceneHost2
     Task<string> ISessionHost.SaveAsync(CaptureRequest request) => PresentCaptureAsync(request)!;
 
     /// <summary>A composition target for a window, through ICompositorDesktopInterop.</summary>
-    internal static unsafe DesktopWindowTarget CreateDesktopWindowTarget(Compositor compositor, nint hwnd)
-    {
-        var iid = new Guid("29E691FA-4567-4DCA-B319-D0F207EB6807");
-        nint comp = WinRT.MarshalInspectable<Compositor>.FromManaged(compositor);
-        try
+    internal static unsafe DesktopWindowTarget CreateDesktopWindowTarget(Compositor compositor, nint hwnd) =>
+        WindowCaptureSession.WithInterop(WinRT.MarshalInspectable<Compositor>.FromManaged(compositor), new Guid("29E691FA-4567-4DCA-B319-D0F207EB6807"), interop =>
         {
-            Marshal.ThrowExceptionForHR(Marshal.QueryInterface(comp, in iid, out nint interop));
-            try
-            {
-                nint target;
-                var create = (delegate* unmanaged[Stdcall]<nint, nint, int, nint*, int>)(*(nint**)interop)[3];
-                Marshal.ThrowExceptionForHR(create(interop, hwnd, 0, &target));
-                try { return DesktopWindowTarget.FromAbi(target); }
-                finally { Marshal.Release(target); }
-            }
-            finally { Marshal.Release(interop); }
-        }
-        finally { Marshal.Release(comp); }
-    }
+            nint target;
+            var create = (delegate* unmanaged[Stdcall]<nint, nint, int, nint*, int>)(*(nint**)interop)[3];
+            Marshal.ThrowExceptionForHR(create(interop, hwnd, 0, &target));
+            try { return DesktopWindowTarget.FromAbi(target); }
+            finally { Marshal.Release(target); }
+        });
 
     /// <summary>The address of a request the page sent to the host.</summary>
     private struct QueryContext

@@ -1,4 +1,5 @@
 using System.Reflection;
+using App;
 using App2;
 using Licensing;
 using Resources;
