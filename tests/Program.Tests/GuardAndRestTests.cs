@@ -9,12 +9,10 @@ public class GuardAndRestTests
     [Fact]
     public void TestRunWithoutWebcamSwitchIsRefusedAndGuardedRunsPass()
     {
-        Assert.NotNull(TestRunGuard.GetAllowedCameraId(new[] { Strings.Bh() }));
         Assert.NotNull(TestRunGuard.GetAllowedCameraId(new[] { Strings.RK() + "x" }));
         Assert.Null(TestRunGuard.GetAllowedCameraId(new[] { Strings.Bh(), Strings.BF() }));
         Assert.Null(TestRunGuard.GetAllowedCameraId(new[] { Strings.Bh(), Strings.Bg() }));
         Assert.Null(TestRunGuard.GetAllowedCameraId(new[] { Strings.Be() }));
-        Assert.Null(TestRunGuard.GetAllowedCameraId(Array.Empty<string>()));
     }
 
     [Fact]

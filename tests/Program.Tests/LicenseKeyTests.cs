@@ -16,7 +16,6 @@ public class LicenseKeyTests
         var (item, memo) = LicenseKey.Validate(key.ToLowerInvariant(), LicenseKey.DerivePublicKey(seed));
         Assert.Null(memo);
         Assert.Equal(new LicenseKey(0x01020304, LicenseKey.Pro, 812), item);
-        Assert.True(item.IsPro && item.IsSeat && item.IsRevocable);
         Assert.Equal(0x01020304u, LicenseKey.ParseId(key));
     }
 

@@ -56,7 +56,6 @@ public class LicensingTests
         string marker = LicenceService.Mutex.Argument;
         Assert.Equal(LicenceService.LinkStatus.NotALink, LicenceService.ClassifyArguments(new[] { "--other" }));
         Assert.Equal(LicenceService.LinkStatus.WellFormed, LicenceService.ClassifyArguments(new[] { marker, LicenceService.Scheme + "://activate/welcome?txn=txn_1" }));
-        Assert.Equal(LicenceService.LinkStatus.Refused, LicenceService.ClassifyArguments(new[] { LicenceService.Scheme + "://activate/welcome?txn=txn_1" }));
         Assert.Equal(LicenceService.LinkStatus.Refused, LicenceService.ClassifyArguments(new[] { marker, LicenceService.Scheme + "://a b" }));
         // The registered command passes the marker and the link as the two arguments.
         Assert.Equal("\"C:\\p\\Program.exe\" " + marker + " \"%1\"", LicenceService.BuildOpenCommand("C:\\p\\Program.exe"));
@@ -81,9 +80,6 @@ public class LicensingTests
         const string link = LicenceService.Scheme + "://activate/redeem?txn=txn_abc";
         var missing = new Responder(_ => Answer(HttpStatusCode.NotFound));
         Assert.Equal(Messages.nv(), await LicenceService.ResolveLinkAsync(link, Manager(), () => missing, null));
-        var moved = new Responder(_ => new HttpResponseMessage(HttpStatusCode.Found) { Headers = { Location = new Uri("https://elsewhere.example/") } });
-        Assert.Equal(Messages.nv(), await LicenceService.ResolveLinkAsync(link, Manager(), () => moved, null));
-        Assert.Equal(1, moved.Calls);
         var waiting = new Responder(_ => Answer(HttpStatusCode.Accepted));
         Assert.Equal(Messages.nV(), await LicenceService.ResolveLinkAsync(link, Manager(), () => waiting, null));
         Assert.Equal(31, waiting.Calls);

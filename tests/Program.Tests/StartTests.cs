@@ -43,10 +43,18 @@ public class StartTests
         Assert.Equal(0, code);
         Assert.Contains(global::App.UpdateFeed.Own, output);
         string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Strings.aF());
+        bool made = !Directory.Exists(folder);
         Directory.CreateDirectory(folder);
-        var listing = Main(Strings.oe());
-        Assert.Equal(0, listing.Code);
-        Assert.Contains(folder, listing.Output);
+        try
+        {
+            var listing = Main(Strings.oe());
+            Assert.Equal(0, listing.Code);
+            Assert.Contains(folder, listing.Output);
+        }
+        finally
+        {
+            if (made) Directory.Delete(folder, true);
+        }
     }
 
     [Fact]
@@ -59,6 +67,7 @@ public class StartTests
     public void StartOpensSetupFirstThenTheSavedView()
     {
         Assert.True(StartupArguments.HasNoArguments(Array.Empty<string>()));
+        Assert.False(StartupArguments.HasNoArguments(new[] { Strings.Er() }));
         Assert.Equal((PresentationSize.Full, true), StartupArguments.ResolveStartupMode(false, false, PresentationSize.Small));
         Assert.Equal((PresentationSize.Small, false), StartupArguments.ResolveStartupMode(true, true, PresentationSize.Small));
         Assert.Equal((null, false), StartupArguments.ResolveStartupMode(false, true, PresentationSize.Small));
@@ -105,7 +114,7 @@ public class StartTests
         Assert.Equal((Licensing.Resources.Messages.Du(), Licensing.Resources.Messages.Dv()), LinkRules.GateProCommand(Licensing.Resources.Messages.Du(), Licensing.Resources.Messages.Dv(), LicenseState.FromEdition(1)));
         Assert.Equal(LicenceService.SecretPath, LinkRules.ChooseLabel(Strings.dx(), LicenseState.FromEdition(1)));
         Assert.Equal(LicenceService.WelcomePath, LinkRules.ChooseLabel(Strings.dx(), new LicenseState(LicenseState2.Trial, 2)));
-        Assert.NotNull(LinkRules.ResolvePage("help", "de"));
+        Assert.Equal(global::App.UpdateFeed.Site + "help?lang=de", LinkRules.ResolvePage("help", "de"));
         Assert.Null(LinkRules.ResolvePage("../x", "de"));
     }
 }

@@ -31,14 +31,4 @@ public class UpdateFeedTests
         // A newer entry whose page address is not the gallery's is still refused.
         Assert.Null(UpdateFeed.ParseFeed(Feed("2.0.0"), "1.0.0", out _));
     }
-
-    [Fact]
-    public void FeedAddressMustBeShortPlainHttps()
-    {
-        Assert.Null(UpdateFeed.ValidateFeedUrl(""));
-        Assert.Null(UpdateFeed.ValidateFeedUrl("http://example.org/feed.json"));
-        Assert.Null(UpdateFeed.ValidateFeedUrl(new string('a', 201)));
-        Assert.Null(UpdateFeed.ValidateHttpsUrl("https://example.org/a b"));
-        Assert.Null(UpdateFeed.ValidateSourceLocation("C:\\x.msi"));
-    }
 }

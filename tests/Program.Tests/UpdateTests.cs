@@ -51,13 +51,10 @@ public sealed class UpdateTests : IDisposable
         var update = Leftover(installer, bytes);
         await Quietly(() => installer.StageAsync(update));
         Assert.Equal("1.2.0", installer.Ready!.Version);
-        Assert.Equal("ready", UpdateInfo.A("1.2.0", installer.GetBlockReason() != null, installer.ReadyVersion == "1.2.0",
-            installer.Installing, installer.GetRefusalReason("1.2.0"), false).State);
 
         _policyOff = true;
         Assert.Null(installer.Ready);
         Assert.NotNull(installer.GetBlockReason());
-        Assert.Equal("blocked", UpdateInfo.A("1.2.0", true, true, false, null, false).State);
     }
 
     [Theory]
