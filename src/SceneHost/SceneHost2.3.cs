@@ -131,7 +131,7 @@ internal sealed partial class SceneHost2 : ISessionHost
 
     SceneDefinition SwitchTarget(SceneDefinition e)
     {
-        SceneDefinition applied = AppliedEntry(e, Lib.All, DelegateCache.Instance.IsLinkAllowed);
+        SceneDefinition applied = AppliedEntry(e, Lib.All, s => !DelegateCache.Instance.IsLinkAllowed(s));
         if (e != null && !ReferenceEquals(applied, e))
         {
             ConsoleLogger.WriteTimestamped(Strings.Qm() + e.Id + Strings.QN() + (applied?.Id ?? Strings.Qn()));

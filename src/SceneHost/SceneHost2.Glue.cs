@@ -127,8 +127,8 @@ internal sealed partial class SceneHost2
         public static Action<string>? ForwardSceneMessage, ForwardSceneMessageAlt;
         public static Action<Task<string>>? ObserveTaskFault;
 
-        /// <summary>True when the scene's address is one the machine policy blocks.</summary>
-        public bool IsLinkAllowed(SceneDefinition scene) => HostAllowlist.IsBlockedByMachine(scene.Link);
+        /// <summary>True unless the scene's address is one the machine policy blocks.</summary>
+        public bool IsLinkAllowed(SceneDefinition scene) => !HostAllowlist.IsBlockedByMachine(scene.Link);
 
         public long NowTicks() => Environment.TickCount64;
 
