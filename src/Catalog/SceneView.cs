@@ -31,7 +31,7 @@ internal sealed class SceneView : IDisposable
         => _share.NavigateAsync(Url);
 
     public void SetSuspended(bool c)
-        => _share.SetVisible(c);
+        => _share.SetVisible(!c);
 
     public void StopBridge()
         => _bridge.ResetResend();

@@ -275,7 +275,7 @@ internal sealed partial class SceneHost2 : ISessionHost
 		lock (_bufLock) _haveFrame = false;
 		if (!_onPresentPage)
 		{
-			_link?.SetSuspended(true);
+			_link?.SetSuspended(false);
 			_custom?.SetVisible(true);
 			_customFront?.SetVisible(true);
 		}
@@ -304,7 +304,7 @@ internal sealed partial class SceneHost2 : ISessionHost
 				// Resting drops the cached frame and hides the view, so waking needs a fresh
 				// frame.
 				lock (_bufLock) _haveFrame = false;
-				_link?.SetSuspended(false);
+				_link?.SetSuspended(true);
 				_custom?.SetVisible(false);
 				_customFront?.SetVisible(false);
 				((CoreWebView2Controller)compositionController).IsVisible = false;
@@ -335,7 +335,7 @@ internal sealed partial class SceneHost2 : ISessionHost
 		_rest.MarkActive(MonotonicSeconds());
 		lock (_bufLock)
 			_haveFrame = false;
-		_link?.SetSuspended(false);
+		_link?.SetSuspended(true);
 		_custom?.SetVisible(false);
 		_customFront?.SetVisible(false);
 		if (compositionController != null)

@@ -151,7 +151,7 @@ namespace SceneHost
                 // it above the new back layer.
                 _content.Children.InsertAtTop(context.fsite.Visual);
             }
-            _link?.SetSuspended(false);
+            _link?.SetSuspended(true);
             uiHost?.OnSceneChanged();
             // The bridge is wired last, once this page is the current one.
             context.site.ConfigureBridge(
@@ -182,7 +182,7 @@ namespace SceneHost
             // The same URI keeps the current view.
             if (cur != null && cur.Url == uri)
             {
-                cur.SetSuspended(true);
+                cur.SetSuspended(false);
                 return null;
             }
             try

@@ -86,7 +86,7 @@ internal sealed partial class SceneHost2 : ISessionHost
         var prev = this._show;
         // These layers are hidden before the capture is checked, so a request with no capture
         // still leaves them hidden.
-        this._link?.SetSuspended(false);
+        this._link?.SetSuspended(true);
         this._custom?.SetVisible(false);
         this._customFront?.SetVisible(false);
         if (show.Capture == null) return Strings.lH();
