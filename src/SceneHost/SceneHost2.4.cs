@@ -124,6 +124,7 @@ internal sealed partial class SceneHost2 : ISessionHost
                         framesInWindow = 0L;
                         maxGap = 0d;
                         lastTickAt = now;
+                        cpuAtWindow = self.TotalProcessorTime;
                         lock (_bufLock)
                         {
                             capturedAtWindow = _captured;
@@ -178,6 +179,8 @@ internal sealed partial class SceneHost2 : ISessionHost
                         framesInWindow = 0L;
                         maxGap = 0d;
                         windowStart = now;
+                        cpuAtWindow = self.TotalProcessorTime;
+                        lock (_bufLock) capturedAtWindow = _captured;
                     }
                 }
                 if (pause)

@@ -84,7 +84,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
     private int _shareGen;
     private CancellationTokenSource? _linkCheck;
     private int _linkGen;
-    private readonly App.NativeMethods.WindowProcDelegate _backProc = (h, m, w, l) => m != 20 ? App.NativeMethods.DefWindowProcW(h, m, w, l) : 1;
+    private readonly App.NativeMethods.WindowProcDelegate _backProc = (h, m, w, l) => App.NativeMethods.DefWindowProcW(h, m, w, l);
     private const int HotkeyId = 32001; // WM_HOTKEY's id
     private long _toggledAt;            // quiet period against a held key
 
@@ -101,6 +101,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
 #endif
     private nint _backdrop;             // the backfill window, 0 when not shown
     [DllImport("gdi32.dll")] private static extern nint CreateSolidBrush(uint c);
+    [DllImport("gdi32.dll")] private static extern bool DeleteObject(nint o);
 
     public TrayHost(ISessionHost cam, CoreWebView2Environment env, Compositor comp, App.AppSettings opt, string settingsFile, string scenesRoot)
     {
@@ -477,6 +478,8 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
         catch (Exception e)
         {
             Console.WriteLine(Strings.vu() + e.Message);
+            _float = null;
+            _floatCreating = false;
         }
     }
 
@@ -1566,7 +1569,8 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
             lpszClassName = Strings.SG(),
             hbrBackground = CreateSolidBrush(_dark ? 0x302420u : 0xE8DCCFu)
         };
-        App.NativeMethods.RegisterClassExW(ref cls);
+        // Only the first registration takes its brush; a later one fails and frees the brush it made.
+        if (App.NativeMethods.RegisterClassExW(ref cls) == 0) DeleteObject(cls.hbrBackground);
         var area = App2.NativeMethods.GetMonitorWorkArea(0, 0).Item1;
         _backdrop = App.NativeMethods.CreateWindowExW(0x08000088u, Strings.SG(), Strings.g(), 0x80000000u, area.left, area.top, area.right - area.left, area.bottom - area.top, 0, 0, cls.hInstance, 0);
         App.NativeMethods.ShowWindow(_backdrop, 4);
