@@ -29,8 +29,12 @@ internal static class CacheBuster
     // The address with the mark and the timestamp applied to its query.
     public static string AppendCacheBuster(string c, string d, long e)
     {
+        // A fragment is kept aside and goes back at the end: "a#f" becomes "a?v=m&h=1250#f".
+        var f = c.IndexOf('#');
+        var fragment = f >= 0 ? c[f..] : "";
+        if (f >= 0) c = c[..f];
         var q = c.IndexOf('?');
         // An address with no query gains one: "a" with mark "m" and 1250 becomes "a?v=m&h=1250".
-        return (q >= 0 ? c[..q] : c) + '?' + BuildQuery(q >= 0 ? c[(q + 1)..] : "", d, e);
+        return (q >= 0 ? c[..q] : c) + '?' + BuildQuery(q >= 0 ? c[(q + 1)..] : "", d, e) + fragment;
     }
 }

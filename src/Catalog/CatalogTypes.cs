@@ -31,10 +31,10 @@ internal static class VibeProduct
     public const string Host = "gallery.example";
 }
 
-/// <summary>What a scene page's API answers once it is ready.</summary>
+/// <summary>What a scene page's API answers once it is ready: the probe's String(true), as the JSON text a script run returns.</summary>
 internal static class VibeProject
 {
-    public const string Attribution = "ready";
+    public const string Attribution = "\"true\"";
 }
 
 /// <summary>Checks the relative paths inside a scene archive.</summary>

@@ -101,7 +101,14 @@ public class HostTests
         Assert.Contains("const s = window.vibeScene;", trigger);
         Assert.Contains(".trigger(\"forest\",5,true)", trigger);
         Assert.DoesNotContain(".set(", trigger);
+        // The readiness probe answers String(true), which a script run hands back as JSON text.
+        Assert.True(SceneManifest.IsApiReady("\"true\""));
+        Assert.False(SceneManifest.IsApiReady("\"false\""));
     }
+
+    [Fact]
+    public void ReloadMarkGoesIntoTheQueryBeforeTheFragment()
+        => Assert.Equal("https://x/a?k=1&v=m&h=1250#top", CacheBuster.AppendCacheBuster("https://x/a?k=1&h=9#top", "m", 1250));
 
     [Fact]
     public void WithheldContentIsNotRead()
