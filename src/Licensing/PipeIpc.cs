@@ -94,7 +94,7 @@ internal static partial class PipeIpc
     {
         try
         {
-            using var pipe = new NamedPipeClientStream(".", BuildPipeName(suffix), PipeDirection.InOut, PipeOptions.None);
+            using var pipe = new NamedPipeClientStream(".", BuildPipeName(suffix), PipeDirection.InOut, PipeOptions.Asynchronous);
             pipe.Connect(connect);
             // The server process is checked before a single byte of the request is written.
             if (!GetNamedPipeServerProcessId(pipe.SafePipeHandle.DangerousGetHandle(), out var pid) || !VerifyPipeOwner(pid, appExe ?? Environment.ProcessPath ?? ""))

@@ -166,16 +166,16 @@ sealed class PageWatcher : System.IDisposable
                 // nothing.
                 if (_resend || raw != _rawLight)
                 {
-                    _rawLight = raw;
                     string clean = global::Catalog.SceneReportJson.SanitizeReport(raw);
                     if (_resend || clean != _cleanLight)
                     {
-                        _cleanLight = clean;
                         await toPage(global::Catalog.SceneReportJson.BuildSetScript(clean));
+                        _cleanLight = clean;
                     }
+                    _rawLight = raw;
                 }
                 // Cleared only after a pass that reached the light. A caught exception from toPage
-                // leaves it set, so the next poll sends again.
+                // leaves it and the last light sent as they were, so the next poll sends again.
                 _resend = false;
             }
             catch (System.OperationCanceledException)

@@ -119,6 +119,8 @@ internal sealed partial class WindowCaptureSession : IDisposable
             using var tex = App.FrameConverter.FromSurface(frame.Surface);
             lock (_ctxLock)
             {
+                // Dispose may have freed _copy since the loop's check; no new copy is made after it.
+                if (_closed) break;
                 var desc = tex.Description;
                 // Recreated only when width or height differ; the format is not compared.
                 if (_copy == null || _copy.Description.Width != desc.Width || _copy.Description.Height != desc.Height)
