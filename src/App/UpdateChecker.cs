@@ -193,6 +193,10 @@ internal sealed class UpdateChecker
         {
             result = GetStatus();
         }
+        catch (Exception)
+        {
+            // A throwing install stays Failed; it is logged and told to subscribers below.
+        }
         finally
         {
             Volatile.Write(ref _clicking, 0);

@@ -231,6 +231,12 @@ internal sealed class UpdateInstaller {
             TryDelete(RefusedPath);
 
             lock (_gate) {
+                // While Install uses the held build it keeps its file; the new one waits for a
+                // later check, which finds it already downloaded.
+                if (_installing) {
+                    kept.Hold.Dispose();
+                    return false;
+                }
                 // The previous build's hold is released so its file can be deleted by the sweep
                 // below. Swapping under the lock means readers see either the old build or the new
                 // one.

@@ -26,7 +26,7 @@ internal sealed class WebHostWindow
   private const uint WM_SETFOCUS = 7;
   private const uint WM_GETMINMAXINFO = 0x24;
   private const uint WM_DROPFILES = 0x233;
-  private const uint WM_NCLBUTTONDOWN = 0xA1, WM_NCMOUSEMOVE = 0xA0, WM_NCLBUTTONUP = 0xA2, WM_NCLBUTTONDBLCLK = 0xA3, WM_NCMOUSELEAVE = 0x2AA;
+  private const uint WM_NCLBUTTONDOWN = 0xA1, WM_NCMOUSEMOVE = 0xA0, WM_NCLBUTTONUP = 0xA2, WM_NCLBUTTONDBLCLK = 0xA3, WM_NCMOUSELEAVE = 0x2A2;
   private const int HTMAXBUTTON = 9, HTCAPTION = 2, HTLEFT = 10, HTRIGHT = 11, HTTOP = 12, HTTOPLEFT = 13, HTTOPRIGHT = 14, HTBOTTOM = 15, HTBOTTOMLEFT = 16, HTBOTTOMRIGHT = 17;
   private const int HTCLIENT = 1;
   private const int SW_SHOWNORMAL = 1, SW_MAXIMIZE = 3, SW_RESTORE = 9;
