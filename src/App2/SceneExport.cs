@@ -47,7 +47,7 @@ internal static class SceneExport
         if (!ManifestParser.IsMediaPath(path)) return null;
         // Each segment is escaped separately so the '/' separators survive, for example "a
         // b/c.png" becomes "a%20b/c.png".
-        return ThumbHost + string.Join('/', path.Split('/').Select(Uri.EscapeDataString));
+        return "https://" + ThumbHost + "/" + string.Join('/', path.Split('/').Select(Uri.EscapeDataString));
     }
 
     public static JsonObject SceneToJson(SceneDefinition s, string? lang = null)
@@ -103,7 +103,7 @@ internal static class SceneExport
         // Unlike AssetPath, this does not check the path with IsMediaPath.
         if (s.Custom || string.IsNullOrEmpty(s.Thumbnail)) return null;
         var name = s.Thumbnail.Replace('\\', '/');
-        return ThumbHost + string.Join('/', name.Split('/').Select(Uri.EscapeDataString));
+        return "https://" + ThumbHost + "/" + string.Join('/', name.Split('/').Select(Uri.EscapeDataString));
     }
 
     public static string? GlimpsePath(SceneDefinition s) => AssetPath(s, s.Glimpse?.Replace('\\', '/'));

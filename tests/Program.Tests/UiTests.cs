@@ -91,6 +91,8 @@ public class UiTests
         Assert.Null(standard["anim"]);
         Assert.Equal("mine", (string)standard["mode"]!);
         Assert.True((bool)standard["ui"]!["merch"]!);
+        // A scene's picture is an address on the thumbnail host.
+        Assert.Equal("https://thumbs.vcb/forest/a%20b.png", SceneExport.ThumbnailPath(Scene("forest") with { Thumbnail = "forest\\a b.png" }));
     }
 
     [Fact]
