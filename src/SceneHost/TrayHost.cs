@@ -84,7 +84,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
     private int _shareGen;
     private CancellationTokenSource? _linkCheck;
     private int _linkGen;
-    private readonly App.NativeMethods.WindowProcDelegate _backProc = (h, m, w, l) => App.NativeMethods.DefWindowProcW(h, m, w, l);
+    private readonly App.NativeMethods.WindowProcDelegate _backProc = App.NativeMethods.DefWindowProcW;
     private const int HotkeyId = 32001; // WM_HOTKEY's id
     private long _toggledAt;            // quiet period against a held key
 
