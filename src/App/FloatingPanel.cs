@@ -219,7 +219,7 @@ internal sealed class FloatingPanel
         var vw = (int)Math.Round((_w - 2 * _ml) * s);
         // h=200, mt=14 at s=1.5 gives (200-14-22)*1.5 = 246.
         var vh = (int)Math.Round((_h - _mt - BottomDip) * s);
-        NativeMethods.AccessPolicy wa;
+        NativeMethods.Rect wa;
         int x, y;
         if (_anchor != null)
         {
@@ -477,7 +477,7 @@ internal sealed class FloatingPanel
         await _ctl.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, file);
     }
 
-    public NativeMethods.AccessPolicy GetWindowRect()
+    public NativeMethods.Rect GetWindowRect()
     {
         App2.NativeMethods.GetWindowRect(Hwnd, out var map);
         return map;
@@ -620,7 +620,7 @@ internal sealed class FloatingPanel
             return;
         }
 
-        var p = new NativeMethods.Licensing2 { x = App2.NativeMethods.GetLowWord(lp), y = App2.NativeMethods.GetHighWord(lp) };
+        var p = new NativeMethods.Point { x = App2.NativeMethods.GetLowWord(lp), y = App2.NativeMethods.GetHighWord(lp) };
         uint mk = 0;
         if (msg == 0x20a) // WM_MOUSEWHEEL
         {

@@ -65,8 +65,6 @@ internal sealed unsafe class FrameSource : IDisposable
         }
     }
 
-    public static FrameSource? A(out string error, bool locked, byte[]? card) => Open(out error, locked, card);
-
     /// <summary>A language tag as the camera reads it: its first two letters, lower case.</summary>
     public static uint ParseLanguage(string lang)
     {
@@ -77,16 +75,12 @@ internal sealed unsafe class FrameSource : IDisposable
     /// <summary>Where the next NV12 frame is written.</summary>
     public nint GetBuffer() => (nint)(_base + FrameHeader.HeaderBytes);
 
-    public nint B() => GetBuffer();
-
     /// <summary>Hands the frame in the buffer to the camera.</summary>
     public void Present()
     {
         FrameHeader.WriteHeader(_base, ++_sequence, Stopwatch.GetTimestamp(), DateTime.UtcNow.Ticks, _locked, _paused, Lang);
         Volatile.Write(ref _presentedAt, Stopwatch.GetTimestamp());
     }
-
-    public void b() => Present();
 
     /// <summary>Shows the locked card in place of frames, or goes back to frames.</summary>
     public void SetLocked(bool locked, byte[]? card)

@@ -46,13 +46,13 @@ internal static class NativeMethods
     /// greater than zero.
     /// </summary>
     [DllImport("user32.dll", EntryPoint = "GetMessageW")]
-    public static extern int GetMessageW(out ContentOrigin message, nint hwnd, uint filterMin, uint filterMax);
+    public static extern int GetMessageW(out Msg message, nint hwnd, uint filterMin, uint filterMax);
 
     [DllImport("user32.dll", EntryPoint = "TranslateMessage")]
-    public static extern bool TranslateMessage(ref ContentOrigin message);
+    public static extern bool TranslateMessage(ref Msg message);
 
     [DllImport("user32.dll", EntryPoint = "DispatchMessageW")]
-    public static extern nint DispatchMessageW(ref ContentOrigin message);
+    public static extern nint DispatchMessageW(ref Msg message);
 
     [DllImport("user32.dll", EntryPoint = "PostMessageW")]
     public static extern bool PostMessageW(nint hwnd, uint message, nint wParam, nint lParam);
@@ -71,7 +71,7 @@ internal static class NativeMethods
     /// CreateWindowExW.
     /// </summary>
     [DllImport("user32.dll", EntryPoint = "AdjustWindowRectEx")]
-    public static extern bool AdjustWindowRectEx(ref AccessPolicy rect, uint style, bool hasMenu, uint exStyle);
+    public static extern bool AdjustWindowRectEx(ref Rect rect, uint style, bool hasMenu, uint exStyle);
 
     /// <summary>
     /// With timerProc zero, each tick arrives as WM_TIMER in this window's procedure.
@@ -116,7 +116,7 @@ internal static class NativeMethods
     /// </summary>
     public delegate nint WindowProcDelegate(nint hwnd, uint message, nint wParam, nint lParam);
 
-    public struct AccessPolicy
+    public struct Rect
     {
         public int left;
         public int top;
@@ -128,14 +128,14 @@ internal static class NativeMethods
     /// Field order and types must stay as they are, because GetMessageW writes straight into this
     /// layout.
     /// </summary>
-    public struct ContentOrigin
+    public struct Msg
     {
         public nint hwnd;
         public uint message;
         public nint wParam;
         public nint lParam;
         public uint time;
-        public Licensing2 pt;
+        public Point pt;
     }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
@@ -158,7 +158,7 @@ internal static class NativeMethods
         public nint hIconSm;
     }
 
-    public struct Licensing2
+    public struct Point
     {
         public int x;
         public int y;

@@ -65,7 +65,7 @@ namespace App
                 string processPath = Environment.ProcessPath;
                 if (processPath != null && processPath.Length > 0 && localAppData.Length > 0)
                 {
-                    Console.WriteLine(Strings.oF() + string.Join(Strings.Gl(), R.A(processPath, Path.Combine(localAppData, Strings.aF()), Strings.of(), Strings.oG())));
+                    Console.WriteLine(Strings.oF() + string.Join(Strings.Gl(), InstallTraces.Find(processPath, Path.Combine(localAppData, Strings.aF()), Strings.of(), Strings.oG())));
                 }
                 return 0;
             }
@@ -204,7 +204,7 @@ namespace App
 
             if (args.Contains(Strings.on()))
             {
-                Console.WriteLine(Q.A());
+                Console.WriteLine(UpdateFeed.Own);
                 return 0;
             }
 
@@ -358,7 +358,7 @@ namespace App
             // Raises timer resolution to 1 ms so the short sleeps below land close to the frame
             // deadline.
             NativeMethods.timeBeginPeriod(1);
-            q sink = new q();
+            TestPattern sink = new TestPattern();
             using CancellationTokenSource cts = new CancellationTokenSource();
             // Ctrl+C ends the loop instead of killing the process, so the frame source is disposed
             // and the closing line is printed.
@@ -383,7 +383,7 @@ namespace App
                     if (now >= nextProbe)
                     {
                         nextProbe = now + 250;
-                        frameSource = FrameSource.A(out string sourceName, false, null);
+                        frameSource = FrameSource.Open(out string sourceName, false, null);
                         if (frameSource != null)
                         {
                             Console.WriteLine($"{DateTime.Now.ToString(Strings.aK())}{Strings.ov()}{sourceName}{Strings.oW()}");
@@ -413,8 +413,8 @@ namespace App
                 nextFrame += frameInterval;
                 if (nextFrame < now - 100) nextFrame = now + frameInterval;
 
-                sink.A(frameSource.B(), ++total);
-                frameSource.b();
+                sink.Write(frameSource.GetBuffer(), ++total);
+                frameSource.Present();
                 frames++;
                 // Reports every 5 s. For example, 150 frames in 5000 ms gives 30.0 fps, and 250 ms
                 // of CPU in 5000 ms gives 5%. CPU can exceed 100% across cores. Working set is

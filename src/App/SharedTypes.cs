@@ -19,7 +19,7 @@ internal sealed class StagedUpdate(string version, string path, string sha256, l
 /// <summary>What the window shows of an available update.</summary>
 internal sealed record UpdateInfo(string State, string Version, string? Reason, bool Call)
 {
-    public static UpdateInfo A(string version, bool blocked, bool ready, bool installing, string? refusalReason, bool call) =>
+    public static UpdateInfo Create(string version, bool blocked, bool ready, bool installing, string? refusalReason, bool call) =>
         new(installing ? "installing" : blocked ? "blocked" : ready ? "ready" : refusalReason != null ? "refused" : "available",
             version, refusalReason, call);
 }

@@ -4,19 +4,13 @@ using Resources;
 
 namespace App;
 
-/// <summary>What <c>on</c> prints: the program's version.</summary>
-internal static class Q
-{
-    public static string A() => App.UpdateFeed.Own;
-}
-
 /// <summary>
 /// What an install of the program left on this computer for the current user: its data folder,
 /// its start-at-login entry and its link-scheme registration, each named only when present.
 /// </summary>
-internal static class R
+internal static class InstallTraces
 {
-    public static IEnumerable<string> A(string processPath, string folder, string runKey, string classesRoot)
+    public static IEnumerable<string> Find(string processPath, string folder, string runKey, string classesRoot)
     {
         if (Directory.Exists(folder)) yield return folder;
         if (!OperatingSystem.IsWindows()) yield break;

@@ -4,11 +4,11 @@ namespace App;
 /// Writes the frames of the frame-rate loop: a grey NV12 picture with a white bar that moves one
 /// step a frame, so a viewer sees that frames arrive and in order.
 /// </summary>
-internal sealed class q
+internal sealed class TestPattern
 {
     private const int BarWidth = 16;
 
-    public unsafe void A(nint buffer, ulong sequence)
+    public unsafe void Write(nint buffer, ulong sequence)
     {
         byte* y = (byte*)buffer;
         int bar = (int)(sequence * 8 % FrameHeader.Width);

@@ -49,7 +49,7 @@ internal sealed class UpdateChecker
         UpdateFeed.UpdateInfo? update = _found;
         if (update == null || installer == null) { return null; }
 
-        return UpdateInfo.A(update.Version, installer.GetBlockReason() != null, installer.ReadyVersion == update.Version,
+        return UpdateInfo.Create(update.Version, installer.GetBlockReason() != null, installer.ReadyVersion == update.Version,
                    Volatile.Read(ref _clicking) == 1 || installer.Installing, installer.GetRefusalReason(update.Version), flag);
     }
 

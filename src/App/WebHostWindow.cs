@@ -275,7 +275,7 @@ internal sealed class WebHostWindow
   {
     if (!_maxBtn.HasValue) return false;
     var r = _maxBtn.Value;
-    NativeMethods.Licensing2 p = new() { x = x, y = y };
+    NativeMethods.Point p = new() { x = x, y = y };
     App2.NativeMethods.ScreenToClient(Hwnd, ref p);
     var scale = Scale;
     var ex = p.x / scale; var ey = p.y / scale;
@@ -327,7 +327,7 @@ internal sealed class WebHostWindow
 
   private void PlaceRect() // the saved rect on the monitor it belongs to, else on the cursor's monitor
   {
-    NativeMethods.Licensing2 pt;
+    NativeMethods.Point pt;
     App2.WindowState saved = _getPlace();
     // The centre of the saved rect picks the monitor, so the window reopens on the screen it was
     // closed on.
@@ -424,7 +424,7 @@ internal sealed class WebHostWindow
 
   public void SendMouseMove(int x, int y) => _ctl?.SendMouseInput(CoreWebView2MouseEventKind.Move, CoreWebView2MouseEventVirtualKeys.None, 0, new System.Drawing.Point(x, y));
 
-  public NativeMethods.AccessPolicy GetWindowRect()
+  public NativeMethods.Rect GetWindowRect()
   {
     App2.NativeMethods.GetWindowRect(Hwnd, out var r);
     return r;
@@ -471,7 +471,7 @@ internal sealed class WebHostWindow
         int bx = App2.NativeMethods.GetSystemMetricsForDpi(32, dpi) + App2.NativeMethods.GetSystemMetricsForDpi(92, dpi), by = App2.NativeMethods.GetSystemMetricsForDpi(33, dpi) + App2.NativeMethods.GetSystemMetricsForDpi(92, dpi);
         // Without the inset, a maximized window's client area would overhang the monitor edges by
         // the frame width.
-        var rc = Marshal.PtrToStructure<NativeMethods.AccessPolicy>(lParam); rc.left += bx; rc.right -= bx; rc.top += by; rc.bottom -= by;
+        var rc = Marshal.PtrToStructure<NativeMethods.Rect>(lParam); rc.left += bx; rc.right -= bx; rc.top += by; rc.bottom -= by;
         Marshal.StructureToPtr(rc, lParam, false);
       }
       return 0; // the whole window is client area
@@ -542,7 +542,7 @@ internal sealed class WebHostWindow
       // PlaceRect already sized the window for the target monitor, so the suggested rect is
       // ignored during its own SetWindowPos.
       if (_placing) return 0;
-      var suggested = Marshal.PtrToStructure<NativeMethods.AccessPolicy>(lParam);
+      var suggested = Marshal.PtrToStructure<NativeMethods.Rect>(lParam);
       var work = App2.NativeMethods.GetMonitorWorkArea(suggested.left + (suggested.right - suggested.left) / 2, suggested.top + (suggested.bottom - suggested.top) / 2).Item1;
       // Clamping into the work area is skipped mid-drag, where it would fight the cursor.
       if (!_sizeMove) suggested = App2.WindowLayout.ClampToMonitor(suggested, work, 0, 0);
@@ -568,7 +568,7 @@ internal sealed class WebHostWindow
   private IntPtr NcHitTest(IntPtr lParam)
   {
     if (!_resizable) return HTCLIENT; // fixed-size windows: no resize borders
-    NativeMethods.Licensing2 pt = new() { x = App2.NativeMethods.GetLowWord(lParam), y = App2.NativeMethods.GetHighWord(lParam) };
+    NativeMethods.Point pt = new() { x = App2.NativeMethods.GetLowWord(lParam), y = App2.NativeMethods.GetHighWord(lParam) };
     // A maximized window has no resize borders; only the button is hit-tested.
     if (Maximized) return InMaxButton(pt.x, pt.y) ? HTMAXBUTTON : HTCLIENT;
     // The border width scales with the DPI. For example, at 1.25 it is round(7.5) = 8 px.
@@ -584,7 +584,7 @@ internal sealed class WebHostWindow
   {
     if (_ctl == null) return;
     if (msg == WM_MOUSELEAVE) { _tracking = false; _ctl.SendMouseInput(CoreWebView2MouseEventKind.Leave, CoreWebView2MouseEventVirtualKeys.None, 0, default); return; }
-    NativeMethods.Licensing2 pt = new() { x = App2.NativeMethods.GetLowWord(lParam), y = App2.NativeMethods.GetHighWord(lParam) };
+    NativeMethods.Point pt = new() { x = App2.NativeMethods.GetLowWord(lParam), y = App2.NativeMethods.GetHighWord(lParam) };
     uint mouseData = 0;
     // The wheel delta is the signed high word of wParam, carried as raw bits. For example, -120
     // becomes 0xFFFFFF88.

@@ -1,7 +1,7 @@
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
-using Rect = App.NativeMethods.AccessPolicy;
+using Rect = App.NativeMethods.Rect;
 
 namespace App2;
 

@@ -1,6 +1,6 @@
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
-using Rect = App.NativeMethods.AccessPolicy;
+using Rect = App.NativeMethods.Rect;
 
 namespace App2;
 

@@ -1,4 +1,4 @@
-using Rect = App.NativeMethods.AccessPolicy;
+using Rect = App.NativeMethods.Rect;
 
 namespace App2;
 

@@ -245,7 +245,7 @@ namespace SceneHost
             Task t = StartAsync();
             // The continuation runs whether StartAsync succeeded, faulted or was cancelled.
             t.ContinueWith(AwaitLoadAsync);
-            while (NativeMethods.GetMessageW(out NativeMethods.ContentOrigin m, IntPtr.Zero, 0, 0) > 0)
+            while (NativeMethods.GetMessageW(out NativeMethods.Msg m, IntPtr.Zero, 0, 0) > 0)
             {
                 NativeMethods.TranslateMessage(ref m);
                 NativeMethods.DispatchMessageW(ref m);
@@ -314,7 +314,7 @@ namespace SceneHost
             const uint style = 0x00CA0000; // WS_CAPTION | WS_SYSMENU | WS_MINIMIZEBOX
             // AdjustWindowRectEx grows the rectangle by the frame and caption so the client area,
             // not the window, is 1280x720. Left and top become negative, hence right - left.
-            var bb = new NativeMethods.AccessPolicy { right = CanvasWidth, bottom = CanvasHeight };
+            var bb = new NativeMethods.Rect { right = CanvasWidth, bottom = CanvasHeight };
             NativeMethods.AdjustWindowRectEx(ref bb, style, false, 0);
             // WS_EX_TOOLWINDOW in UI mode keeps the window off the taskbar.
             windowHandle = NativeMethods.CreateWindowExW(

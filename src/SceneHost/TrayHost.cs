@@ -555,7 +555,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
     {
         var tray = App2.NativeMethods.FindWindowW(Strings.Rx(), null);
         nint notify = tray == 0 ? 0 : App2.NativeMethods.FindWindowExW(tray, 0, Strings.RY(), null);
-        App.NativeMethods.AccessPolicy? rect = notify != 0 && App2.NativeMethods.GetWindowRect(notify, out var r) ? r : null;
+        App.NativeMethods.Rect? rect = notify != 0 && App2.NativeMethods.GetWindowRect(notify, out var r) ? r : null;
         var (work, monitor, monitorScale) = App2.NativeMethods.GetMonitorWorkArea(0, 0);
         return App2.Tray.Lay(App2.Tray.Place(rect, work, monitor, monitorScale), width, height, scale);
     }
@@ -1521,7 +1521,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
         return shots.Count == 0 ? Strings.wC() : string.Join(Strings.Gl(), shots);
     }
 
-    private static App.NativeMethods.AccessPolicy Inflate(App.NativeMethods.AccessPolicy r, double by) => new()
+    private static App.NativeMethods.Rect Inflate(App.NativeMethods.Rect r, double by) => new()
     {
         left = r.left - (int)by,
         top = r.top - (int)by,
@@ -1529,9 +1529,9 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
         bottom = r.bottom + (int)by
     };
 
-    private static App.NativeMethods.AccessPolicy WorkArea() => App2.NativeMethods.GetMonitorWorkArea(0, 0).Item2;
+    private static App.NativeMethods.Rect WorkArea() => App2.NativeMethods.GetMonitorWorkArea(0, 0).Item2;
 
-    private static string CaptureScreen(string path, App.NativeMethods.AccessPolicy rect)
+    private static string CaptureScreen(string path, App.NativeMethods.Rect rect)
     {
         try
         {

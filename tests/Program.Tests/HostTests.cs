@@ -26,8 +26,8 @@ public class HostTests
                 Assert.NotNull(source);
                 Assert.Equal(FrameSource.MapPath, name);
                 source!.Lang = FrameSource.ParseLanguage("de-AT");
-                var sink = new q();
-                for (ulong i = 1; i <= 30; i++) { sink.A(source.B(), i); source.b(); }
+                var sink = new TestPattern();
+                for (ulong i = 1; i <= 30; i++) { sink.Write(source.GetBuffer(), i); source.Present(); }
             }
             var bytes = File.ReadAllBytes(FrameSource.MapPath);
             Assert.Equal(FrameHeader.Magic, BitConverter.ToUInt32(bytes, 0));

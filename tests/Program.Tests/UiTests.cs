@@ -3,7 +3,7 @@ using Catalog;
 using Licensing;
 using Resources;
 using Xunit;
-using Rect = App.NativeMethods.AccessPolicy;
+using Rect = App.NativeMethods.Rect;
 
 namespace Program.Tests;
 
@@ -100,7 +100,7 @@ public class UiTests
     {
         var empty = new ViewSnapshot(new App.ReadOnlyList<ViewState>(new()), 0);
         var options = new CaptureOptions(new[] { new SceneGroup(Strings.eP(), new[] { Scene("forest") }) }, _ => "tip", true, false, null, 30, null,
-            false, new[] { "cam" }, "cam", null, null, null, ("1", "2", "3"), Update: App.UpdateInfo.A("2.0.0", false, true, false, null, false));
+            false, new[] { "cam" }, "cam", null, null, null, ("1", "2", "3"), Update: App.UpdateInfo.Create("2.0.0", false, true, false, null, false));
         var state = StateSerializer.BuildSceneState(Snapshot(null, empty), options, 1);
         Assert.Equal("ready", (string)state[Strings.ds()]!["state"]!);
         Assert.Equal("2.0.0", (string)state[Strings.ds()]!["version"]!);
