@@ -40,7 +40,7 @@ internal sealed class CachingFetcher : IDisposable
 
     public async Task<(CachedResponse Reply, string Mode)> FetchAsync(string url, string userAgent)
     {
-        string key = UrlPolicy.A(url, userAgent);
+        string key = UrlPolicy.CacheKey(url, userAgent);
         (CachedResponse reply, DateTime stamp)? cached = await Task.Run(() => TryReadCache(key));
         if (cached is { } hit && _now() - hit.stamp < Fresh)
             return (hit.reply, Resources.Strings.Pd());
@@ -76,7 +76,7 @@ internal sealed class CachingFetcher : IDisposable
             {
                 Uri? location = resp.Headers.Location;
                 var target = location == null ? null : (location.IsAbsoluteUri ? location : new Uri(uri, location));
-                if (target == null || !UrlPolicy.a(target))
+                if (target == null || !UrlPolicy.MayRedirectTo(target))
                     throw new InvalidOperationException(Resources.Strings.PC());
                 uri = target;
                 continue;

@@ -146,7 +146,7 @@ namespace App
             }
             if (source != null)
             {
-                if (!LineClassifier.A(source))
+                if (!LineClassifier.IsLineCommand(source))
                 {
                     Console.WriteLine(Strings.ok() + source);
                     return 2;
@@ -157,12 +157,12 @@ namespace App
                 if (importReply != null) Console.WriteLine(Strings.oL() + importReply);
                 else
                 {
-                    importReply = LineClassifier.A(source, library, null, () => null).GetAwaiter().GetResult();
+                    importReply = LineClassifier.RunAsync(source, library, null, () => null).GetAwaiter().GetResult();
                     Console.WriteLine(Strings.ol() + importReply);
                 }
-                // Exit code 1 when LineClassifier.a returns true for the reply, whichever process
+                // Exit code 1 when LineClassifier.IsFailure returns true for the reply, whichever process
                 // produced it.
-                return LineClassifier.a(importReply) ? 1 : 0;
+                return LineClassifier.IsFailure(importReply) ? 1 : 0;
             }
 
             string startCommand = null;

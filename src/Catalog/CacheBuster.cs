@@ -18,9 +18,9 @@ internal static class CacheBuster
     // doubles.
     public static string BuildQuery(string c, string d, long e)
     {
-        // Earlier parameters named Bk.CosmeticsKey or "h" are dropped by exact, case-sensitive
+        // Earlier parameters named CacheMark.Key or "h" are dropped by exact, case-sensitive
         // name. Others keep their order.
-        var kept = c.Split('&', StringSplitOptions.RemoveEmptyEntries).Where(p => p.Split('=')[0] != Bk.CosmeticsKey && p.Split('=')[0] != "h");
+        var kept = c.Split('&', StringSplitOptions.RemoveEmptyEntries).Where(p => p.Split('=')[0] != CacheMark.Key && p.Split('=')[0] != "h");
         return string.Join('&', kept
             .Append($"v={Uri.EscapeDataString(d)}")
             .Append("h=" + e.ToString(CultureInfo.InvariantCulture)));

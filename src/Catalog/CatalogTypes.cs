@@ -4,44 +4,44 @@ using Microsoft.Web.WebView2.Core;
 namespace Catalog;
 
 /// <summary>One language's copy of a scene: its name, description, tip and per-entry labels.</summary>
-internal sealed record Theme(string? Name, string? Description, string? Tip,
-    Dictionary<string, Choice3> Events, Dictionary<string, Choice3> Calm, Dictionary<string, Choice3> Options);
+internal sealed record SceneTranslation(string? Name, string? Description, string? Tip,
+    Dictionary<string, TranslatedLabel> Events, Dictionary<string, TranslatedLabel> Calm, Dictionary<string, TranslatedLabel> Options);
 
 /// <summary>A translated label with its optional note and off-switch label.</summary>
-internal sealed record Choice3(string Label, string? Note, string? OffLabel);
+internal sealed record TranslatedLabel(string Label, string? Note, string? OffLabel);
 
 /// <summary>A company or catalogue scene unpacked on disk.</summary>
 internal sealed record SceneRecord(string Id, string Name, long Version, bool Still, string? LightingTip, string Folder);
 
 /// <summary>The query parameter that carries the cache mark.</summary>
-internal static class Bk
+internal static class CacheMark
 {
-    public const string CosmeticsKey = "v";
+    public const string Key = "v";
 }
 
 /// <summary>The path under which the gallery serves scene pages.</summary>
-internal static class Cz
+internal static class GalleryPath
 {
     public const string Prefix = "/scenes/";
 }
 
 /// <summary>The gallery host that serves scene pages.</summary>
-internal static class VibeProduct
+internal static class Gallery
 {
     public const string Host = "gallery.example";
 }
 
 /// <summary>What a scene page's API answers once it is ready: the probe's String(true), as the JSON text a script run returns.</summary>
-internal static class VibeProject
+internal static class ScenePage
 {
-    public const string Attribution = "\"true\"";
+    public const string ReadyAnswer = "\"true\"";
 }
 
 /// <summary>Checks the relative paths inside a scene archive.</summary>
 internal static class PathGuard
 {
     /// <summary>Why the path may not be written under the destination, or null when it may.</summary>
-    public static string? A(string path)
+    public static string? Problem(string path)
     {
         if (path.Length == 0 || path.Length > 260) return "empty or too long";
         if (path[0] == '/' || path.Contains(':')) return "absolute";
@@ -57,7 +57,7 @@ internal static class PathGuard
     }
 
     /// <summary>The key two paths share when they name the same file on Windows.</summary>
-    public static string a(string path) => path.TrimEnd('/').ToLowerInvariant();
+    public static string FileKey(string path) => path.TrimEnd('/').ToLowerInvariant();
 }
 
 /// <summary>The hosts scene content may reach, as the machine policy sets them.</summary>
@@ -66,7 +66,7 @@ internal static class NetworkHosts
     public static IReadOnlyList<string>? Hosts => HostAllowlist.Machine?.Entries;
 
     /// <summary>False when the request must be blocked; HTTPS can be required on top of the policy.</summary>
-    public static bool A(bool requireHttps, string pageUrl, string url, CoreWebView2WebResourceContext context)
+    public static bool IsRequestAllowed(bool requireHttps, string pageUrl, string url, CoreWebView2WebResourceContext context)
         => requireHttps ? HostAllowlist.IsHttpsAllowed(url, HostAllowlist.MachineFilter) : !HostAllowlist.IsBlockedByMachine(url);
 }
 

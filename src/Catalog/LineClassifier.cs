@@ -13,10 +13,8 @@ internal static class LineClassifier
     private static string? Rest(string line, string prefix) =>
         line.StartsWith(prefix, StringComparison.Ordinal) ? line[prefix.Length..].Trim() : null;
 
-    public static bool IsLineCommand(string line) => A(line);
-
     /// <summary>Whether the line is a scene line.</summary>
-    public static bool A(string line) =>
+    public static bool IsLineCommand(string line) =>
         !line.Contains('\n') && (Rest(line, Strings.oK()) is { Length: > 0 } || Rest(line, Strings.oj()) is { Length: > 0 });
 
     /// <summary>
@@ -24,7 +22,7 @@ internal static class LineClassifier
     /// a running host and answers <c>Strings.pH()</c> and the id when it is shown, or another text;
     /// without it the scene is only selected for the next start.
     /// </summary>
-    public static async Task<string> A(string line, SceneLibrary lib, Func<string, Task<string>>? load, Func<string?> onAirId)
+    public static async Task<string> RunAsync(string line, SceneLibrary lib, Func<string, Task<string>>? load, Func<string?> onAirId)
     {
         string id;
         if (Rest(line, Strings.oK()) is { Length: > 0 } path)
@@ -49,5 +47,5 @@ internal static class LineClassifier
     }
 
     /// <summary>Whether a reply tells of a failure.</summary>
-    public static bool a(string reply) => !reply.StartsWith(Done, StringComparison.Ordinal);
+    public static bool IsFailure(string reply) => !reply.StartsWith(Done, StringComparison.Ordinal);
 }

@@ -15,7 +15,7 @@ internal static class ManifestParser
 
     /// <summary>A relative, forward-slash path inside the scene to an image or video.</summary>
     public static bool IsMediaPath(string path) =>
-        PathGuard.A(path) == null && !path.EndsWith('/') && !path.Contains('\\')
+        PathGuard.Problem(path) == null && !path.EndsWith('/') && !path.Contains('\\')
         && MediaTypes.Contains(Path.GetExtension(path).ToLowerInvariant());
 
     /// <summary>Null when the scene declares none of the parts.</summary>
@@ -45,10 +45,10 @@ internal static class ManifestParser
         {
             if (Entry(item, problems, "option", settings.Select(x => x.Id)) is not var (id, label)) continue;
             var kind = Text(item, "type") == "choice" ? SettingKind.Choice : SettingKind.Bool;
-            var choices = new List<Choice2>();
+            var choices = new List<SettingChoice>();
             if (kind == SettingKind.Choice)
                 foreach (var c in Items(item.TryGetProperty("choices", out var list) ? list : default, "choices", problems))
-                    if (Entry(c, problems, "choice", choices.Select(x => x.Id)) is var (cid, clabel)) choices.Add(new Choice2(cid, clabel));
+                    if (Entry(c, problems, "choice", choices.Select(x => x.Id)) is var (cid, clabel)) choices.Add(new SettingChoice(cid, clabel));
             if (kind == SettingKind.Choice && choices.Count == 0) { problems.Add("option " + id + " has no choices"); continue; }
             var fallback = kind == SettingKind.Choice ? choices[0].Id : "false";
             var given = item.TryGetProperty("default", out var d) ? d.ValueKind switch

@@ -38,8 +38,8 @@ internal static class SceneManifest
     /// </summary>
     public static bool IsSceneUrl(Uri c)
         => c.Scheme == Uri.UriSchemeHttps && c.IsDefaultPort
-                                          && c.IdnHost.TrimEnd('.').Equals(VibeProduct.Host, StringComparison.OrdinalIgnoreCase)
-                                          && c.AbsolutePath.StartsWith(Cz.Prefix, StringComparison.Ordinal);
+                                          && c.IdnHost.TrimEnd('.').Equals(Gallery.Host, StringComparison.OrdinalIgnoreCase)
+                                          && c.AbsolutePath.StartsWith(GalleryPath.Prefix, StringComparison.Ordinal);
 
     /// <summary>
     /// Labels are 1–63 characters with no hyphen at either end, and the final label is 2–63
@@ -60,7 +60,7 @@ internal static class SceneManifest
         => !c || d >= 400;
 
     public static bool IsApiReady(string? c)
-        => c == VibeProject.Attribution;
+        => c == ScenePage.ReadyAnswer;
 
     // The inert <script type="application/json"> declaration: too large, malformed or not an object
     // is invalid.

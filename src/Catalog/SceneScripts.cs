@@ -15,32 +15,29 @@ internal static class SceneScripts
         + string.Join(",", args.Select(a => JsonSerializer.Serialize(a))) + ") !== false); } catch (e) { return false; } })()";
 
     /// <summary>Hands a configuration object, given as JSON, to the page.</summary>
-    public static string A(string cfg) => Call("configure", JsonDocument.Parse(cfg).RootElement);
+    public static string Configure(string cfg) => Call("configure", JsonDocument.Parse(cfg).RootElement);
 
     /// <summary>Hands a configuration with its revision to the page.</summary>
-    public static string A(string cfg, long revision) => Call("configure", JsonDocument.Parse(cfg).RootElement, revision);
+    public static string Configure(string cfg, long revision) => Call("configure", JsonDocument.Parse(cfg).RootElement, revision);
 
     /// <summary>Triggers an event at a time, with extra data as JSON text.</summary>
-    public static string A(string id, long at, string extra) => Call("trigger", id, at, extra.Length == 0 ? null : JsonDocument.Parse(extra).RootElement);
+    public static string Trigger(string id, long at, string extra) => Call("trigger", id, at, extra.Length == 0 ? null : JsonDocument.Parse(extra).RootElement);
 
     /// <summary>Triggers an event at a time; <paramref name="wantsScript"/> asks for the effect script.</summary>
-    public static string A(string id, long at, bool wantsScript) => Call("trigger", id, at, wantsScript);
+    public static string Trigger(string id, long at, bool wantsScript) => Call("trigger", id, at, wantsScript);
 
-    /// <summary>Sets a setting of a custom scene.</summary>
-    public static string A(string id, object value, long at) => Call("set", id, value, at);
+    /// <summary>Sets a setting of a scene.</summary>
+    public static string Set(string id, object value, long at) => Call("set", id, value, at);
 
     /// <summary>The extra data of an event: whether the effect runs, and where the caller was dragged to.</summary>
-    public static string A(bool wantsScript, (double, double)? offset) => JsonSerializer.Serialize(new Dictionary<string, object?>
+    public static string EventExtra(bool wantsScript, (double, double)? offset) => JsonSerializer.Serialize(new Dictionary<string, object?>
     {
         ["effect"] = wantsScript,
         ["offset"] = offset is { } o ? new[] { o.Item1, o.Item2 } : null,
     });
 
-    /// <summary>Sets a setting of a bundled scene.</summary>
-    public static string a(string id, object value, long at) => A(id, value, at);
-
     /// <summary>The stands a page reports: each id with the time it took it, oldest first.</summary>
-    public static IReadOnlyList<(string, long)> a(string json)
+    public static IReadOnlyList<(string, long)> ReadStands(string json)
     {
         var stands = new List<(string, long)>();
         foreach (var item in Items(json))
@@ -51,17 +48,17 @@ internal static class SceneScripts
     }
 
     /// <summary>Where the caller was dragged to, from <c>[x, y]</c>, or null.</summary>
-    public static (double, double)? B(string json)
+    public static (double, double)? ReadOffset(string json)
     {
         var xy = Items(json).ToList();
         return xy.Count == 2 && xy.All(v => v.ValueKind == JsonValueKind.Number) ? (xy[0].GetDouble(), xy[1].GetDouble()) : null;
     }
 
     /// <summary>Each item of a JSON list, as its own JSON text.</summary>
-    public static IEnumerable<string> b(string json) => Items(json).Select(i => i.GetRawText()).ToList();
+    public static IEnumerable<string> ListItems(string json) => Items(json).Select(i => i.GetRawText()).ToList();
 
     /// <summary>Whether the page took the call.</summary>
-    public static bool C(string result) => result == "true";
+    public static bool WasTaken(string result) => result == "true";
 
     private static IEnumerable<JsonElement> Items(string? json)
     {

@@ -17,26 +17,26 @@ internal sealed class Translations
     private const int MaxDescription = 400;
     private const int MaxTip = 160;
 
-    private readonly Dictionary<string, Theme> _by;
+    private readonly Dictionary<string, SceneTranslation> _by;
 
-    private Translations(Dictionary<string, Theme> d) => _by = d;
+    private Translations(Dictionary<string, SceneTranslation> d) => _by = d;
 
     /// <summary>The copy for one language, or null when that language has none at all.</summary>
-    public Theme? ForLanguage(string language) => _by.TryGetValue(language, out var v) ? v : null;
+    public SceneTranslation? ForLanguage(string language) => _by.TryGetValue(language, out var v) ? v : null;
 
     /// <summary>Reads every known language block; null when none of them is present.</summary>
     public static Translations? FromJson(JsonElement root)
     {
         if (root.ValueKind != JsonValueKind.Object) return null;
 
-        var byLanguage = new Dictionary<string, Theme>();
+        var byLanguage = new Dictionary<string, SceneTranslation>();
         foreach (var language in Languages)
         {
             // A missing or non-object block leaves that language out, so ForLanguage returns null
             // for it and every getter falls back to the English text it is given.
             if (!root.TryGetProperty(language, out var block) || block.ValueKind != JsonValueKind.Object) continue;
 
-            byLanguage[language] = new Theme(
+            byLanguage[language] = new SceneTranslation(
                 ReadText(block, Strings.hG(), MaxLabel),
                 ReadText(block, Strings.DQ(), MaxDescription),
                 block.TryGetProperty(Strings.cg(), out var tip) ? ReadText(tip, Strings.hg(), MaxTip) : null,
@@ -65,9 +65,9 @@ internal sealed class Translations
         return text;
     }
 
-    private static Dictionary<string, Choice3> ReadEntries(JsonElement block, string section, string noteKey, int maxNote)
+    private static Dictionary<string, TranslatedLabel> ReadEntries(JsonElement block, string section, string noteKey, int maxNote)
     {
-        var entries = new Dictionary<string, Choice3>();
+        var entries = new Dictionary<string, TranslatedLabel>();
         if (!block.TryGetProperty(section, out var list) || list.ValueKind != JsonValueKind.Object) return entries;
 
         foreach (var entry in list.EnumerateObject())
@@ -82,7 +82,7 @@ internal sealed class Translations
 
             // If a key appears twice in the JSON object, the later entry overwrites the earlier
             // one.
-            entries[entry.Name] = new Choice3(
+            entries[entry.Name] = new TranslatedLabel(
                 label,
                 ReadText(entry.Value, noteKey, maxNote),
                 section == Strings.Ds() ? ReadText(entry.Value, Strings.hI(), MaxLabel) : null);

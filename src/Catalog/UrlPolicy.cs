@@ -32,11 +32,11 @@ internal static class UrlPolicy
     }
 
     /// <summary>The cache key of a fetched address as the given user agent sees it.</summary>
-    public static string A(string url, string userAgent)
+    public static string CacheKey(string url, string userAgent)
         => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(url + "\n" + userAgent))).ToLowerInvariant();
 
     /// <summary>Whether a redirect may be followed to this address.</summary>
-    public static bool a(Uri uri)
+    public static bool MayRedirectTo(Uri uri)
         => uri.Scheme == Uri.UriSchemeHttps && uri.IsDefaultPort && uri.UserInfo.Length == 0 && !HostAllowlist.IsMachineBlocked(uri);
 
     public static string PrefixPath(string host) => Resources.Strings.FO() + host;
@@ -74,13 +74,13 @@ internal static class UrlPolicy
         => url.StartsWith(Resources.Strings.Fq(), StringComparison.Ordinal) || url.StartsWith(Resources.Strings.GH(), StringComparison.Ordinal) || IsSecureHostUrl(url, host);
 
     /// <summary>
-    /// Allowed origins win first; NetworkHosts.A can only block, and anything it passes goes to
+    /// Allowed origins win first; NetworkHosts.IsRequestAllowed can only block, and anything it passes goes to
     /// Library.
     /// </summary>
     public static AccessDecision EvaluateResourcePolicy(string pageUrl, string url, CoreWebView2WebResourceContext context, string host)
     {
         if (IsAllowedOrigin(url, host)) return AccessDecision.Allow;
-        if (!NetworkHosts.A(true, pageUrl, url, context)) return AccessDecision.Block;
+        if (!NetworkHosts.IsRequestAllowed(true, pageUrl, url, context)) return AccessDecision.Block;
         return AccessDecision.Library;
     }
 

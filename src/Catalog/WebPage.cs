@@ -78,14 +78,14 @@ internal sealed class WebPage : IDisposable
     /// <summary>
     /// The result is discarded, so failures here go unobserved.
     /// </summary>
-    public void PostJson(string cfg) => _ = RunScriptAsync(SceneScripts.A(cfg));
+    public void PostJson(string cfg) => _ = RunScriptAsync(SceneScripts.Configure(cfg));
 
     /// <summary>
     /// If the script task faulted, t.Result throws inside the continuation, so the returned task
     /// faults rather than yielding false.
     /// </summary>
     public Task<bool> PostJsonChecked(string cfg, long revision)
-        => RunScriptAsync(SceneScripts.A(cfg, revision)).ContinueWith(t => SceneScripts.C(t.Result));
+        => RunScriptAsync(SceneScripts.Configure(cfg, revision)).ContinueWith(t => SceneScripts.WasTaken(t.Result));
 
     public static async Task<bool> NavigateHostAsync(nint hwnd, string host)
         => await WebViewHost.SetDevToolsOriginAsync(hwnd, UrlPolicy.PrefixPath(host));

@@ -338,8 +338,8 @@ static class ZipExtractor
         {
           string path = EntryPath(entry);
           bool isDirectory = path.EndsWith('/');
-          // Any non-null result from PathGuard.A rejects the whole archive.
-          if (global::Catalog.PathGuard.A(path) != null)
+          // Any non-null result from PathGuard.Problem rejects the whole archive.
+          if (global::Catalog.PathGuard.Problem(path) != null)
           {
             return FileIssue.UnsafePath;
           }
@@ -376,15 +376,15 @@ static class ZipExtractor
               return FileIssue.UnsafePath;
             }
           }
-          // Two entries with the same key from PathGuard.a are refused, even a file and a
+          // Two entries with the same key from PathGuard.FileKey are refused, even a file and a
           // directory.
-          if (!paths.Add(global::Catalog.PathGuard.a(path)))
+          if (!paths.Add(global::Catalog.PathGuard.FileKey(path)))
           {
             return FileIssue.UnsafePath;
           }
           if (!isDirectory)
           {
-            files.Add(global::Catalog.PathGuard.a(path));
+            files.Add(global::Catalog.PathGuard.FileKey(path));
             fileCount++;
             // Uses the advertised Length; the real byte count is checked again during extraction.
             total += entry.Length;

@@ -249,8 +249,8 @@ namespace SceneHost
                 if (OnLinkScene)
                 {
                     string result = await _link.ExecuteScript(
-                        SceneScripts.A(context.Event.Id, at, Resources.Strings.GT()));
-                    succeeded = SceneScripts.C(result);
+                        SceneScripts.Trigger(context.Event.Id, at, Resources.Strings.GT()));
+                    succeeded = SceneScripts.WasTaken(result);
                 }
                 else if (OnCustomScene)
                 {
@@ -267,11 +267,11 @@ namespace SceneHost
                         catch (JsonException)
                         {
                         }
-                        offset = SceneScripts.B(dragJson);
+                        offset = SceneScripts.ReadOffset(dragJson);
                     }
-                    string point = SceneScripts.A(
+                    string point = SceneScripts.Trigger(
                         context.Event.Id, at,
-                        SceneScripts.A(wantsScript, offset));
+                        SceneScripts.EventExtra(wantsScript, offset));
                     Task<string> customTask = _custom.RunScriptAsync(point);
                     // Both layers get the script before any await. The front's outcome goes
                     // through a continuation so its fault does not surface here, and only the back
@@ -284,13 +284,13 @@ namespace SceneHost
                             TaskScheduler.Default);
                     }
                     string result = await customTask;
-                    succeeded = SceneScripts.C(result);
+                    succeeded = SceneScripts.WasTaken(result);
                 }
                 else
                 {
                     string result = await compositionController.CoreWebView2.ExecuteScriptAsync(
-                        SceneScripts.A(context.Event.Id, at, wantsScript));
-                    succeeded = SceneScripts.C(result);
+                        SceneScripts.Trigger(context.Event.Id, at, wantsScript));
+                    succeeded = SceneScripts.WasTaken(result);
                 }
             }
             catch (Exception ex) when (ex is COMException || ex is InvalidOperationException)
@@ -334,7 +334,7 @@ namespace SceneHost
             {
             }
             // Each item is posted as its own message.
-            foreach (string item in SceneScripts.b(json))
+            foreach (string item in SceneScripts.ListItems(json))
             {
                 site.PostJson(item);
             }
@@ -355,7 +355,7 @@ namespace SceneHost
             catch (JsonException)
             {
             }
-            IReadOnlyList<(string, long)> stands = SceneScripts.a(json);
+            IReadOnlyList<(string, long)> stands = SceneScripts.ReadStands(json);
             if (stands.Count > 0)
             {
                 (string latestId, long latestInf) = stands[stands.Count - 1];

@@ -104,7 +104,7 @@ internal sealed partial class SceneHost2 : ISessionHost
         ConsoleLogger.WriteTimestamped(Strings.qM() + LicenseRouter.MapCommand(line));
         // Lines are routed in this order: scene lines, then the window-shown signal, and only then
         // the licence router.
-        if (LineClassifier.A(line))
+        if (LineClassifier.IsLineCommand(line))
         {
             string reply = await RunSceneLineAsync(line);
             ConsoleLogger.WriteTimestamped(Strings.uL() + reply);
@@ -122,7 +122,7 @@ internal sealed partial class SceneHost2 : ISessionHost
 
     private async Task<string> RunSceneLineAsync(string line)
     {
-        string reply = await LineClassifier.A(line, Lib, new Func<string, Task<string>>(LoadSceneTextAsync), new Func<string>(GetOnAirSceneId));
+        string reply = await LineClassifier.RunAsync(line, Lib, new Func<string, Task<string>>(LoadSceneTextAsync), new Func<string>(GetOnAirSceneId));
 
         return reply;
     }

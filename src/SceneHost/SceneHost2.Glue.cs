@@ -62,7 +62,7 @@ internal sealed partial class SceneHost2
     {
         if (!isLocal)
         {
-            string host = UrlPolicy.A(mapped, "")[..16] + ".vcb";
+            string host = UrlPolicy.CacheKey(mapped, "")[..16] + ".vcb";
             wv.SetVirtualHostNameToFolderMapping(host, mapped, CoreWebView2HostResourceAccessKind.DenyCors);
             return "https://" + host + "/" + string.Join('/', file.Split('/').Select(Uri.EscapeDataString));
         }

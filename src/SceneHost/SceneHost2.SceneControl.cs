@@ -21,13 +21,13 @@ namespace SceneHost
             if (OnLinkScene) return true;
             if (OnCustomScene)
             {
-                string script = SceneScripts.A(id, value, at);
+                string script = SceneScripts.Set(id, value, at);
                 var set = new List<Task<string>> { _custom.RunScriptAsync(script) };
                 var forFront = _customFront; if (forFront != null) set.Add(forFront.RunScriptAsync(script));
-                foreach (string v in await Task.WhenAll(set)) if (!SceneScripts.C(v)) return false;
+                foreach (string v in await Task.WhenAll(set)) if (!SceneScripts.WasTaken(v)) return false;
                 return true;
             }
-            return SceneScripts.C(await compositionController!.CoreWebView2.ExecuteScriptAsync(SceneScripts.a(id, value, at)));
+            return SceneScripts.WasTaken(await compositionController!.CoreWebView2.ExecuteScriptAsync(SceneScripts.Set(id, value, at)));
         }
 
         private async Task ActivateHostAsync(string host)

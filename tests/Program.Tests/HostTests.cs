@@ -89,15 +89,15 @@ public class HostTests
     [Fact]
     public void SceneScriptRepliesAreRead()
     {
-        Assert.True(SceneScripts.C("true"));
-        Assert.False(SceneScripts.C("null"));
-        Assert.Equal((1.5, -2d), SceneScripts.B("[1.5,-2]"));
-        Assert.Null(SceneScripts.B("[1]"));
-        Assert.Null(SceneScripts.B("not json"));
-        Assert.Equal(new[] { ("tree", 10L), ("hedge", 20L) }, SceneScripts.a("""[{"id":"tree","at":10},{"id":"bad"},{"id":"hedge","at":20}]"""));
-        Assert.Equal(new[] { """{"x":1}""", "2" }, SceneScripts.b("""[{"x":1},2]"""));
+        Assert.True(SceneScripts.WasTaken("true"));
+        Assert.False(SceneScripts.WasTaken("null"));
+        Assert.Equal((1.5, -2d), SceneScripts.ReadOffset("[1.5,-2]"));
+        Assert.Null(SceneScripts.ReadOffset("[1]"));
+        Assert.Null(SceneScripts.ReadOffset("not json"));
+        Assert.Equal(new[] { ("tree", 10L), ("hedge", 20L) }, SceneScripts.ReadStands("""[{"id":"tree","at":10},{"id":"bad"},{"id":"hedge","at":20}]"""));
+        Assert.Equal(new[] { """{"x":1}""", "2" }, SceneScripts.ListItems("""[{"x":1},2]"""));
         // A trigger calls the page object the program checks for, with the effect's id, time and choice.
-        string trigger = SceneScripts.A("forest", 5L, true);
+        string trigger = SceneScripts.Trigger("forest", 5L, true);
         Assert.Contains("const s = window.vibeScene;", trigger);
         Assert.Contains(".trigger(\"forest\",5,true)", trigger);
         Assert.DoesNotContain(".set(", trigger);

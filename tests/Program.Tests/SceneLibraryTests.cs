@@ -29,22 +29,22 @@ public sealed class SceneLibraryTests : IDisposable
     {
         var lib = new SceneLibrary(Path.Combine(_dir, "builtin"), Path.Combine(_dir, "custom"));
         string line = Strings.oK() + Zip("Rainy Window", (Strings.GD(), "<html></html>"), ("img/a.png", "x"));
-        Assert.True(LineClassifier.A(line));
-        string reply = await LineClassifier.A(line, lib, null, () => null);
-        Assert.False(LineClassifier.a(reply));
+        Assert.True(LineClassifier.IsLineCommand(line));
+        string reply = await LineClassifier.RunAsync(line, lib, null, () => null);
+        Assert.False(LineClassifier.IsFailure(reply));
         var scene = lib.FindScene("rainy-window");
         Assert.NotNull(scene);
         Assert.Equal("Rainy Window", scene.Name);
         Assert.Equal("rainy-window", lib.Selected);
         Assert.True(File.Exists(Path.Combine(lib.CustomRoot, "rainy-window", "img", "a.png")));
         // The same package again gets a name of its own.
-        await LineClassifier.A(line, lib, null, () => null);
+        await LineClassifier.RunAsync(line, lib, null, () => null);
         Assert.NotNull(lib.FindScene("rainy-window-2"));
 
-        Assert.True(LineClassifier.a(await LineClassifier.A(Strings.oK() + Zip("evil", ("../evil.html", "x")), lib, null, () => null)));
-        Assert.True(LineClassifier.a(await LineClassifier.A(Strings.oK() + Zip("empty", ("a.txt", "x"), ("b.txt", "y")), lib, null, () => null)));
-        Assert.True(LineClassifier.a(await LineClassifier.A(Strings.oj() + "nothing-here", lib, null, () => null)));
-        Assert.False(LineClassifier.A("hello"));
+        Assert.True(LineClassifier.IsFailure(await LineClassifier.RunAsync(Strings.oK() + Zip("evil", ("../evil.html", "x")), lib, null, () => null)));
+        Assert.True(LineClassifier.IsFailure(await LineClassifier.RunAsync(Strings.oK() + Zip("empty", ("a.txt", "x"), ("b.txt", "y")), lib, null, () => null)));
+        Assert.True(LineClassifier.IsFailure(await LineClassifier.RunAsync(Strings.oj() + "nothing-here", lib, null, () => null)));
+        Assert.False(LineClassifier.IsLineCommand("hello"));
         Assert.Equal(2, lib.All.Count);
     }
 
@@ -52,11 +52,11 @@ public sealed class SceneLibraryTests : IDisposable
     public async Task SceneLineShowsAKnownSceneThroughTheHost()
     {
         var lib = new SceneLibrary(Path.Combine(_dir, "builtin"), Path.Combine(_dir, "custom"));
-        await LineClassifier.A(Strings.oK() + Zip("Forest", (Strings.GD(), "x")), lib, null, () => null);
+        await LineClassifier.RunAsync(Strings.oK() + Zip("Forest", (Strings.GD(), "x")), lib, null, () => null);
         var loaded = new List<string>();
-        Assert.False(LineClassifier.a(await LineClassifier.A(Strings.oj() + "forest", lib, id => { loaded.Add(id); return Task.FromResult(Strings.pH() + id); }, () => "other")));
-        Assert.True(LineClassifier.a(await LineClassifier.A(Strings.oj() + "forest", lib, _ => Task.FromResult("page failed"), () => "other")));
-        Assert.False(LineClassifier.a(await LineClassifier.A(Strings.oj() + "forest", lib, _ => throw new InvalidOperationException(), () => "forest")));
+        Assert.False(LineClassifier.IsFailure(await LineClassifier.RunAsync(Strings.oj() + "forest", lib, id => { loaded.Add(id); return Task.FromResult(Strings.pH() + id); }, () => "other")));
+        Assert.True(LineClassifier.IsFailure(await LineClassifier.RunAsync(Strings.oj() + "forest", lib, _ => Task.FromResult("page failed"), () => "other")));
+        Assert.False(LineClassifier.IsFailure(await LineClassifier.RunAsync(Strings.oj() + "forest", lib, _ => throw new InvalidOperationException(), () => "forest")));
         Assert.Equal(new[] { "forest" }, loaded);
     }
 
@@ -163,7 +163,7 @@ public sealed class SceneLibraryTests : IDisposable
     [InlineData("../a.png", false)]
     [InlineData("/etc/passwd", false)]
     [InlineData("a./b", false)]
-    public void PathGuardRefusesEscapingPaths(string path, bool safe) => Assert.Equal(safe, PathGuard.A(path) == null);
+    public void PathGuardRefusesEscapingPaths(string path, bool safe) => Assert.Equal(safe, PathGuard.Problem(path) == null);
 
     [Fact]
     public void ManifestKeepsGoodEntriesAndNamesTheBadOnes()

@@ -3,9 +3,9 @@ using Resources;
 
 namespace Catalog
 {
-    internal sealed record Choice2(string Id, string Label);
+    internal sealed record SettingChoice(string Id, string Label);
 
-    internal sealed record Setting(string Id, string Label, SettingKind Type, string Default, string Screenshot, IReadOnlyList<Choice2> Choices, string Note = null)
+    internal sealed record Setting(string Id, string Label, SettingKind Type, string Default, string Screenshot, IReadOnlyList<SettingChoice> Choices, string Note = null)
     {
         public object NormalizeValue(string value)
         {
