@@ -29,12 +29,12 @@ internal static class ImageSizeReader
     {
         // PNG IHDR holds width at 16 and height at 20, big-endian.
         if (b.Length >= 24 && b[0] == 0x89 && b[1] == 0x50 && b[2] == 0x4E && b[3] == 0x47)
-            return (Be(b, 16), Be(b, 20));
+            return (ReadUInt32BigEndian(b, 16), ReadUInt32BigEndian(b, 20));
         if (b.Length >= 4 && b[0] == 0xFF && b[1] == 0xD8) return Jpeg(b);
         if (b.Length >= 30 && b[0] == 0x52 && b[1] == 0x49 && b[2] == 0x46 && b[3] == 0x46 && b[8] == 0x57 && b[9] == 0x45 && b[10] == 0x42 && b[11] == 0x50)
         {
             // VP8X stores width-1 and height-1 as 24-bit values.
-            if (b[12] == 0x56 && b[13] == 0x50 && b[14] == 0x38 && b[15] == 0x58) return (1 + S24(b, 24), 1 + S24(b, 27));     // VP8X
+            if (b[12] == 0x56 && b[13] == 0x50 && b[14] == 0x38 && b[15] == 0x58) return (1 + ReadUInt24LittleEndian(b, 24), 1 + ReadUInt24LittleEndian(b, 27));     // VP8X
             // Lossy VP8 keeps 14-bit sizes; the top two bits of each are scale, masked off.
             if (b[12] == 0x56 && b[13] == 0x50 && b[14] == 0x38 && b[15] == 0x20) return ((b[26] | b[27] << 8) & 0x3FFF, (b[28] | b[29] << 8) & 0x3FFF);
             if (b[12] == 0x56 && b[13] == 0x50 && b[14] == 0x38 && b[15] == 0x4C)
@@ -48,7 +48,7 @@ internal static class ImageSizeReader
         return null;
     }
 
-    private static int Be(ReadOnlySpan<byte> b, int p) => b[p] << 24 | b[p + 1] << 16 | b[p + 2] << 8 | b[p + 3];
+    private static int ReadUInt32BigEndian(ReadOnlySpan<byte> b, int p) => b[p] << 24 | b[p + 1] << 16 | b[p + 2] << 8 | b[p + 3];
 
     // JPEG carries dimensions only in a SOF segment, which follows an arbitrary marker chain.
     private static (int W, int H)? Jpeg(ReadOnlySpan<byte> b)
@@ -74,5 +74,5 @@ internal static class ImageSizeReader
     }
 
     // 24-bit little-endian value.
-    private static int S24(ReadOnlySpan<byte> b, int p) => b[p] | b[p + 1] << 8 | b[p + 2] << 16;
+    private static int ReadUInt24LittleEndian(ReadOnlySpan<byte> b, int p) => b[p] | b[p + 1] << 8 | b[p + 2] << 16;
 }

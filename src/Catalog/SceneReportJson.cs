@@ -2,7 +2,6 @@ using System.Buffers;
 using System.Text;
 using System.Text.Json;
 using App2;
-using StrC = System.Text.Json.JsonSerializer;
 
 namespace Catalog;
 
@@ -251,6 +250,6 @@ internal static class SceneReportJson
     {
         // Expects SanitizeReport output. Malformed text throws JsonException here.
         using var d = JsonDocument.Parse(c);
-        return StrC.Serialize(d.RootElement);
+        return JsonSerializer.Serialize(d.RootElement);
     }
 }
