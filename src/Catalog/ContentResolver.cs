@@ -31,7 +31,7 @@ internal static class ContentResolver
             var pack = Path.Combine(dir, Licensing.Resources.Messages.hC());
             if (!File.Exists(pack)) continue;
             var reader = new PackReader(pack);
-            var entry = reader.A(Path.GetRelativePath(dir, full));
+            var entry = reader.Find(Path.GetRelativePath(dir, full));
             return entry == null ? (null, null, null) : (null, reader, entry);
         }
         return (null, null, null);
@@ -49,7 +49,7 @@ internal static class ContentResolver
     private static Stream? Open((string? Loose, PackReader? Pack, PackEntry? Entry) found) => found switch
     {
         { Loose: { } loose } => File.OpenRead(loose),
-        { Pack: { } pack, Entry: { } entry } => pack.A(entry),
+        { Pack: { } pack, Entry: { } entry } => pack.Open(entry),
         _ => null,
     };
 

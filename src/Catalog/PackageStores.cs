@@ -18,7 +18,7 @@ internal abstract class PackageStore
     private readonly string _prefix;
     private readonly bool _company;
     private readonly object _gate = new();
-    private Catalog2? _feed;
+    private SignedCatalog? _feed;
     private Func<string>? _inUse;
 
     protected PackageStore(string root, Func<byte[][]>? keys, Action<string>? log, string prefix, bool company)
@@ -43,13 +43,13 @@ internal abstract class PackageStore
     /// <summary>The id the library gives a scene of this store.</summary>
     protected virtual string LibraryId(string id) => id;
 
-    private Catalog2? Parse(string? body) =>
+    private SignedCatalog? Parse(string? body) =>
         body == null ? null : CatalogCodec.ParseCatalog(body, _prefix, _company, _keys?.Invoke() ?? AppConfig.LoadKeyBlobs().ToArray());
 
-    protected Catalog2? Feed { get { lock (_gate) return _feed; } }
+    protected SignedCatalog? Feed { get { lock (_gate) return _feed; } }
 
     /// <summary>A scene is shown as a still picture unless both the feed and the scene allow its code.</summary>
-    private SceneRecord Record(Catalog2 feed, SceneEntry e) =>
+    private SceneRecord Record(SignedCatalog feed, SceneEntry e) =>
         new(e.Id, e.Name, e.Version, !(e.Code && feed.Code != false), e.LightingTip, Folder(e.Id, e.Version));
 
     private string Folder(string id, long version) => Path.Combine(Root, id, version.ToString(CultureInfo.InvariantCulture));

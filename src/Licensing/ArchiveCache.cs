@@ -154,7 +154,7 @@ internal static class ArchiveCache {
         var skip = new HashSet<string>(ThumbnailNames, StringComparer.OrdinalIgnoreCase);
         var pack = Path.Combine(dir, Resources.Messages.hC());
         // The filter excludes the package file itself so it is never packed into itself.
-        if (PackageWriter.A(dir, pack, name => !skip.Contains(name) && name != Resources.Messages.hC()) == 0) {
+        if (PackageWriter.Write(dir, pack, name => !skip.Contains(name) && name != Resources.Messages.hC()) == 0) {
             throw new IOException(Resources.Messages.kB());
         }
         // ToList snapshots the listing before files are deleted from it.
@@ -181,7 +181,7 @@ internal static class ArchiveCache {
             // Nothing to do when metadata is missing or the directory is already packed.
             if (!File.Exists(Path.Combine(dir, Resources.Messages.GD())) || File.Exists(Path.Combine(dir, Resources.Messages.hC()))) { return false; }
             var skip = new HashSet<string>(ThumbnailNames, StringComparer.OrdinalIgnoreCase);
-            var count = PackageWriter.A(dir, pack, name => !skip.Contains(name));
+            var count = PackageWriter.Write(dir, pack, name => !skip.Contains(name));
             var reader = new PackReader(pack);
             var files = Directory.EnumerateFiles(dir, Resources.Messages.FQ(), SearchOption.AllDirectories)
                 .Select(f => (Path: f, Relative: Path.GetRelativePath(dir, f).Replace('\\', '/')))
@@ -189,7 +189,7 @@ internal static class ArchiveCache {
                 .ToList();
             // Every loose file must appear in the package with the same length, and the counts
             // must agree. Otherwise the package is discarded and the loose files are kept.
-            if (count == 0 || reader.Entries.Count() != count || files.Count != count || files.Any(f => reader.A(f.Relative) is not { } entry || entry.Length != new FileInfo(f.Path).Length)) {
+            if (count == 0 || reader.Entries.Count() != count || files.Count != count || files.Any(f => reader.Find(f.Relative) is not { } entry || entry.Length != new FileInfo(f.Path).Length)) {
                 File.Delete(pack);
                 return false;
             }

@@ -10,7 +10,7 @@ internal static class PackageWriter
 {
     /// <summary>Packs every file under <paramref name="dir"/> whose relative path passes
     /// <paramref name="include"/>; returns the number of files packed.</summary>
-    public static int A(string dir, string packPath, Func<string, bool>? include)
+    public static int Write(string dir, string packPath, Func<string, bool>? include)
     {
         int count = 0;
         using var archive = ZipFile.Open(packPath, ZipArchiveMode.Create);
@@ -42,11 +42,11 @@ internal sealed class PackReader
     public IEnumerable<PackEntry> Entries => _entries.Values;
 
     /// <summary>The release channel the pack was made for, from its "channel" entry; empty without one.</summary>
-    public string Channel => A("channel") is { } entry ? new StreamReader(A(entry)).ReadToEnd().Trim() : "";
+    public string Channel => Find("channel") is { } entry ? new StreamReader(Open(entry)).ReadToEnd().Trim() : "";
 
-    public PackEntry? A(string relPath) => _entries.GetValueOrDefault(relPath.Replace('\\', '/'));
+    public PackEntry? Find(string relPath) => _entries.GetValueOrDefault(relPath.Replace('\\', '/'));
 
-    public Stream A(PackEntry entry)
+    public Stream Open(PackEntry entry)
     {
         using var archive = ZipFile.OpenRead(_path);
         var copy = new MemoryStream((int)entry.Length);

@@ -197,15 +197,15 @@ internal sealed partial class WebViewHost : IDisposable
     // Continuations run asynchronously, so TrySetResult in an event handler does not run the
     // awaiting code inline.
     var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-    void On(object s, CoreWebView2NavigationCompletedEventArgs e) => done.TrySetResult(e.IsSuccess);
+    void OnCompleted(object s, CoreWebView2NavigationCompletedEventArgs e) => done.TrySetResult(e.IsSuccess);
     var wv = _ctl.CoreWebView2;
     // Set before Navigate, because IsAllowedUrl rejects everything while _page is null and the
     // navigation would be cancelled.
     _page = url;
     _proxy?.SetPage(url);
-    wv.NavigationCompleted += On;
+    wv.NavigationCompleted += OnCompleted;
     // A crash during the load ends the wait with false at once instead of after the timeout.
-    Failed += F;
+    Failed += OnFailed;
     try
     {
       wv.Navigate(url.AbsoluteUri);
@@ -220,14 +220,14 @@ internal sealed partial class WebViewHost : IDisposable
     }
     finally
     {
-      Failed -= F;
+      Failed -= OnFailed;
       // Removing the handler can throw once the webview is closed. That is ignored so the result
       // still returns.
-      try { wv.NavigationCompleted -= On; }
+      try { wv.NavigationCompleted -= OnCompleted; }
       catch (Exception e) when (e is COMException or InvalidOperationException) { }
     }
 
-    void F() => done.TrySetResult(false);
+    void OnFailed() => done.TrySetResult(false);
   }
 
   public Uri Page => _page;

@@ -146,11 +146,11 @@ public sealed class SceneLibraryTests : IDisposable
         File.WriteAllText(Path.Combine(dir, "sub", "b.txt"), "beta!");
         File.WriteAllText(Path.Combine(dir, "skip.txt"), "no");
         var pack = Path.Combine(dir, Licensing.Resources.Messages.hC());
-        Assert.Equal(2, PackageWriter.A(dir, pack, rel => rel != "skip.txt"));
+        Assert.Equal(2, PackageWriter.Write(dir, pack, rel => rel != "skip.txt"));
         var reader = new PackReader(pack);
         Assert.Equal(new[] { "a.txt", "sub/b.txt" }, reader.Entries.Select(e => e.Name).Order());
-        Assert.Equal(5, reader.A("sub/b.txt")!.Length);
-        Assert.Null(reader.A("skip.txt"));
+        Assert.Equal(5, reader.Find("sub/b.txt")!.Length);
+        Assert.Null(reader.Find("skip.txt"));
         File.Delete(Path.Combine(dir, "sub", "b.txt"));
         Assert.Equal("beta!", ContentResolver.ReadText(Path.Combine(dir, "sub", "b.txt")));
         Assert.Equal(5, ContentResolver.GetLength(Path.Combine(dir, "sub", "b.txt")));

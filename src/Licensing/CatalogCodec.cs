@@ -9,7 +9,7 @@ namespace Licensing;
 internal sealed record SceneEntry(string Id, long Version, string Name, string Sha256, long Size,
     bool Code, string? LightingTip, int MinApp, string? Url = null, long? SceneVersion = null);
 
-internal sealed record Catalog2(
+internal sealed record SignedCatalog(
     long Issued, string? Org, bool? Code,
     IReadOnlyList<SceneEntry> Scenes
 );
@@ -139,7 +139,7 @@ internal static class CatalogCodec
 
     /// <summary>签名分发物解析：1MB 上限 + 只收整数 + 域分离验签（在解析后的 tree 上） + 形状校验。
     /// 全部失败返回 null。</summary>
-    public static Catalog2? ParseCatalog(string body, string prefix, bool requireOrgCode,
+    public static SignedCatalog? ParseCatalog(string body, string prefix, bool requireOrgCode,
         IEnumerable<byte[]> keys)
     {
         // Length counts UTF-16 chars, so the cap is 1048576 chars, not bytes.
@@ -233,7 +233,7 @@ internal static class CatalogCodec
                 }
                 outL.Add(new SceneEntry(id, ver2, n, sh, sz, cd, lighting, (int)mink, url, sver));
             }
-            return new Catalog2(issued, org, code, outL);
+            return new SignedCatalog(issued, org, code, outL);
         }
         catch (Exception ex) when (ex is JsonException or FormatException or InvalidOperationException or ArgumentException)
         {

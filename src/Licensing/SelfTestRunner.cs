@@ -167,13 +167,13 @@ internal static class SelfTestRunner
         File.WriteAllText(Path.Combine(source, Resources.Messages.hy()), Resources.Messages.GT());
         string packPath = Path.Combine(dir, Resources.Messages.tO());
         // The writer must report 2, one for each file written just above.
-        if (PackageWriter.A(source, packPath, null) != 2)
+        if (PackageWriter.Write(source, packPath, null) != 2)
         {
             return false;
         }
 
         var reader = new PackReader(packPath);
-        PackEntry? entry = reader.A(Resources.Messages.GD());
+        PackEntry? entry = reader.Find(Resources.Messages.GD());
         // 15 is the expected byte length of the first file's content. The count of 2 matches the
         // files written.
         if (entry == null || entry.Length != 15L || reader.Entries.Count() != 2)
@@ -181,7 +181,7 @@ internal static class SelfTestRunner
             return false;
         }
 
-        using Stream stream = reader.A(entry);
+        using Stream stream = reader.Open(entry);
         using var streamReader = new StreamReader(stream);
         return streamReader.ReadToEnd() == Resources.Messages.tn();
     }
