@@ -432,7 +432,7 @@ internal sealed class UpdateInstaller {
     }
 
     private static IReadOnlyDictionary<string, string> ReadMsiProperties(string path) =>
-        App2.MsiNativeMethods.A(path, new[] { Strings.Cb(), Strings.Cc() });
+        App2.MsiNativeMethods.ReadProperties(path, new[] { Strings.Cb(), Strings.Cc() });
 
     private static bool HashMatches(FileStream fs, string sha256) {
         // The same stream is hashed once at verification and again at install, and hashing reads

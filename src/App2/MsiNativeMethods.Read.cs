@@ -8,7 +8,7 @@ internal static partial class MsiNativeMethods
     /// Reads the named properties from an installer's Property table; a property the table lacks
     /// is left out. Null when the database can't be opened.
     /// </summary>
-    public static IReadOnlyDictionary<string, string> A(string msiPath, string[] properties)
+    public static IReadOnlyDictionary<string, string> ReadProperties(string msiPath, string[] properties)
     {
         // 0 is MSIDBOPEN_READONLY.
         if (MsiOpenDatabase(msiPath, 0, out nint database) != Ok) return null;

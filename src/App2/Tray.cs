@@ -34,7 +34,7 @@ sealed class OneWindow
     public bool Shown => _on != null;
 
     /// <summary>One of the two was chosen.</summary>
-    public void choose(PresentationSize mode)
+    public void Choose(PresentationSize mode)
     {
         // Saving happens only on a real change, but the mode is applied either way.
         if (mode != Last)
@@ -43,53 +43,53 @@ sealed class OneWindow
             _save(mode);
         }
 
-        apply();
+        Apply();
     }
 
     /// <summary>Something it depends on changed without it being chosen.</summary>
-    public void refresh() => apply();
+    public void Refresh() => Apply();
 
     /// <summary>
     /// Nothing applied yet: apply. Full applied but not in front: hide. Anything else: settle.
     /// </summary>
-    public void reshow()
+    public void Reshow()
     {
-        if (_on == null) apply();
+        if (_on == null) Apply();
         else if (_on == PresentationSize.Full && !_s.FullInFront) _s.Hide();
-        else settle();
+        else Settle();
     }
 
-    public void settle()
+    public void Settle()
     {
         // Sends the applied mode, then forgets it, so the next apply sends nothing first.
-        if (_on is { } on) send(on);
+        if (_on is { } on) Send(on);
         _on = null;
     }
 
-    public void raise(PresentationSize was)
+    public void Raise(PresentationSize was)
     {
         // Clears only when the applied mode and the given one fall on the same side of Full.
         if (_on is { } on && Behind(on) == Behind(was)) _on = null;
     }
 
-    public void uncover()
+    public void Uncover()
     {
-        if (_on is { } on && on != Showing) apply();
+        if (_on is { } on && on != Showing) Apply();
     }
 
-    private void apply()
+    private void Apply()
     {
         var want = Showing;
 
         // Crossing between Full and any other mode first sends the previous one; moving among the
         // other modes goes straight to SetSize.
-        if (_on is { } prev && Behind(prev) != Behind(want)) send(prev);
+        if (_on is { } prev && Behind(prev) != Behind(want)) Send(prev);
 
         if (want == PresentationSize.Full) _s.Hide(); else _s.SetSize(want);
         _on = want;
     }
 
-    private void send(PresentationSize mode)
+    private void Send(PresentationSize mode)
     {
         if (Behind(mode)) _s.Show(); else _s.Close();
     }

@@ -5,10 +5,10 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 
 namespace App2 {
-// <summary>
-// Intent: current state of one toggle
-// Contract: Phase is the state; Label is what a fresh button should show.
-// </summary>
+/// <summary>
+/// Current state of one toggle.
+/// Phase is the state; Label is what a fresh button should show.
+/// </summary>
 internal sealed class ViewState : IEquatable<ViewState> {
 	private readonly string _id;
 	private readonly RunState _phase;
@@ -18,9 +18,9 @@ internal sealed class ViewState : IEquatable<ViewState> {
 	private readonly long? _lineEndMs;
 	private readonly bool _switchingOff;
 
-	// <summary>
-	// Synthesized property accessors and methods for compiler-generated record equality
-	// </summary>
+	/// <summary>
+	/// Synthesized property accessors and methods for compiler-generated record equality
+	/// </summary>
 	private Type EqualityContract => typeof(ViewState);
 	public string Id { get => _id; init => _id = value; }
 	public RunState Phase { get => _phase; init => _phase = value; }
@@ -30,10 +30,10 @@ internal sealed class ViewState : IEquatable<ViewState> {
 	public long? LineEndMs { get => _lineEndMs; init => _lineEndMs = value; }
 	public bool SwitchingOff { get => _switchingOff; init => _switchingOff = value; }
 
-	// <summary>
-	// Intent: whether the control reads as on
-	// Contract: also on while it is switching off.
-	// </summary>
+	/// <summary>
+	/// Whether the control reads as on.
+	/// Also on while it is switching off.
+	/// </summary>
 	public bool On {
 		get {
 			// On also reads true while Phase is Loading with SwitchingOff set, so a button waiting
@@ -42,10 +42,10 @@ internal sealed class ViewState : IEquatable<ViewState> {
 		}
 	}
 
-	// <summary>
-	// Intent: the phase as a name
-	// Contract: Phase in lower case.
-	// </summary>
+	/// <summary>
+	/// The phase as a name.
+	/// Phase in lower case.
+	/// </summary>
 	public string Name {
 		get {
 			// The invariant culture keeps the name the same on every machine, for example Loading
@@ -54,9 +54,9 @@ internal sealed class ViewState : IEquatable<ViewState> {
 		}
 	}
 
-	// <summary>
-	// Synthesized record copy constructor
-	// </summary>
+	/// <summary>
+	/// Synthesized record copy constructor
+	/// </summary>
 	private ViewState(ViewState original) {
 		_id = original._id;
 		_phase = original._phase;
@@ -67,9 +67,9 @@ internal sealed class ViewState : IEquatable<ViewState> {
 		_switchingOff = original._switchingOff;
 	}
 
-	// <summary>
-	// Synthesized positional constructor
-	// </summary>
+	/// <summary>
+	/// Synthesized positional constructor
+	/// </summary>
 	public ViewState(string id, RunState phase, string label, long? loadingFromMs = default(long?), long? lineStartMs = default(long?), long? lineEndMs = default(long?), bool switchingOff = false) {
 		_id = id;
 		_phase = phase;
@@ -80,9 +80,9 @@ internal sealed class ViewState : IEquatable<ViewState> {
 		_switchingOff = switchingOff;
 	}
 
-	// <summary>
-	// Synthesized record ToString method
-	// </summary>
+	/// <summary>
+	/// Synthesized record ToString method
+	/// </summary>
 	public override string ToString() {
 		StringBuilder sb = new StringBuilder();
 		sb.Append(Resources.Strings.cY());
@@ -95,9 +95,9 @@ internal sealed class ViewState : IEquatable<ViewState> {
 		return sb.ToString();
 	}
 
-	// <summary>
-	// Synthesized record PrintMembers method
-	// </summary>
+	/// <summary>
+	/// Synthesized record PrintMembers method
+	/// </summary>
 	private bool PrintMembers(StringBuilder builder) {
 		// This throws InsufficientExecutionStackException instead of overflowing the stack when
 		// printing is nested too deeply.
@@ -125,48 +125,48 @@ internal sealed class ViewState : IEquatable<ViewState> {
 		return true;
 	}
 
-	// <summary>
-	// Synthesized record equality operator
-	// </summary>
+	/// <summary>
+	/// Synthesized record equality operator
+	/// </summary>
 	public static bool operator !=(ViewState left, ViewState right) {
 		return !(left == right);
 	}
 
-	// <summary>
-	// Synthesized record equality operator
-	// </summary>
+	/// <summary>
+	/// Synthesized record equality operator
+	/// </summary>
 	public static bool operator ==(ViewState left, ViewState right) {
 		// Two nulls are equal, and a null on the left is never equal to a non-null right.
 		return (object)left == right || ((object)left != null && left.Equals(right));
 	}
 
-	// <summary>
-	// Synthesized record GetHashCode method
-	// </summary>
+	/// <summary>
+	/// Synthesized record GetHashCode method
+	/// </summary>
 	public override int GetHashCode() {
 		// Any field added to Equals must be added here too, or equal views could hash differently.
 		return ((((((EqualityComparer<Type>.Default.GetHashCode(EqualityContract) * -1521134295 + EqualityComparer<string>.Default.GetHashCode(_id)) * -1521134295 + EqualityComparer<RunState>.Default.GetHashCode(_phase)) * -1521134295 + EqualityComparer<string>.Default.GetHashCode(_label)) * -1521134295 + EqualityComparer<long?>.Default.GetHashCode(_loadingFromMs)) * -1521134295 + EqualityComparer<long?>.Default.GetHashCode(_lineStartMs)) * -1521134295 + EqualityComparer<long?>.Default.GetHashCode(_lineEndMs)) * -1521134295 + EqualityComparer<bool>.Default.GetHashCode(_switchingOff);
 	}
 
-	// <summary>
-	// Synthesized record Equals method
-	// </summary>
+	/// <summary>
+	/// Synthesized record Equals method
+	/// </summary>
 	public override bool Equals(object obj) {
 		return Equals(obj as ViewState);
 	}
 
-	// <summary>
-	// Synthesized record type-specific Equals method
-	// </summary>
+	/// <summary>
+	/// Synthesized record type-specific Equals method
+	/// </summary>
 	public bool Equals(ViewState other) {
 		// All seven stored fields are compared; the derived On and Name add nothing because they
 		// come from Phase and SwitchingOff.
 		return (object)this == other || ((object)other != null && EqualityContract == other.EqualityContract && EqualityComparer<string>.Default.Equals(_id, other._id) && EqualityComparer<RunState>.Default.Equals(_phase, other._phase) && EqualityComparer<string>.Default.Equals(_label, other._label) && EqualityComparer<long?>.Default.Equals(_loadingFromMs, other._loadingFromMs) && EqualityComparer<long?>.Default.Equals(_lineStartMs, other._lineStartMs) && EqualityComparer<long?>.Default.Equals(_lineEndMs, other._lineEndMs) && EqualityComparer<bool>.Default.Equals(_switchingOff, other._switchingOff));
 	}
 
-	// <summary>
-	// Synthesized record <c>with</c> expression support method
-	// </summary>
+	/// <summary>
+	/// Synthesized record <c>with</c> expression support method
+	/// </summary>
 	public ViewState Clone() {
 		// The copy shares the same string instances as the original.
 		return new ViewState(this);

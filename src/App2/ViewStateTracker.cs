@@ -4,13 +4,13 @@ using System.Linq;
 
 namespace App2 {
 
-// <summary>
-// Intent: decide what the buttons look like
-// Contract: no I/O, no clock of its own; the same inputs give the same answer.
-// A pressed button is `Loading` until its page arrives or the hold expires,
-// then it follows the page's line until its end; a page that is on shows the
-// off label; otherwise the button is fresh, carrying the label given.
-// </summary>
+/// <summary>
+/// Decide what the buttons look like.
+/// No I/O, no clock of its own; the same inputs give the same answer.
+/// A pressed button is `Loading` until its page arrives or the hold expires,
+/// then it follows the page's line until its end; a page that is on shows the
+/// off label; otherwise the button is fresh, carrying the label given.
+/// </summary>
 internal sealed class ViewStateTracker {
 	/// <summary>
 	/// A press is held at most 10 000 ms after its time, for example a press at 1000 stops loading
@@ -41,12 +41,12 @@ internal sealed class ViewStateTracker {
 		// Zero means no report since the reset, so the no-entry wait keeps holding.
 		_reportedMs = 0;
 	}
-	// <summary>
-	// Intent: hold the button until the page behind it arrives
-	// Contract: Press records the moment and whether the last report showed the
-	// page on; Release drops the hold; a report drops the shown flag of held
-	// pairs whose page it no longer shows on.
-	// </summary>
+	/// <summary>
+	/// Hold the button until the page behind it arrives.
+	/// Press records the moment and whether the last report showed the
+	/// page on; Release drops the hold; a report drops the shown flag of held
+	/// pairs whose page it no longer shows on.
+	/// </summary>
 	public void Press(string id, long atMs) {
 		TimeWindow page;
 		// Pressing again replaces the hold and restarts its timer.
@@ -72,15 +72,15 @@ internal sealed class ViewStateTracker {
 			}
 		}
 	}
-	// <summary>
-	// Intent: what one button looks like now
-	// Contract: while the report's page is on, `Loading` (switching off) for a
-	// shown press younger than LoadingMaxMs, else `On` with the off label;
-	// with no press, the fresh button; a press whose page started near it
-	// follows that page's line from its start; a press on another's page, or
-	// one not yet answered, holds `Loading` until LoadingMaxMs; after
-	// NoEntryWaitMs with a report since, the line runs from the press.
-	// </summary>
+	/// <summary>
+	/// What one button looks like now.
+	/// While the report's page is on, `Loading` (switching off) for a
+	/// shown press younger than LoadingMaxMs, else `On` with the off label;
+	/// with no press, the fresh button; a press whose page started near it
+	/// follows that page's line from its start; a press on another's page, or
+	/// one not yet answered, holds `Loading` until LoadingMaxMs; after
+	/// NoEntryWaitMs with a report since, the line runs from the press.
+	/// </summary>
 	public ViewState Resolve(EffectDefinition request, bool held) {
 		PressContext context = default;
 		context.Request = request;
@@ -142,10 +142,10 @@ internal sealed class ViewStateTracker {
 		// The cap equals MaxLineMs, so an infinite BusyMs gives 120 000 ms.
 		return new long?(from + (long)System.Math.Min(busy.Value, 120000));
 	}
-	// <summary>
-	// Intent: the whole strip
-	// Contract: one view per switch, in the given order.
-	// </summary>
+	/// <summary>
+	/// The whole strip.
+	/// One view per switch, in the given order.
+	/// </summary>
 	public ViewSnapshot ResolveAll(IReadOnlyList<EffectDefinition> requests, bool held) {
 		List<ViewState> list = new List<ViewState>();
 		using IEnumerator<EffectDefinition> enumerator = requests.GetEnumerator();
@@ -156,28 +156,21 @@ internal sealed class ViewStateTracker {
 		// Each Resolve reads its own clock, so the views can use slightly different times.
 		return new ViewSnapshot(new App.ReadOnlyList<ViewState>(list), _now.Invoke());
 	}
-	// <summary>
-	// Intent: whether a button is settled
-	// Contract: true while the button is off, running its line or on; false
-	// while it is loading or ready.
-	// </summary>
+	/// <summary>
+	/// Whether a button is settled.
+	/// True while the button is off, running its line or on; false
+	/// while it is loading or ready.
+	/// </summary>
 	public bool IsQuiet(EffectDefinition request) {
 		// With held false, Ready never arises here, so only Loading reads as not quiet.
 		RunState phase = Resolve(request, false).Phase;
-		bool flag;
-		if (phase == RunState.Off || phase == RunState.Busy || phase == RunState.On) {
-			flag = true;
-		}
-		else {
-			flag = false;
-		}
-		return flag;
+		return phase == RunState.Off || phase == RunState.Busy || phase == RunState.On;
 	}
-	// <summary>
-	// Intent: keep showing the press
-	// Contract: `Loading` from the press until LoadingMaxMs after it, then the
-	// fresh button.
-	// </summary>
+	/// <summary>
+	/// Keep showing the press.
+	/// `Loading` from the press until LoadingMaxMs after it, then the
+	/// fresh button.
+	/// </summary>
 	private static ViewState HoldLoading(ref PressContext m) {
 		// The limit counts from the caller's press time, while the view shows the tracker's own
 		// press time.

@@ -13,7 +13,7 @@ namespace SceneHost
 {
     internal sealed partial class SceneHost2 : ISessionHost
     {
-        private async Task<string> setCustom(SceneDefinition entry, PageConfig manifest, TaskCompletionSource<string> done)
+        private async Task<string> LoadCustomSceneAsync(SceneDefinition entry, PageConfig manifest, TaskCompletionSource<string> done)
         {
             var context = new CustomContext();
             context.Owner = this;
@@ -164,7 +164,7 @@ namespace SceneHost
             return null;
         }
 
-        private async Task<string> setLink(SceneDefinition entry, TaskCompletionSource<string> done)
+        private async Task<string> LoadLinkSceneAsync(SceneDefinition entry, TaskCompletionSource<string> done)
         {
             var context = new LinkContext();
             context.Owner = this;

@@ -81,8 +81,8 @@ namespace SceneHost
             _switchDone = done; _switchEntry = entry;
             Warm.Start(); _ = RecompileProgramsAsync();
             var isCustom = UrlPolicy.IsCustomUnlinked(entry); var manifest = Lib.GetManifest(entry, true); var swT0 = Stopwatch.GetTimestamp();
-            if (isCustom) { var dead = await setCustom(entry, manifest, done!); if (dead != null) { ConsoleLogger.WriteTimestamped(Resources.Strings.Us() + entry.Id + Resources.Strings.au() + dead); done.TrySetResult(dead == Resources.Strings.hB() ? dead : Resources.Strings.RS() + dead); return await done.Task; } }
-            else if (entry.Link != null) { var unsupported = await setLink(entry, done!); if (unsupported != null) { ConsoleLogger.WriteTimestamped(Resources.Strings.pP() + entry.Id + Resources.Strings.au() + unsupported); done.TrySetResult(unsupported == Resources.Strings.hB() ? unsupported : Resources.Strings.RS() + unsupported); return await done.Task; } }
+            if (isCustom) { var dead = await LoadCustomSceneAsync(entry, manifest, done!); if (dead != null) { ConsoleLogger.WriteTimestamped(Resources.Strings.Us() + entry.Id + Resources.Strings.au() + dead); done.TrySetResult(dead == Resources.Strings.hB() ? dead : Resources.Strings.RS() + dead); return await done.Task; } }
+            else if (entry.Link != null) { var unsupported = await LoadLinkSceneAsync(entry, done!); if (unsupported != null) { ConsoleLogger.WriteTimestamped(Resources.Strings.pP() + entry.Id + Resources.Strings.au() + unsupported); done.TrySetResult(unsupported == Resources.Strings.hB() ? unsupported : Resources.Strings.RS() + unsupported); return await done.Task; } }
             if (done.Task.IsCompleted) return await done.Task;
             _loading = entry; _loadedUrl = BuildSceneUrl(entry); _manifest = manifest; _switchStart = isCustom ? swT0 : Stopwatch.GetTimestamp(); _navDone = false;
             compositionController!.DefaultBackgroundColor = entry.Link != null || isCustom ? Color.Transparent : _pageBg;

@@ -198,7 +198,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
         var (startPage, openNow) = StartupArguments.ResolveStartupMode(_opt.OpenWindow, _set.SetupDone, _set.Size);
         Console.WriteLine(Strings.Wc() + (startPage is { } label ? SizePresets.LabelFor(label) + (openNow ? Strings.WD() : Strings.g()) : Strings.Wd()));
         if (startPage is not { } open) return;
-        _one.choose(open);
+        _one.Choose(open);
         if (openNow) _ = OpenAfterMainAsync();
         else MaybeShowPin(false);
     }
@@ -220,7 +220,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
         main.Revealed += OnMainRevealed;
     }
 
-    public void Close() => _one.refresh();
+    public void Close() => _one.Refresh();
 
     private static string Exe => Environment.ProcessPath;
     private bool AtLoginEligible => StartupRegistry.IsExecutablePath(Exe, _opt.TestStore);
@@ -578,7 +578,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
             : running ? _s.Format(Strings.Rz(), Strings.Dv(), _s.Translate(_cam.Current))
             : _s[Strings.RZ()];
         var state = IconRenderer.ResolveState(running, !_cam.Starting, _pres.Showing, running && !_cam.Resting ? _problem : null);
-        _tray.show(state, IsSystemDark(), tip);
+        _tray.Show(state, IsSystemDark(), tip);
     }
 
     public void OnTick()
@@ -621,7 +621,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
             _statesScene = _cam.Current.Id;
             _states.Reset();
         }
-        _one?.uncover();
+        _one?.Uncover();
         PushState();
     }
 
@@ -630,7 +630,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
         if ((lParam != 0 ? Marshal.PtrToStringUni(lParam) : null) != Strings.rb()) return;
         App2.PopupMenu.Flush(null, null);
         var dark = IsDarkTheme();
-        _tray?.recreate();
+        _tray?.Recreate();
         if (dark != _dark)
         {
             _dark = dark;
@@ -724,7 +724,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
                 PushState();
             }
             win.HandleCommand(m.Arg);
-            if (m.Arg == Strings.CQ() && win.Page == Strings.Cj()) _one.raise(PresentationSize.Full);
+            if (m.Arg == Strings.CQ() && win.Page == Strings.Cj()) _one.Raise(PresentationSize.Full);
         }
         else if (type == Strings.dH()) ExecuteCommand(m.Cmd, m.Arg, win.Page);
     }
@@ -777,11 +777,11 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
         else if (command == Strings.dw())
         {
             if (!SizePresets.TryParse(value, out var size)) return Strings.rH();
-            _one.choose(size);
+            _one.Choose(size);
         }
         else if (command == Strings.Ef())
         {
-            _one.settle();
+            _one.Settle();
         }
         else if (command == Strings.dY() || command == Strings.dx())
         {
@@ -805,7 +805,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
         }
         else if (command == Strings.Eb())
         {
-            _one.choose(PresentationSize.Full);
+            _one.Choose(PresentationSize.Full);
             return command;
         }
         else if (command == Strings.CK())
@@ -893,7 +893,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
             _set.SetupDone = true;
             _set.Save(_settingsFile);
             if (_wins.TryGetValue(Strings.CK(), out var setup)) setup.Hide();
-            _one.refresh();
+            _one.Refresh();
             MaybeShowPin(false);
             if (first) _cam.Initialize();
             return command;
@@ -1006,14 +1006,14 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
             {
                 _pres.Pick = true;
                 _pres.Error = null;
-                if (from == Strings.rr() && _one.Showing == default) _one.choose(PresentationSize.Medium);
+                if (from == Strings.rr() && _one.Showing == default) _one.Choose(PresentationSize.Medium);
             }
         }
         else if (command == Strings.lF())
         {
             _pres.Pick = value == Strings.Cl();
             _pres.Error = null;
-            if (_pres.Pick && from == Strings.rr() && _one.Showing == default) _one.choose(PresentationSize.Medium);
+            if (_pres.Pick && from == Strings.rr() && _one.Showing == default) _one.Choose(PresentationSize.Medium);
         }
         else if (command == Strings.lg())
         {
@@ -1219,7 +1219,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
         }
         if (msg == _taskbarCreated && _taskbarCreated != 0)
         {
-            _tray?.recreate();
+            _tray?.Recreate();
             UpdateTray();
             foreach (var w in _wins.Values) w.BringToFront();
             return 0;
@@ -1230,13 +1230,13 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
                 OnSettingChange(lParam);
                 break;
             case 0x2E0: // WM_DPICHANGED
-                _tray?.recreate();
+                _tray?.Recreate();
                 UpdateTray();
                 break;
             case 0x113: // WM_TIMER
                 if (wParam == 32002)
                 {
-                    _tray?.advance();
+                    _tray?.Advance();
                     return 0;
                 }
                 break;
@@ -1258,7 +1258,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
         _toggledAt = Stopwatch.GetTimestamp();
         var shown = _one.Shown;
         _focusOnShow = focus && !shown && _one.Showing != PresentationSize.Full;
-        _one.reshow();
+        _one.Reshow();
         ConsoleLogger.WriteTimestamped(Strings.rW() + (_one.Shown ? SizePresets.LabelFor(_one.Showing) : Strings.rw()));
     }
 
@@ -1330,7 +1330,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
             switch (picked)
             {
                 case MenuOpen:
-                    _one.refresh();
+                    _one.Refresh();
                     break;
                 case MenuQuit:
                     _cam.Resume();
@@ -1371,12 +1371,12 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
 
         if (verb == Strings.WI())
         {
-            _one.refresh();
+            _one.Refresh();
             return string.Concat(Strings.WO(), SizePresets.LabelFor(_one.Showing));
         }
         if (verb == Strings.CQ())
         {
-            _one.settle();
+            _one.Settle();
             return Strings.rI();
         }
         if (verb == Strings.CL())
@@ -1483,7 +1483,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
             if (page[0] != Strings.Cj() && page[0] != Strings.CK() && page[0] != Strings.Cq()) return Strings.wc();
             if (page[0] == Strings.Cj())
             {
-                _one.choose(PresentationSize.Full);
+                _one.Choose(PresentationSize.Full);
                 return Strings.wD();
             }
             await OpenPageAsync(page[0], page.Length > 1 ? page[1] : null);
@@ -1492,7 +1492,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
         if (verb == Strings.Wl())
         {
             foreach (var w in _wins.Values) w.Hide();
-            _one.raise(PresentationSize.Full);
+            _one.Raise(PresentationSize.Full);
             return Strings.rI();
         }
         return Strings.we();
@@ -1592,7 +1592,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
         }
 
         var before = await ReportMemoryAsync();
-        _one.settle();
+        _one.Settle();
         for (var round = 0; round < count; round++)
         {
             if (_float != null)
@@ -1606,11 +1606,11 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
                 main.Revealed += RecordSample;
             }
             at = Stopwatch.GetTimestamp();
-            _one.refresh();
+            _one.Refresh();
             for (var wait = 0; wait < 100 && at != 0; wait++)
                 await Task.Delay(10);
             await Task.Delay(250);
-            _one.settle();
+            _one.Settle();
             await Task.Delay(150);
         }
         if (_float != null) _float.Revealed -= RecordSample;

@@ -43,12 +43,12 @@ sealed class TrayIcon : IDisposable
     /// <summary>
     /// Shows a state, starting or stopping the animation timer when the state changes.
     /// </summary>
-    public void show(PresentationState state, bool dark, string tip)
+    public void Show(PresentationState state, bool dark, string tip)
     {
         _dark = dark;
 
         // The timer is only touched when the state changes; the same state again just repaints.
-        if (_frames.set(state))
+        if (_frames.Set(state))
         {
             var playing = _frames.Animating;
 
@@ -61,14 +61,14 @@ sealed class TrayIcon : IDisposable
             }
         }
 
-        repaint(tip);
+        Repaint(tip);
     }
 
     /// <summary>One step along a state that moves, nothing for one that holds.</summary>
-    public void advance()
+    public void Advance()
     {
-        if (_frames.advance())
-            repaint(_tip);
+        if (_frames.Advance())
+            Repaint(_tip);
         else if (_timer)
         {
             NativeMethods.KillTimer(_hwnd, TimerId);
@@ -77,7 +77,7 @@ sealed class TrayIcon : IDisposable
     }
 
     /// <summary>Makes the next show add the icon again.</summary>
-    public void recreate()
+    public void Recreate()
     {
         // Clearing _look forces a new icon handle, and clearing _added makes the next repaint send
         // NIM_ADD.
@@ -85,7 +85,7 @@ sealed class TrayIcon : IDisposable
         _look = "";
     }
 
-    private void repaint(string tip)
+    private void Repaint(string tip)
     {
         var dpi = NativeMethods.GetDpiForWindow(_hwnd);
         if (dpi == 0) dpi = 96;
@@ -100,7 +100,7 @@ sealed class TrayIcon : IDisposable
             var size = Math.Max(16, NativeMethods.GetSystemMetricsForDpi(49, dpi));
             var gone = _icon;
 
-            using (var bitmap = bitmapOf(pixels(size), size))
+            using (var bitmap = BitmapOf(Pixels(size), size))
                 _icon = bitmap.GetHicon();
 
             // The old handle is destroyed only after the new one exists, so _icon always holds a
@@ -111,7 +111,7 @@ sealed class TrayIcon : IDisposable
         _look = look;
         _tip = tip;
 
-        var data = d(Message_Modify);
+        var data = CreateIconData(Message_Modify);
         if (!_added)
         {
             // If NIM_ADD fails, _added stays false and the next repaint tries to add again.
@@ -128,7 +128,7 @@ sealed class TrayIcon : IDisposable
     /// <summary>
     /// Of one state and one frame at one size, the cache is cleared when the size or theme changes.
     /// </summary>
-    private uint[] pixels(int size)
+    private uint[] Pixels(int size)
     {
         // A change of size or theme drops every cached frame, since each was drawn for the old
         // pair.
@@ -148,7 +148,7 @@ sealed class TrayIcon : IDisposable
     /// <summary>
     /// Where the taskbar put the icon, or <c>null</c>.
     /// </summary>
-    public Rect? position()
+    public Rect? Position()
     {
         var info = new NativeMethods.NotifyIconIdentifier
         {
@@ -160,7 +160,7 @@ sealed class TrayIcon : IDisposable
         return NativeMethods.Shell_NotifyIconGetRect(ref info, out var rect) == 0 ? rect : null;
     }
 
-    private NativeMethods.NotifyIconData d(uint flags)
+    private NativeMethods.NotifyIconData CreateIconData(uint flags)
     {
         // szTip is cut to 127 characters, leaving room for the terminator in its 128-character
         // field.
@@ -184,7 +184,7 @@ sealed class TrayIcon : IDisposable
 
         if (_added)
         {
-            var data = d(0);
+            var data = CreateIconData(0);
             NativeMethods.Shell_NotifyIconW(NIM_DELETE, ref data);
             _added = false;
         }
@@ -194,7 +194,7 @@ sealed class TrayIcon : IDisposable
     }
 
     /// <summary>A 32bpp ARGB bitmap of the pixels, row by row.</summary>
-    internal static unsafe Bitmap bitmapOf(uint[] pixels, int size)
+    internal static unsafe Bitmap BitmapOf(uint[] pixels, int size)
     {
         var bitmap = new Bitmap(size, size, PixelFormat.Format32bppArgb);
         var data = bitmap.LockBits(new Rectangle(0, 0, size, size), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
@@ -229,7 +229,7 @@ sealed class Animation
     /// </summary>
     private bool _set;
 
-    public bool set(PresentationState next)
+    public bool Set(PresentationState next)
     {
         if (_set && next == State) return false;
 
@@ -239,7 +239,7 @@ sealed class Animation
         return true;
     }
 
-    public bool advance()
+    public bool Advance()
     {
         if (!Animating) return false;
 
