@@ -29,7 +29,7 @@ internal static class LinkRules
     /// Reads a page message: an object whose type is under the same key the program sends its own
     /// under; null when it isn't one.
     /// </summary>
-    public static ViewMessage? A(string json)
+    public static ViewMessage? ParseMessage(string json)
     {
         try
         {

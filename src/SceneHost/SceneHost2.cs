@@ -404,7 +404,7 @@ namespace SceneHost
             string startCommand = options.StartCommand;
             if (startCommand != null)
             {
-                AwaitLoadAsync(ExecuteCommandAsync2(startCommand));
+                AwaitLoadAsync(ExecuteCommandAsync(startCommand));
             }
         }
 

@@ -654,7 +654,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
 
     private void DispatchMessage(string page, string json)
     {
-        var m = LinkRules.A(json);
+        var m = LinkRules.ParseMessage(json);
         if (m == null)
         {
             Console.WriteLine(Strings.rC() + page + Strings.rd() + (json.Length > 120 ? json.Substring(0, 120) : json));

@@ -91,15 +91,15 @@ public class StartTests
     [Fact]
     public void PageMessagesAreRead()
     {
-        var m = LinkRules.A($$"""{"{{Strings.dD()}}":"{{Strings.dF()}}","scene":"forest","id":"mode","value":true,"seq":4,"rect":[1,2,3,4]}""")!;
+        var m = LinkRules.ParseMessage($$"""{"{{Strings.dD()}}":"{{Strings.dF()}}","scene":"forest","id":"mode","value":true,"seq":4,"rect":[1,2,3,4]}""")!;
         Assert.Equal(Strings.dF(), m.Type);
         Assert.Equal(("forest", "mode", Strings.dj()), (m.Scene, m.Id, m.Value));
         Assert.Equal(4, m.Seq);
         Assert.Equal((1d, 2d, 3d, 4d), m.Rect);
-        Assert.Null(LinkRules.A("""{"scene":"forest"}"""));
-        Assert.Null(LinkRules.A("[1]"));
-        Assert.Null(LinkRules.A("{"));
-        Assert.Null(LinkRules.A($$"""{"{{Strings.dD()}}":"x","rect":[1,2]}""")!.Rect);
+        Assert.Null(LinkRules.ParseMessage("""{"scene":"forest"}"""));
+        Assert.Null(LinkRules.ParseMessage("[1]"));
+        Assert.Null(LinkRules.ParseMessage("{"));
+        Assert.Null(LinkRules.ParseMessage($$"""{"{{Strings.dD()}}":"x","rect":[1,2]}""")!.Rect);
         Assert.Equal(("forest", "My forest"), HeaderParser.ParseHeader("forest: My forest"));
         Assert.Null(HeaderParser.ParseHeader(":name"));
     }

@@ -411,7 +411,7 @@ internal sealed partial class SceneHost2 : ISessionHost
         // commands, and only then the fixed command words.
         if (options.Licence != null && LicenseRouter.IsLicenseCommand(command))
         {
-            AwaitLoadAsync(ExecuteCommandAsync2(command));
+            AwaitLoadAsync(ExecuteCommandAsync(command));
             return;
         }
         if (LineClassifier.IsLineCommand(command))

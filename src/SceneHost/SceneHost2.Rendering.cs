@@ -274,8 +274,8 @@ internal sealed partial class SceneHost2 : ISessionHost
     {
         var description = new Texture2DDescription
         {
-            Width = 1280,
-            Height = 720,
+            Width = CanvasWidth,
+            Height = CanvasHeight,
             Format = Format.B8G8R8A8_UNorm,
             MipLevels = 1,
             ArraySize = 1,
@@ -306,7 +306,7 @@ internal sealed partial class SceneHost2 : ISessionHost
         GraphicsCaptureItem item = GraphicsCaptureItem.CreateFromVisual(_web);
         // The pool is free-threaded, so FrameArrived runs off the UI thread. Its two buffers and
         // 1280×720 size match the _latest texture.
-        _pool = Direct3D11CaptureFramePool.CreateFreeThreaded(device, DirectXPixelFormat.B8G8R8A8UIntNormalized, 2, new SizeInt32 { Width = 1280, Height = 720 });
+        _pool = Direct3D11CaptureFramePool.CreateFreeThreaded(device, DirectXPixelFormat.B8G8R8A8UIntNormalized, 2, new SizeInt32 { Width = CanvasWidth, Height = CanvasHeight });
         _pool.FrameArrived += OnFrameArrived;
         _session = _pool.CreateCaptureSession(item);
         // A failure to set border or cursor options is logged, and capture starts anyway.
@@ -328,10 +328,10 @@ internal sealed partial class SceneHost2 : ISessionHost
             if (frame == null) break;
             // A size mismatch is only reported. The Exchange makes the warning print once across
             // all callback threads, and the frame is still copied.
-            if (frame.ContentSize.Width != 1280 || frame.ContentSize.Height != 720)
+            if (frame.ContentSize.Width != CanvasWidth || frame.ContentSize.Height != CanvasHeight)
             {
                 if (Interlocked.Exchange(ref _sizeWarned, 1) == 0)
-                    Console.WriteLine($"{Strings.Qw()}{frame.ContentSize.Width}{Strings.Cr()}{frame.ContentSize.Height}{Strings.QX()}{1280}{Strings.Cr()}{720}");
+                    Console.WriteLine($"{Strings.Qw()}{frame.ContentSize.Width}{Strings.Cr()}{frame.ContentSize.Height}{Strings.QX()}{CanvasWidth}{Strings.Cr()}{CanvasHeight}");
             }
             using ID3D11Texture2D texture = FrameConverter.FromSurface(frame.Surface);
             // _lock is shared with the readback in Loop, so the GPU copy into _latest never

@@ -22,8 +22,6 @@ namespace SceneHost;
 
 internal sealed partial class SceneHost2 : ISessionHost
 {
-	const int W = 1280, H = 720;
-
 	/// <summary>
 	/// This is async void, so every exception must be caught here or it would take down the
 	/// process.
@@ -84,7 +82,7 @@ internal sealed partial class SceneHost2 : ISessionHost
 		_compositor = new Compositor(); _target = CreateDesktopWindowTarget(_compositor, windowHandle);
 		// _page sits above _content inside _web. The browser draws into _page, and the backdrop
 		// under it starts hidden.
-		Vector2 size = new(W, H); _root = _compositor.CreateContainerVisual(); _root.Size = size;
+		Vector2 size = new(CanvasWidth, CanvasHeight); _root = _compositor.CreateContainerVisual(); _root.Size = size;
 		_web = _compositor.CreateContainerVisual(); _web.Size = size; _root.Children.InsertAtTop(_web);
 		_content = _compositor.CreateContainerVisual(); _content.Size = size;
 		_backdrop = _compositor.CreateSpriteVisual(); _backdrop.Size = size;
@@ -119,9 +117,9 @@ internal sealed partial class SceneHost2 : ISessionHost
 		compositionController = await _env.CreateCoreWebView2CompositionControllerAsync((IntPtr)windowHandle);
 		compositionController.RootVisualTarget = _page;
 		_pageBg = compositionController.DefaultBackgroundColor;
-		// Scale and bounds are pinned so the page always renders at exactly W×H, whatever the
+		// Scale and bounds are pinned so the page always renders at exactly CanvasWidth×CanvasHeight, whatever the
 		// monitor DPI.
-		compositionController.ShouldDetectMonitorScaleChanges = false; compositionController.RasterizationScale = 1.0; compositionController.Bounds = new System.Drawing.Rectangle(0, 0, W, H);
+		compositionController.ShouldDetectMonitorScaleChanges = false; compositionController.RasterizationScale = 1.0; compositionController.Bounds = new System.Drawing.Rectangle(0, 0, CanvasWidth, CanvasHeight);
 		compositionController.IsVisible = true;
 		compositionController.CoreWebView2.NavigationStarting += OnNavigationStarting;
 		compositionController.CoreWebView2.NavigationCompleted += OnNavigationCompleted;

@@ -10,7 +10,7 @@ namespace SceneHost;
 
 internal sealed partial class SceneHost2 : ISessionHost
 {
-    private void OnNavigationStarting2(object sender, CoreWebView2NavigationStartingEventArgs args)
+    private void OnFrameNavigationStarting(object sender, CoreWebView2NavigationStartingEventArgs args)
     {
         if (TryBlockNavigation(args.Uri))
         {

@@ -15,19 +15,19 @@ internal sealed partial class SceneHost2 : ISessionHost
     {
         // Drops the previous registration first so at most one copy runs on each new document; a
         // failed removal is ignored and the id is still cleared.
-        if (this._othersScriptId is { } id) { try { wv.RemoveScriptToExecuteOnDocumentCreated(id); } catch { } this._othersScriptId = null; }
-        if (this.options.Caller && !this._devUrlScene)
+        if (_othersScriptId is { } id) { try { wv.RemoveScriptToExecuteOnDocumentCreated(id); } catch { } _othersScriptId = null; }
+        if (this.options.Caller && !_devUrlScene)
         {
-            this._othersScriptId = await wv.AddScriptToExecuteOnDocumentCreatedAsync(Strings.VV() + (on ? Strings.HX() : Strings.jW()) + Strings.VU());
+            _othersScriptId = await wv.AddScriptToExecuteOnDocumentCreatedAsync(Strings.VV() + (on ? Strings.HX() : Strings.jW()) + Strings.VU());
         }
     }
 
     private async Task LoadSceneAsync(CoreWebView2 wv, SceneDefinition e)
     {
         // Only the latest scene's settings reach documents created later.
-        if (this._placeScriptId is { } id) { try { wv.RemoveScriptToExecuteOnDocumentCreated(id); } catch { } this._placeScriptId = null; }
+        if (_placeScriptId is { } id) { try { wv.RemoveScriptToExecuteOnDocumentCreated(id); } catch { } _placeScriptId = null; }
         var folder = this.Lib.GetSceneFolder(e);
-        var manifest = this._manifest;
+        var manifest = _manifest;
         string? frontImageUrl = null;
         if (manifest.FrontImage is { } frontName && ContentResolver.Exists(Path.Combine(folder, frontName)))
         {
@@ -42,18 +42,18 @@ internal sealed partial class SceneHost2 : ISessionHost
             }
         }
         var caller = this.CanRunFrontLayer(e);
-        var mouth = e.NeedsMouth && this.options.Caller && !this._devUrlScene && !e.StillOnly;
-        var point = manifest.Point && this.options.Caller && !this._devUrlScene && !e.StillOnly;
+        var mouth = e.NeedsMouth && this.options.Caller && !_devUrlScene && !e.StillOnly;
+        var point = manifest.Point && this.options.Caller && !_devUrlScene && !e.StillOnly;
         // Cloned so setting Live does not change the manifest's own light.
         var light = manifest.Light is { } copy ? copy with { Live = manifest.FollowsPageLight } : null;
         // Page-light capability is requested only when the manifest has no light block of its own.
-        var capability = light == null && manifest.FollowsPageLight && this.options.Caller && !this._devUrlScene && !e.StillOnly;
+        var capability = light == null && manifest.FollowsPageLight && this.options.Caller && !_devUrlScene && !e.StillOnly;
         ConsoleLogger.WriteTimestamped($"{Strings.oj()}{e.Id}{Strings.Vv()}{(manifest.Place is { } place ? $"{place.Scale}{Strings.Cu()}{place.X}{Strings.Cu()}{place.Bottom}" : Strings.Gu())}{Strings.VW()}{(frontImageUrl == null ? Strings.FS() : frontImageUrl.StartsWith(Strings.Fq()) ? Strings.Vw() : frontImageUrl)}{Strings.VX()}{(light != null ? (light.Live ? Strings.DT() : Strings.Dv()) : capability ? Strings.uW() : Strings.FS())}{Strings.Vx()}{(caller ? Strings.Vy() : Strings.VY())}{Strings.VZ()}{(mouth ? Strings.Cl() : Strings.DU())}");
         var placeJson = new Dictionary<string, object?> { [Strings.Vz()] = manifest.Place is { } p ? new PlaceTuple<double, double, double>(p.Scale, p.X, p.Bottom) : null, [Strings.cg()] = light?.ToDictionary(), [Strings.vA()] = frontImageUrl };
         // Lift is sent only together with a resolved front image.
         if (frontImageUrl != null && manifest.EffectiveLift is { } liftEff) placeJson[Strings.JG()] = new LiftTuple<double, double>(liftEff.HeadTop, liftEff.MaxScale);
         // Stands apply only to scenes without a Link.
-        if (manifest.Stands is { } stands && this.options.Caller && !this._devUrlScene && !e.StillOnly && e.Link == null)
+        if (manifest.Stands is { } stands && this.options.Caller && !_devUrlScene && !e.StillOnly && e.Link == null)
         {
             var treeUrl = this.ResolveLocalFile(wv, e, folder, stands.Tree.FrontImage, Strings.va(), manifest.FrontImage == null || frontImageUrl == null);
             var hedgeUrl = this.ResolveLocalFile(wv, e, folder, stands.Hedge.FrontImage, Strings.vB(), false);
@@ -69,37 +69,37 @@ internal sealed partial class SceneHost2 : ISessionHost
         // Exact, case-sensitive match on the event name.
         if (manifest.EventList.Any(ev => ev.Effect == "Oneshot") && !e.StillOnly) placeJson[Strings.cv()] = true;
         // Applies to documents created after this call, not to the page already loaded.
-        this._placeScriptId = await wv.AddScriptToExecuteOnDocumentCreatedAsync(Strings.vh() + JsonSerializer.Serialize(placeJson) + Strings.vI());
+        _placeScriptId = await wv.AddScriptToExecuteOnDocumentCreatedAsync(Strings.vh() + JsonSerializer.Serialize(placeJson) + Strings.vI());
     }
 
     private async Task<string?> ReadControllerScriptAsync()
     {
         // Null until navigation finishes; script, JSON and COM failures also give null.
-        if (this.compositionController == null || !this._live || !this._navDone) return null;
+        if (this.compositionController == null || !_live || !_navDone) return null;
         try { return JsonSerializer.Deserialize<string>(await this.compositionController.CoreWebView2.ExecuteScriptAsync(Strings.vi()), (JsonSerializerOptions?)null); }
         catch (Exception ex) when (ex is JsonException or InvalidOperationException or System.Runtime.InteropServices.COMException) { return null; }
     }
 
     private async Task<string?> PresentCaptureAsync(CaptureRequest show)
     {
-        if (this.compositionController == null || this._compositor == null || this._content == null || this._devUrlScene) return Strings.lH();
-        var prev = this._show;
+        if (this.compositionController == null || _compositor == null || _content == null || _devUrlScene) return Strings.lH();
+        var prev = _show;
         // These layers are hidden before the capture is checked, so a request with no capture
         // still leaves them hidden.
-        this._link?.SetSuspended(true);
-        this._custom?.SetVisible(false);
-        this._customFront?.SetVisible(false);
+        _link?.SetSuspended(true);
+        _custom?.SetVisible(false);
+        _customFront?.SetVisible(false);
         if (show.Capture == null) return Strings.lH();
         // An existing session is reused while the capture target is unchanged; prev is read before
         // _show is replaced below.
-        if (this._screen == null || prev?.Capture != show.Capture)
+        if (_screen == null || prev?.Capture != show.Capture)
         {
             this.RemoveScreen();
             try
             {
-                this._screen = new WindowCaptureSession(this._compositor, this._dev, this._ctx, this._lock, this._winrtDevice, show.Capture, 1280, 720,
+                _screen = new WindowCaptureSession(_compositor, _dev, _ctx, _lock, _winrtDevice, show.Capture, CanvasWidth, CanvasHeight,
                     this.RunOnHost, this.RaisePresentEnded);
-                this._content.Children.InsertAtTop(this._screen.Visual);
+                _content.Children.InsertAtTop(_screen.Visual);
             }
             catch (Exception ex)
             {
@@ -108,45 +108,45 @@ internal sealed partial class SceneHost2 : ISessionHost
                 return Strings.lH();
             }
         }
-        this._backdrop!.IsVisible = true;
-        this._show = show;
+        _backdrop!.IsVisible = true;
+        _show = show;
         var cfgText = JsonSerializer.Serialize(new CornerSize<string, string>(show.Corner, show.Size));
         var wv = this.compositionController.CoreWebView2;
-        if (this._presentScriptId != null) { try { wv.RemoveScriptToExecuteOnDocumentCreated(this._presentScriptId); } catch { } }
-        this._presentScriptId = await wv.AddScriptToExecuteOnDocumentCreatedAsync(Strings.vj() + cfgText + Strings.vI());
+        if (_presentScriptId != null) { try { wv.RemoveScriptToExecuteOnDocumentCreated(_presentScriptId); } catch { } }
+        _presentScriptId = await wv.AddScriptToExecuteOnDocumentCreatedAsync(Strings.vj() + cfgText + Strings.vI());
         // Already on the present page: the config is pushed to it without awaiting, and the
         // registered script covers later reloads.
-        if (this._onPresentPage)
+        if (_onPresentPage)
         {
             _ = wv.ExecuteScriptAsync(Strings.vK() + cfgText + Strings.bB());
             return null;
         }
-        var sd = this._switchDone;
+        var sd = _switchDone;
         // Completes a pending switch so whatever awaits it does not wait forever; TrySetResult
         // tolerates a completion that happens at the same time.
         if (sd is { Task.IsCompleted: false })
         {
-            if (this._switchEntry != null) this.Lib.SelectScene(this._switchEntry.Id);
+            if (_switchEntry != null) this.Lib.SelectScene(_switchEntry.Id);
             sd.TrySetResult(Strings.hB());
         }
         // Removed so the scene settings are not injected into the present page.
-        if (this._placeScriptId is { } id) { try { wv.RemoveScriptToExecuteOnDocumentCreated(id); } catch { } this._placeScriptId = null; }
-        this._onPresentPage = true;
+        if (_placeScriptId is { } id) { try { wv.RemoveScriptToExecuteOnDocumentCreated(id); } catch { } _placeScriptId = null; }
+        _onPresentPage = true;
         this.compositionController.DefaultBackgroundColor = System.Drawing.Color.Transparent;
-        this._events = new();
+        _events = new();
         ConsoleLogger.WriteTimestamped(Strings.vk());
         // When not live, the navigation is deferred through _pendingUrl.
-        if (this._live)
+        if (_live)
         {
-            this._switchStart = System.Diagnostics.Stopwatch.GetTimestamp();
+            _switchStart = System.Diagnostics.Stopwatch.GetTimestamp();
             // Cleared so the status reads return null or false until the new page finishes
             // loading.
-            this._navDone = false;
+            _navDone = false;
             this.NavigateTo(Strings.Qf());
         }
         else
         {
-            this._pendingUrl = Strings.Qf();
+            _pendingUrl = Strings.Qf();
         }
         return null;
     }
@@ -154,13 +154,13 @@ internal sealed partial class SceneHost2 : ISessionHost
     private async Task<bool> IsScriptFlagSetAsync()
     {
         // Compares the raw script result text, which comes back JSON-encoded.
-        try { return this.compositionController != null && this._live && this._navDone && await this.compositionController.CoreWebView2.ExecuteScriptAsync(Strings.vL()) == Strings.HX(); }
+        try { return this.compositionController != null && _live && _navDone && await this.compositionController.CoreWebView2.ExecuteScriptAsync(Strings.vL()) == Strings.HX(); }
         catch (Exception ex) when (ex is InvalidOperationException or System.Runtime.InteropServices.COMException) { return false; }
     }
 
     private async Task<string> CallProtocolWithTimeoutAsync()
     {
-        var enabled = this.options.Caller && !this._devUrlScene;
+        var enabled = this.options.Caller && !_devUrlScene;
         var expression = Strings.vl() + (enabled ? Strings.HX() : Strings.jW()) + Strings.vM();
         try
         {

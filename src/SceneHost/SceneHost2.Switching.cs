@@ -401,7 +401,7 @@ internal sealed partial class SceneHost2 : ISessionHost
 			using var src = new Bitmap(p);
 			// Only a 1280x720 image is used. Any other size, a missing file or a load error gives
 			// null.
-			if (src.Width != 1280 || src.Height != 720)
+			if (src.Width != CanvasWidth || src.Height != CanvasHeight)
 				return null;
 			// Locked as 32bpp ARGB whatever the file's format, and always unlocked in finally.
 			var d = src.LockBits(new Rectangle(0, 0, src.Width, src.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);

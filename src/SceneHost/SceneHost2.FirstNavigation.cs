@@ -159,7 +159,7 @@ internal sealed partial class SceneHost2 : ISessionHost
   wv.AddWebResourceRequestedFilter(Strings.FQ(), CoreWebView2WebResourceContext.All, CoreWebView2WebResourceRequestSourceKinds.All);
   wv.WebResourceRequested += OnWebResourceRequested;
   wv.NavigationStarting += OnNavigationBlocked;
-  wv.FrameNavigationStarting += OnNavigationStarting2;
+  wv.FrameNavigationStarting += OnFrameNavigationStarting;
   wv.NewWindowRequested += OnNewWindowRequested;
   return url;
  }

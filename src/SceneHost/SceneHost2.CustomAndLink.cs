@@ -55,7 +55,7 @@ namespace SceneHost
                 DelegateCache.ForwardSceneMessageAlt);
             try
             {
-                context.site = await WebPage.CreateAsync(windowHandle, _compositor, 1280, 720, settings, _pageBg, pageUrl);
+                context.site = await WebPage.CreateAsync(windowHandle, _compositor, CanvasWidth, CanvasHeight, settings, _pageBg, pageUrl);
             }
             catch (Exception ex)
             {
@@ -78,7 +78,7 @@ namespace SceneHost
                 try
                 {
                     context.fsite = await WebPage.CreateWithDefaultColorAsync(
-                        windowHandle, _compositor, 1280, 720, settings,
+                        windowHandle, _compositor, CanvasWidth, CanvasHeight, settings,
                         UrlPolicy.BuildUrl(entry, CacheBuster.BuildQuery(infRaw, Resources.Strings.UW(), epochMs)));
                 }
                 catch (Exception ex)
@@ -187,7 +187,7 @@ namespace SceneHost
             }
             try
             {
-                context.site = await SceneView.CreateAsync(windowHandle, _compositor, 1280, 720, uri);
+                context.site = await SceneView.CreateAsync(windowHandle, _compositor, CanvasWidth, CanvasHeight, uri);
             }
             catch (Exception ex)
             {

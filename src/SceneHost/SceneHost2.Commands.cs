@@ -71,7 +71,7 @@ internal sealed partial class SceneHost2 : ISessionHost
         ReloadPage();
     }
 
-    private async Task<string> ExecuteCommandAsync2(string line)
+    private async Task<string> ExecuteCommandAsync(string line)
     {
         LineContext context = new();
         context.Result = await LicenseRouter.RouteCommandAsync(line, options.Licence, null);
@@ -80,7 +80,7 @@ internal sealed partial class SceneHost2 : ISessionHost
             context.Host = uiHost;
             if (context.Host != null)
             {
-                await RunOnUi(new Func<Task<string>>(context.LoadTextAsync));
+                await RunOnUi(context.LoadTextAsync);
                 return context.Result;
             }
         }
@@ -92,7 +92,7 @@ internal sealed partial class SceneHost2 : ISessionHost
             opener.open = uiHost;
             if (opener.open != null)
             {
-                await RunOnUi(new Func<Task<string>>(opener.RunClosure));
+                await RunOnUi(opener.RunClosure);
             }
         }
 
@@ -112,17 +112,17 @@ internal sealed partial class SceneHost2 : ISessionHost
         }
         if (WindowSignals.IsWindowShown(line))
         {
-            string shown = uiHost == null ? Strings.Uu() : await RunOnUi(new Func<Task<string>>(ActivateUiAsync));
+            string shown = uiHost == null ? Strings.Uu() : await RunOnUi(ActivateUiAsync);
             return shown;
         }
-        string result = await ExecuteCommandAsync2(line);
+        string result = await ExecuteCommandAsync(line);
 
         return result;
     }
 
     private async Task<string> RunSceneLineAsync(string line)
     {
-        string reply = await LineClassifier.RunAsync(line, Lib, new Func<string, Task<string>>(LoadSceneTextAsync), new Func<string>(GetOnAirSceneId));
+        string reply = await LineClassifier.RunAsync(line, Lib, LoadSceneTextAsync, GetOnAirSceneId);
 
         return reply;
     }
