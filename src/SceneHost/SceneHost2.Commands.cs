@@ -46,7 +46,7 @@ internal sealed partial class SceneHost2 : ISessionHost
             await wv.ExecuteScriptAsync(Strings.ut() + JsonSerializer.Serialize(light?.ToDictionary()) + Strings.Gl() + (liveLighting ? Strings.HX() : Strings.jW()) + Strings.bB());
         }
         catch (Exception ex) when (ex is COMException || ex is InvalidOperationException) { }
-        ConsoleLogger.WriteTimestamped($"{Strings.uU()}{(_manifest.Source == default ? Strings.FS() : Strings.uu())}{Strings.uV()}{(_events.Count == 0 ? Strings.FS() : string.Join(Strings.Gl(), _events.Select(DelegateCache.Instance.SelectSceneIdFromEvent)))}{Strings.uv()}{(light == null ? (liveLighting ? Strings.uW() : Strings.FS()) : (light.Live ? Strings.DT() : Strings.Dv()))}");
+        ConsoleLogger.WriteTimestamped($"{Strings.uU()}{(_manifest.Source == default ? Strings.FS() : Strings.uu())}{Strings.uV()}{(_events.Count == 0 ? Strings.FS() : string.Join(Strings.Gl(), _events.Select(DelegateCache.Instance.EventId)))}{Strings.uv()}{(light == null ? (liveLighting ? Strings.uW() : Strings.FS()) : (light.Live ? Strings.DT() : Strings.Dv()))}");
         uiHost?.ResetStates();
         return compositionController.CoreWebView2.DocumentTitle;
     }
@@ -73,26 +73,26 @@ internal sealed partial class SceneHost2 : ISessionHost
 
     private async Task<string> ExecuteCommandAsync(string line)
     {
-        LineContext context = new();
+        LicenceSheetOpener context = new();
         context.Result = await LicenseRouter.RouteCommandAsync(line, options.Licence, null);
         if (context.Result == Strings.nZ())
         {
             context.Host = uiHost;
             if (context.Host != null)
             {
-                await RunOnUi(context.LoadTextAsync);
+                await RunOnUi(context.OpenAsync);
                 return context.Result;
             }
         }
 
-        OpenLineContext opener = new();
-        opener.Loader = context;
-        if (opener.Loader.Result == Strings.nU())
+        LicenceSheetCloser opener = new();
+        opener.Opener = context;
+        if (opener.Opener.Result == Strings.nU())
         {
-            opener.open = uiHost;
-            if (opener.open != null)
+            opener.Host = uiHost;
+            if (opener.Host != null)
             {
-                await RunOnUi(opener.RunClosure);
+                await RunOnUi(opener.CloseAsync);
             }
         }
 

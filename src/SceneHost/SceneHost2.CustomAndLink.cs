@@ -45,14 +45,14 @@ namespace SceneHost
                 return Resources.Strings.UV();
             }
             // Created once and kept, so every page bridge gets the same delegate instances.
-            DelegateCache.ForwardSceneMessage ??= DelegateCache.Instance.ForwardSceneData;
-            DelegateCache.ForwardSceneMessageAlt ??= DelegateCache.Instance.ForwardSceneDataAlt;
+            DelegateCache.CustomConsoleLog ??= DelegateCache.Instance.LogCustomConsoleMessage;
+            DelegateCache.CustomExceptionLog ??= DelegateCache.Instance.LogCustomException;
             var settings = new BridgeOptions(
                 UrlPolicy.ResolveHost(entry),
                 folder,
                 context.GetLibFetcher,
-                DelegateCache.ForwardSceneMessage,
-                DelegateCache.ForwardSceneMessageAlt);
+                DelegateCache.CustomConsoleLog,
+                DelegateCache.CustomExceptionLog);
             try
             {
                 context.site = await WebPage.CreateAsync(windowHandle, _compositor, CanvasWidth, CanvasHeight, settings, _pageBg, pageUrl);
@@ -71,7 +71,7 @@ namespace SceneHost
                 context.RemoveSiteVisual();
                 return Resources.Strings.hB();
             }
-            context.site.Failed += context.RebindSite;
+            context.site.Failed += context.QueueDrop;
             context.fsite = null;
             if (dual)
             {
@@ -88,7 +88,7 @@ namespace SceneHost
                     context.RemoveSiteVisual();
                     return Resources.Strings.Uw() + ex.Message;
                 }
-                context.fsite.Failed += context.ReattachSite;
+                context.fsite.Failed += context.QueueDropFront;
             }
             if (context.fsite != null)
             {
@@ -226,7 +226,7 @@ namespace SceneHost
                 old.Dispose();
             }
             // Failure handling is hooked up only after the view became current.
-            context.site.Failed += context.RebindSite;
+            context.site.Failed += context.QueueDrop;
             uiHost?.OnSceneChanged();
             context.site.StartBridge(
                 context.ExecuteScript,

@@ -49,9 +49,9 @@ internal sealed partial class SceneHost2 : ISessionHost
    if (Lib.Catalog is { } cf) Directory.CreateDirectory(cf.Root);
    wv.SetVirtualHostNameToFolderMapping(Strings.VA(), Path.Combine(AppContext.BaseDirectory, Strings.DV()), CoreWebView2HostResourceAccessKind.DenyCors);
    wv.SetVirtualHostNameToFolderMapping(Strings.Va(), Path.Combine(AppContext.BaseDirectory, Strings.VB()), CoreWebView2HostResourceAccessKind.DenyCors);
-   Lib.CustomRemoved += PostScriptMessage;
+   Lib.CustomRemoved += OnCustomRemoved;
    foreach (var pending in Lib.PendingClears)
-    QueueUiAction(new PendingCallClosure { Owner = this, pending = pending }.RunPending);
+    QueueUiAction(new PendingHostClosure { Owner = this, pending = pending }.Activate);
    Lib.InUse = GetLoadingScene;
    Lib.Changed += RequestReconcile;
    // A library scene is used only when there is no query; any query forces the folder path below.
@@ -81,11 +81,11 @@ internal sealed partial class SceneHost2 : ISessionHost
   var caller = options.Caller && !_devUrlScene;
   Console.WriteLine($"{Strings.Vc()}{url}{Strings.VD()}{origin}{Strings.Vd()}{(caller ? Strings.Cl() : _devUrlScene ? Strings.Ve() : Strings.VE())}");
   wv.PermissionRequested += OnPermissionRequested;
-  wv.GetDevToolsProtocolEventReceiver(Strings.TS()).DevToolsProtocolEventReceived += DelegateCache.Instance.ForwardDevToolsEvent;
-  wv.GetDevToolsProtocolEventReceiver(Strings.Ts()).DevToolsProtocolEventReceived += DelegateCache.Instance.ForwardDevToolsEventAlt;
+  wv.GetDevToolsProtocolEventReceiver(Strings.TS()).DevToolsProtocolEventReceived += DelegateCache.Instance.LogConsoleEvent;
+  wv.GetDevToolsProtocolEventReceiver(Strings.Ts()).DevToolsProtocolEventReceived += DelegateCache.Instance.LogExceptionEvent;
   wv.GetDevToolsProtocolEventReceiver(Strings.VF()).DevToolsProtocolEventReceived += OnDevToolsEvent;
-  wv.GetDevToolsProtocolEventReceiver(Strings.Vf()).DevToolsProtocolEventReceived += DelegateCache.Instance.LogDevToolsPayload;
-  wv.GetDevToolsProtocolEventReceiver(Strings.VG()).DevToolsProtocolEventReceived += DelegateCache.Instance.LogDevToolsPayloadAlt;
+  wv.GetDevToolsProtocolEventReceiver(Strings.Vf()).DevToolsProtocolEventReceived += DelegateCache.Instance.LogFrameConsoleEvent;
+  wv.GetDevToolsProtocolEventReceiver(Strings.VG()).DevToolsProtocolEventReceived += DelegateCache.Instance.LogFrameExceptionEvent;
   if (ConsoleAttach.OutputGoesSomewhere)
   { await wv.CallDevToolsProtocolMethodAsync(Strings.TT(), Strings.GT()); await wv.CallDevToolsProtocolMethodAsync(Strings.Vg(), Strings.VH()); }
   await wv.AddScriptToExecuteOnDocumentCreatedAsync(Strings.sr());

@@ -545,14 +545,14 @@ internal sealed partial class SceneHost2 : ISessionHost
             LogWriter.Write(Strings.LoadFailedLog() + error.GetType().Name + Strings.Separator() + error.Message);
             _boxKey = StartupFailures.GetStartFailureKey(error);
             _boxDetail = StartupFailures.GetStartFailureMessage(error);
-            QueueUiAction(DelegateCache.Instance.StartMediaThreadAction);
+            QueueUiAction(DelegateCache.Instance.ExitAfterFailedStart);
         }
     }
 
-    private void PostToUi(object result)
+    private void OnEventsPollTick(object result)
     {
-        var closure = new ScriptResultClosure { Owner = this, Result = result };
-        QueueUiAction(closure.ComputeResult);
+        var closure = new EventsPollClosure { Owner = this, Result = result };
+        QueueUiAction(closure.Poll);
     }
 
     // ---------- WebView2 handlers ----------
@@ -579,7 +579,7 @@ internal sealed partial class SceneHost2 : ISessionHost
 
     private void OnLayoutChanged(object? sender)
     {
-        QueueUiAction(DelegateCache.Instance.StopMediaThreadAction);
+        QueueUiAction(DelegateCache.Instance.ExitAfterTimedRun);
     }
 
     private IReadOnlyList<CacheEntry> GetSceneColors()
@@ -594,8 +594,8 @@ internal sealed partial class SceneHost2 : ISessionHost
 
     private void ApplyLicenceState(LicenseState state)
     {
-        var closure = new SiteAttachClosure { Owner = this, Site = state };
-        QueueUiAction(closure.AttachSiteClosure);
+        var closure = new LicenceAppliedClosure { Owner = this, Site = state };
+        QueueUiAction(closure.Apply);
     }
 
     private void RequestUiRefresh()
@@ -613,10 +613,10 @@ internal sealed partial class SceneHost2 : ISessionHost
         return DispatchLineAsync(url);
     }
 
-    private void OnWebMessage(object message)
+    private void OnVeilPollTick(object message)
     {
-        var closure = new SceneAsyncClosure { Owner = this, Result = message };
-        QueueUiAction(closure.ComputeSceneResult);
+        var closure = new VeilPollClosure { Owner = this, Result = message };
+        QueueUiAction(closure.Poll);
     }
 
     internal static bool HasTrueProperty(JsonElement element, string name)
@@ -630,10 +630,10 @@ internal sealed partial class SceneHost2 : ISessionHost
         return Task.FromResult(Strings.UiActivated());
     }
 
-    private void PostScriptMessage(string url)
+    private void OnCustomRemoved(string url)
     {
-        var closure = new DeferredLoadClosure { Owner = this, Url = url };
-        QueueUiAction(closure.RunDeferredLoad);
+        var closure = new CustomRemovedClosure { Owner = this, Url = url };
+        QueueUiAction(closure.Activate);
     }
 
     private string? GetLoadingScene()

@@ -12,7 +12,7 @@ using Windows.UI.Composition.Desktop;
 
 namespace SceneHost;
 
-// Members the host is called by under other names, joined to the bodies that do the work.
+// The session-host members, the closures queued on the interface thread and the helpers they share.
 internal sealed partial class SceneHost2
 {
     Task<string> ISessionHost.GetOnAirTitleAsync() => CallProtocolWithTimeoutAsync();
@@ -124,7 +124,7 @@ internal sealed partial class SceneHost2
     private sealed class DelegateCache
     {
         public static readonly DelegateCache Instance = new();
-        public static Action<string>? ForwardSceneMessage, ForwardSceneMessageAlt;
+        public static Action<string>? CustomConsoleLog, CustomExceptionLog;
         public static Action<Task<string>>? ObserveTaskFault;
 
         /// <summary>True unless the scene's address is one the machine policy blocks.</summary>
@@ -153,86 +153,86 @@ internal sealed partial class SceneHost2
         public bool IsSlash(char c) => c == '/';
 
         /// <summary>After a failed start the loop ends, so the start-failure dialog can show.</summary>
-        public void StartMediaThreadAction() => ExitApp();
+        public void ExitAfterFailedStart() => ExitApp();
 
         /// <summary>A timed run is over.</summary>
-        public void StopMediaThreadAction() => ExitApp();
+        public void ExitAfterTimedRun() => ExitApp();
 
         public void IgnoreTask(Task<string> task) => _ = task.Exception;
 
-        public void ForwardSceneData(string json) => LogConsoleMessage(json, "custom");
+        public void LogCustomConsoleMessage(string json) => LogConsoleMessage(json, "custom");
 
-        public void ForwardSceneDataAlt(string json) => LogException(json, "custom");
+        public void LogCustomException(string json) => LogException(json, "custom");
 
         public void LogUrl(string line) => ConsoleLogger.WriteTimestamped(line);
 
-        public string SelectSceneIdFromEvent(EffectDefinition e) => e.Id;
+        public string EventId(EffectDefinition e) => e.Id;
 
         public void CancelDownload(object? sender, CoreWebView2DownloadStartingEventArgs e) => e.Cancel = true;
 
-        public void ForwardDevToolsEvent(object? sender, CoreWebView2DevToolsProtocolEventReceivedEventArgs e) => LogConsoleMessage(e.ParameterObjectAsJson);
+        public void LogConsoleEvent(object? sender, CoreWebView2DevToolsProtocolEventReceivedEventArgs e) => LogConsoleMessage(e.ParameterObjectAsJson);
 
-        public void ForwardDevToolsEventAlt(object? sender, CoreWebView2DevToolsProtocolEventReceivedEventArgs e) => LogException(e.ParameterObjectAsJson);
+        public void LogExceptionEvent(object? sender, CoreWebView2DevToolsProtocolEventReceivedEventArgs e) => LogException(e.ParameterObjectAsJson);
 
-        public void LogDevToolsPayload(object? sender, CoreWebView2DevToolsProtocolEventReceivedEventArgs e) => LogConsoleMessage(e.ParameterObjectAsJson, "frame");
+        public void LogFrameConsoleEvent(object? sender, CoreWebView2DevToolsProtocolEventReceivedEventArgs e) => LogConsoleMessage(e.ParameterObjectAsJson, "frame");
 
-        public void LogDevToolsPayloadAlt(object? sender, CoreWebView2DevToolsProtocolEventReceivedEventArgs e) => LogException(e.ParameterObjectAsJson, "frame");
+        public void LogFrameExceptionEvent(object? sender, CoreWebView2DevToolsProtocolEventReceivedEventArgs e) => LogException(e.ParameterObjectAsJson, "frame");
     }
 
     /// <summary>A render or publish loop died: the program starts again.</summary>
-    private sealed class ReasonClosure
+    private sealed class RestartClosure
     {
         public SceneHost2 Owner = null!;
         public string reason = "";
-        public void RunReason() => Owner.RestartApp(reason);
+        public void Restart() => Owner.RestartApp(reason);
     }
 
     /// <summary>The events poll timer's tick, run on the interface thread.</summary>
-    private sealed class ScriptResultClosure
+    private sealed class EventsPollClosure
     {
         public SceneHost2 Owner = null!;
         public object? Result;
-        public void ComputeResult() => _ = Owner.PollEventsAsync();
+        public void Poll() => _ = Owner.PollEventsAsync();
     }
 
     /// <summary>The veil poll timer's tick, run on the interface thread.</summary>
-    private sealed class SceneAsyncClosure
+    private sealed class VeilPollClosure
     {
         public SceneHost2 Owner = null!;
         public object? Result;
-        public void ComputeSceneResult() => _ = Owner.CheckVeilAsync();
+        public void Poll() => _ = Owner.CheckVeilAsync();
     }
 
     /// <summary>A licence state applied, handled on the interface thread.</summary>
-    private sealed class SiteAttachClosure
+    private sealed class LicenceAppliedClosure
     {
         public SceneHost2 Owner = null!;
         public LicenseState Site;
-        public void AttachSiteClosure() => Owner.OnLicenceApplied(Site);
+        public void Apply() => Owner.OnLicenceApplied(Site);
     }
 
     /// <summary>A removed custom scene's host, whose site data is cleared.</summary>
-    private sealed class DeferredLoadClosure
+    private sealed class CustomRemovedClosure
     {
         public SceneHost2 Owner = null!;
         public string Url = "";
-        public void RunDeferredLoad() => _ = Owner.ActivateHostAsync(Url);
+        public void Activate() => _ = Owner.ActivateHostAsync(Url);
     }
 
     /// <summary>A host still waiting for its site data to be cleared at start.</summary>
-    private sealed class PendingCallClosure
+    private sealed class PendingHostClosure
     {
         public SceneHost2 Owner = null!;
         public string pending = "";
-        public void RunPending() => _ = Owner.ActivateHostAsync(pending);
+        public void Activate() => _ = Owner.ActivateHostAsync(pending);
     }
 
     /// <summary>The reply of a command run from the start line or the control file, logged on the interface thread.</summary>
-    private sealed class ResultApplyClosure
+    private sealed class ReplyLogClosure
     {
         public SceneHost2 Owner = null!;
         public string Result = "";
-        public void ApplyResult() => ConsoleLogger.WriteTimestamped(Strings.uL() + Result);
+        public void Log() => ConsoleLogger.WriteTimestamped(Strings.uL() + Result);
     }
 
     /// <summary>Work run on the interface thread, its result handed back.</summary>
@@ -249,7 +249,7 @@ internal sealed partial class SceneHost2
     }
 
     /// <summary>The programs the scene on screen compiled, stored in the program cache.</summary>
-    private sealed class NavigationState
+    private sealed class CompiledPrograms
     {
         public SceneHost2 Owner = null!;
         public (string Key, long Version) scene;
@@ -258,7 +258,7 @@ internal sealed partial class SceneHost2
         public int recompiled;
 
         /// <summary>Stores the programs not cached yet; those already cached were compiled again.</summary>
-        public int WarmScene()
+        public int Store()
         {
             int added = Owner.Warm.Cache.AddEntries(scene.Key, scene.Version, programs, now);
             recompiled = programs.Count - added;
@@ -278,7 +278,7 @@ internal sealed partial class SceneHost2
             site.Dispose();
         }
 
-        public void RebindSite() => Owner.QueueUiAction(() => Owner.DropLink(site));
+        public void QueueDrop() => Owner.QueueUiAction(() => Owner.DropLink(site));
 
         public Task ExecuteScript(string js) => Owner.compositionController?.CoreWebView2.ExecuteScriptAsync(js) ?? Task.CompletedTask;
 
@@ -306,9 +306,9 @@ internal sealed partial class SceneHost2
             site.Dispose();
         }
 
-        public void RebindSite() => Owner.QueueUiAction(() => Owner.DropCustom(site));
+        public void QueueDrop() => Owner.QueueUiAction(() => Owner.DropCustom(site));
 
-        public void ReattachSite() => Owner.QueueUiAction(() => Owner.DropCustom(fsite!));
+        public void QueueDropFront() => Owner.QueueUiAction(() => Owner.DropCustom(fsite!));
 
         public void DisposeSession()
         {
@@ -344,12 +344,12 @@ internal sealed partial class SceneHost2
     }
 
     /// <summary>A key that needs confirming: the licence sheet opens.</summary>
-    private sealed class LineContext
+    private sealed class LicenceSheetOpener
     {
         public string Result = "";
         public TrayHost? Host;
 
-        public async Task<string> LoadTextAsync()
+        public async Task<string> OpenAsync()
         {
             await Host!.OpenLicenceAsync();
             return Result;
@@ -357,15 +357,15 @@ internal sealed partial class SceneHost2
     }
 
     /// <summary>A key that was taken: the licence sheet closes.</summary>
-    private sealed class OpenLineContext
+    private sealed class LicenceSheetCloser
     {
-        public LineContext Loader = null!;
-        public TrayHost? open;
+        public LicenceSheetOpener Opener = null!;
+        public TrayHost? Host;
 
-        public Task<string> RunClosure()
+        public Task<string> CloseAsync()
         {
-            open!.OnLicenceEntered();
-            return Task.FromResult(Loader.Result);
+            Host!.OnLicenceEntered();
+            return Task.FromResult(Opener.Result);
         }
     }
 }

@@ -353,11 +353,11 @@ internal sealed partial class SceneHost2 : ISessionHost
 
     void Die(string reason, Exception e = null)
     {
-        var closure = new ReasonClosure { Owner = this, reason = reason };
+        var closure = new RestartClosure { Owner = this, reason = reason };
         ConsoleLogger.WriteTimestamped(closure.reason + (e == null ? Strings.g() : Strings.p() + e));
         // The log gets the full exception. The reason passed to the UI only gets the type name.
         if (e != null) closure.reason += Strings.PH() + e.GetType().Name + Strings.bB();
-        QueueUiAction(closure.RunReason);
+        QueueUiAction(closure.Restart);
     }
 
     // ---------- main pump ----------

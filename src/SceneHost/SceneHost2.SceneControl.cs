@@ -39,7 +39,7 @@ namespace SceneHost
 
         private async Task RecompileProgramsAsync()
         {
-            var state = new NavigationState { Owner = this };
+            var state = new CompiledPrograms { Owner = this };
             try
             {
                 if (compositionController == null || !_navDone) return;
@@ -50,7 +50,7 @@ namespace SceneHost
                 state.scene = scene.Value;
                 string raw = await compositionController.CoreWebView2.ExecuteScriptAsync(Resources.Strings.Uo());
                 state.programs = ProgramCache.ParsePrograms(raw, source); if (state.programs.Count == 0) return;
-                state.now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(); state.recompiled = 0; int n = await Task.Run(() => state.WarmScene());
+                state.now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(); state.recompiled = 0; int n = await Task.Run(() => state.Store());
                 if (state.recompiled > 0) ConsoleLogger.WriteTimestamped(Resources.Strings.UP() + state.scene.Item1 + Resources.Strings.Up());
                 if (n > 0) ConsoleLogger.WriteTimestamped(Resources.Strings.UP() + n + Resources.Strings.UQ() + (n == 1 ? Resources.Strings.g() : Resources.Strings.ah()) + Resources.Strings.pw() + state.scene.Item1 + Resources.Strings.Uq() + string.Join(Resources.Strings.Gl(), state.programs.Select(p => p.l)) + Resources.Strings.UR());
             }
@@ -96,10 +96,10 @@ namespace SceneHost
 
         private async Task AwaitLoadAsync(Task<string> load)
         {
-            var closure = new ResultApplyClosure { Owner = this };
+            var closure = new ReplyLogClosure { Owner = this };
             try { closure.Result = await load; }
             catch (Exception e) { closure.Result = Resources.Strings.Ut() + e.Message; }
-            if (closure.Result != Resources.Strings.hB() && !closure.Result.StartsWith(Resources.Strings.UU(), StringComparison.Ordinal)) QueueUiAction(closure.ApplyResult);
+            if (closure.Result != Resources.Strings.hB() && !closure.Result.StartsWith(Resources.Strings.UU(), StringComparison.Ordinal)) QueueUiAction(closure.Log);
         }
     }
 }

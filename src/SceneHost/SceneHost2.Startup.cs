@@ -112,7 +112,7 @@ internal sealed partial class SceneHost2 : ISessionHost
 		{
 			string uiSettings = options.UiSettingsFile ?? Path.Combine(Path.GetDirectoryName(Lib.CustomRoot), Strings.Bb());
 			uiHost = new TrayHost(this, _env, _compositor, options.UiOptions, uiSettings, ScenesRoot);
-			_eventsPoll = new Timer(PostToUi, null, 250, 250);
+			_eventsPoll = new Timer(OnEventsPollTick, null, 250, 250);
 		}
 		compositionController = await _env.CreateCoreWebView2CompositionControllerAsync((IntPtr)windowHandle);
 		compositionController.RootVisualTarget = _page;

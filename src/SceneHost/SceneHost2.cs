@@ -485,7 +485,7 @@ namespace SceneHost
             // every second on a thread-pool thread.
             if (_veilPoll == null)
             {
-                _veilPoll = new System.Threading.Timer(OnWebMessage, null, 1000, 1000);
+                _veilPoll = new System.Threading.Timer(OnVeilPollTick, null, 1000, 1000);
             }
         }
 
