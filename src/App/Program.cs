@@ -72,7 +72,7 @@ namespace App
 
             // Waits up to 15 s for the given process to exit, then continues whether or not it
             // has. An id with no live process throws ArgumentException, which is ignored.
-            int? waitFor = RestartPolicy.ReadAfterSeconds(args);
+            int? waitFor = RestartPolicy.ReadProcessToWaitFor(args);
             if (waitFor.HasValue)
             {
                 int processId = waitFor.GetValueOrDefault();

@@ -42,7 +42,7 @@ internal static class RestartPolicy
     }
 
     /// <summary>The id of the process to wait for before starting, or null.</summary>
-    public static int? ReadAfterSeconds(string[] args) => ValueAfter(args, Strings.Eq());
+    public static int? ReadProcessToWaitFor(string[] args) => ValueAfter(args, Strings.Eq());
 
     public static int NextRestartCount(string[] args, TimeSpan uptime) =>
         uptime >= Healthy ? 1 : (ValueAfter(args, Strings.ER()) ?? 0) + 1;

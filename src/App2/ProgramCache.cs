@@ -116,7 +116,7 @@ internal sealed partial class ProgramCache {
         var r = new List<CacheEntry>();
         // Copied under the lock so later adds or removals never show through the returned list.
         r.AddRange(this.Load().Where(e => !e.GivenUp));
-        return new App.ReadOnlyList<CacheEntry>(r);
+        return r.AsReadOnly();
       }
     }
   }
@@ -131,7 +131,7 @@ internal sealed partial class ProgramCache {
       lock (_gate) {
         var r = new List<CacheEntry>();
         r.AddRange(this.Load().Where(e => e.GivenUp));
-        return new App.ReadOnlyList<CacheEntry>(r);
+        return r.AsReadOnly();
       }
     }
   }

@@ -154,7 +154,7 @@ internal sealed class ViewStateTracker {
 			list.Add(Resolve(current, held));
 		}
 		// Each Resolve reads its own clock, so the views can use slightly different times.
-		return new ViewSnapshot(new App.ReadOnlyList<ViewState>(list), _now.Invoke());
+		return new ViewSnapshot(list.AsReadOnly(), _now.Invoke());
 	}
 	/// <summary>
 	/// Whether a button is settled.

@@ -1,4 +1,3 @@
-using System.Collections.ObjectModel;
 using Microsoft.Web.WebView2.Core;
 
 namespace Catalog;
@@ -69,5 +68,3 @@ internal static class NetworkHosts
     public static bool IsRequestAllowed(bool requireHttps, string pageUrl, string url, CoreWebView2WebResourceContext context)
         => requireHttps ? HostAllowlist.IsHttpsAllowed(url, HostAllowlist.MachineFilter) : !HostAllowlist.IsBlockedByMachine(url);
 }
-
-internal sealed class ArrayWrapper<T>(T[] items) : ReadOnlyCollection<T>(items);

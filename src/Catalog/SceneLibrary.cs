@@ -267,7 +267,7 @@ internal sealed class SceneLibrary {
                 list.AddRange(BuiltInWithCompanion());
                 list.AddRange(_store.Scenes.Select(UserScene));
                 list.AddRange(CompanyScenes());
-                return new ReadOnlyList<SceneDefinition>(list);
+                return list.AsReadOnly();
             }
         }
     }
@@ -501,7 +501,7 @@ internal sealed class SceneLibrary {
     // oldest first.
     public IReadOnlyList<string> PendingClears {
         get {
-            lock (_gate) return new ArrayWrapper<string>(_store.PendingClear.ToArray());
+            lock (_gate) return Array.AsReadOnly(_store.PendingClear.ToArray());
         }
     }
 

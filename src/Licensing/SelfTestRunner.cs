@@ -94,18 +94,18 @@ internal static class SelfTestRunner
     {
         // The JSON checks compare exact strings, so a change in property order, naming policy or
         // escaping fails them.
-        return JsonSerializer.Serialize(new Pair<string, string>(Resources.Messages.tk(), Resources.Messages.Eb())) == Resources.Messages.tL();
+        return JsonSerializer.Serialize(new { origin = Resources.Messages.tk(), permission = Resources.Messages.Eb() }) == Resources.Messages.tL();
     }
 
     private static bool CheckNodeJsonRoundTrip()
     {
-        var group = new Group<string, string, Item<string, int>[]>(Resources.Messages.MM(), Resources.Messages.kO(), new[] { new Item<string, int>(Resources.Messages.tl(), 1) });
+        var group = new { name = Resources.Messages.MM(), kind = Resources.Messages.kO(), items = new[] { new { id = Resources.Messages.tl(), count = 1 } } };
         return JsonSerializer.SerializeToNode(group)!.ToJsonString() == Resources.Messages.tM();
     }
 
     private static bool CheckUtf8JsonRoundTrip()
     {
-        var bundle = new Bundle<string, Node<string, long, long, string>[]>(Resources.Messages.GG(), new[] { new Node<string, long, long, string>(Resources.Messages.tl(), 1L, 2L, Resources.Messages.Kw()) });
+        var bundle = new { name = Resources.Messages.GG(), nodes = new[] { new { id = Resources.Messages.tl(), from = 1L, to = 2L, text = Resources.Messages.Kw() } } };
         return Encoding.UTF8.GetString(JsonSerializer.SerializeToUtf8Bytes(bundle)) == Resources.Messages.tm();
     }
 
@@ -141,7 +141,7 @@ internal static class SelfTestRunner
         var spec = new ProgramSpec(true, attributes, new[] { Resources.Messages.tQ() }, Resources.Messages.tq(), Resources.Messages.tq());
         var cache = new ProgramCache(archivePath);
         // The single spec must produce exactly one added entry.
-        if (cache.AddEntries(Resources.Messages.kS(), 3L, new SingleItemList<ProgramSpec>(spec), 1000L, null) != 1)
+        if (cache.AddEntries(Resources.Messages.kS(), 3L, [spec], 1000L, null) != 1)
         {
             return false;
         }

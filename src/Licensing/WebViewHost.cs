@@ -84,7 +84,7 @@ internal sealed partial class WebViewHost : IDisposable
       var ctl  = await env.CreateCoreWebView2ControllerAsync(hwnd);
       try
       {
-        await ctl.CoreWebView2.CallDevToolsProtocolMethodAsync(Messages.DevToolsOriginMethod(), JsonSerializer.Serialize(new Pair<string, string>(origin, Messages.DevToolsOriginPermission())));
+        await ctl.CoreWebView2.CallDevToolsProtocolMethodAsync(Messages.DevToolsOriginMethod(), JsonSerializer.Serialize(new { origin, permission = Messages.DevToolsOriginPermission() }));
         return true;
       }
       finally
@@ -240,7 +240,7 @@ internal sealed partial class WebViewHost : IDisposable
   /// </summary>
   public async Task<string> EvaluateAsync(string expression, int timeoutMs)
   {
-    var eval = _ctl.CoreWebView2.CallDevToolsProtocolMethodAsync(Messages.EvaluateMethod(), JsonSerializer.Serialize(new ProtocolParams<string, bool, bool>(expression, true, true)));
+    var eval = _ctl.CoreWebView2.CallDevToolsProtocolMethodAsync(Messages.EvaluateMethod(), JsonSerializer.Serialize(new { expression, returnByValue = true, awaitPromise = true }));
     var first = await Task.WhenAny(eval, Task.Delay(timeoutMs));
     if (first != eval) return null;
     using var doc = JsonDocument.Parse(await eval);

@@ -49,9 +49,9 @@ internal sealed partial class SceneHost2 : ISessionHost
         // Page-light capability is requested only when the manifest has no light block of its own.
         var capability = light == null && manifest.FollowsPageLight && this.options.Caller && !_devUrlScene && !e.StillOnly;
         ConsoleLogger.WriteTimestamped($"{Strings.oj()}{e.Id}{Strings.Vv()}{(manifest.Place is { } place ? $"{place.Scale}{Strings.Cu()}{place.X}{Strings.Cu()}{place.Bottom}" : Strings.Gu())}{Strings.VW()}{(frontImageUrl == null ? Strings.FS() : frontImageUrl.StartsWith(Strings.Fq()) ? Strings.Vw() : frontImageUrl)}{Strings.VX()}{(light != null ? (light.Live ? Strings.DT() : Strings.Dv()) : capability ? Strings.uW() : Strings.FS())}{Strings.Vx()}{(caller ? Strings.Vy() : Strings.VY())}{Strings.VZ()}{(mouth ? Strings.Cl() : Strings.DU())}");
-        var placeJson = new Dictionary<string, object?> { [Strings.Vz()] = manifest.Place is { } p ? new PlaceTuple<double, double, double>(p.Scale, p.X, p.Bottom) : null, [Strings.cg()] = light?.ToDictionary(), [Strings.vA()] = frontImageUrl };
+        var placeJson = new Dictionary<string, object?> { [Strings.Vz()] = manifest.Place is { } p ? new { scale = p.Scale, x = p.X, bottom = p.Bottom } : null, [Strings.cg()] = light?.ToDictionary(), [Strings.vA()] = frontImageUrl };
         // Lift is sent only together with a resolved front image.
-        if (frontImageUrl != null && manifest.EffectiveLift is { } liftEff) placeJson[Strings.JG()] = new LiftTuple<double, double>(liftEff.HeadTop, liftEff.MaxScale);
+        if (frontImageUrl != null && manifest.EffectiveLift is { } liftEff) placeJson[Strings.JG()] = new { headTop = liftEff.HeadTop, maxScale = liftEff.MaxScale };
         // Stands apply only to scenes without a Link.
         if (manifest.Stands is { } stands && this.options.Caller && !_devUrlScene && !e.StillOnly && e.Link == null)
         {
@@ -110,7 +110,7 @@ internal sealed partial class SceneHost2 : ISessionHost
         }
         _backdrop!.IsVisible = true;
         _show = show;
-        var cfgText = JsonSerializer.Serialize(new CornerSize<string, string>(show.Corner, show.Size));
+        var cfgText = JsonSerializer.Serialize(new { corner = show.Corner, size = show.Size });
         var wv = this.compositionController.CoreWebView2;
         if (_presentScriptId != null) { try { wv.RemoveScriptToExecuteOnDocumentCreated(_presentScriptId); } catch { } }
         _presentScriptId = await wv.AddScriptToExecuteOnDocumentCreatedAsync(Strings.vj() + cfgText + Strings.vI());
@@ -164,7 +164,7 @@ internal sealed partial class SceneHost2 : ISessionHost
         var expression = Strings.vl() + (enabled ? Strings.HX() : Strings.jW()) + Strings.vM();
         try
         {
-            var call = this.compositionController.CoreWebView2.CallDevToolsProtocolMethodAsync(Strings.Tt(), JsonSerializer.Serialize(new ProtocolParams<string, bool, bool>(expression, true, true)));
+            var call = this.compositionController.CoreWebView2.CallDevToolsProtocolMethodAsync(Strings.Tt(), JsonSerializer.Serialize(new { expression, returnByValue = true, awaitPromise = true }));
             // Gives up after 9000 ms without waiting for the call to finish.
             if (await Task.WhenAny(call, Task.Delay(9000)) != call) return Strings.sl();
             using var doc = JsonDocument.Parse(await call);

@@ -418,7 +418,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
         var cts = _linkCheck = new CancellationTokenSource();
         var gen = ++_linkGen;
         var (uri, block) = SceneManifest.ResolveSceneUrl(text, HostAllowlist.Machine);
-        IReadOnlyList<ResourceBlockKind>? blocks = block is { } kind ? new SingleItemList<ResourceBlockKind>(kind) : null;
+        IReadOnlyList<ResourceBlockKind>? blocks = block is { } kind ? [kind] : null;
         if (blocks == null)
         {
             try
@@ -428,14 +428,14 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
             catch (Exception e) when (e is COMException || e is InvalidOperationException || e is ArgumentException)
             {
                 ConsoleLogger.WriteTimestamped(Strings.vS() + e.Message);
-                blocks = new SingleItemList<ResourceBlockKind>(ResourceBlockKind.Load);
+                blocks = [ResourceBlockKind.Load];
             }
         }
         if (blocks == null || gen != _linkGen) return;
         _linkCheck = null;
         cts.Dispose();
         if (blocks.Count == 0 && ImportUrl(uri.AbsoluteUri).Scene != null) return;
-        if (blocks.Count == 0) blocks = new SingleItemList<ResourceBlockKind>(ResourceBlockKind.Blocked);
+        if (blocks.Count == 0) blocks = [ResourceBlockKind.Blocked];
         ConsoleLogger.WriteTimestamped(Strings.vs() + string.Join(Strings.Gl(), SceneManifest.ToLowerNames(blocks)));
         if (_wins.TryGetValue(Strings.Cj(), out var main) && main.Ready)
             main.PostMessage(new JsonObject

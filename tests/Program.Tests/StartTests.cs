@@ -77,8 +77,8 @@ public class StartTests
     public void RestartsAreCountedAndStopAfterThree()
     {
         string[] after2 = { Strings.Eq(), "41", Strings.ER(), "2", Strings.oq(), "forest", Strings.Er() };
-        Assert.Equal(41, RestartPolicy.ReadAfterSeconds(after2));
-        Assert.Null(RestartPolicy.ReadAfterSeconds(new[] { Strings.Eq() }));
+        Assert.Equal(41, RestartPolicy.ReadProcessToWaitFor(after2));
+        Assert.Null(RestartPolicy.ReadProcessToWaitFor(new[] { Strings.Eq() }));
         Assert.Equal(3, RestartPolicy.NextRestartCount(after2, TimeSpan.FromMinutes(1)));
         Assert.False(RestartPolicy.ShouldStopRestarting(after2, TimeSpan.FromMinutes(1)));
         string[] after3 = { Strings.ER(), "3" };

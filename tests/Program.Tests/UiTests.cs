@@ -75,7 +75,7 @@ public class UiTests
     [Fact]
     public void PageStateFollowsTheLicenceAndTheRunningEffect()
     {
-        var states = new ViewSnapshot(new App.ReadOnlyList<ViewState>(new() { new ViewState("wave", RunState.Busy, "Wave", null, 4000, 7000) }), 5000);
+        var states = new ViewSnapshot(new List<ViewState> { new ViewState("wave", RunState.Busy, "Wave", null, 4000, 7000) }.AsReadOnly(), 5000);
         var trial = SceneExport.StateToJson(Snapshot(new LicenseState(LicenseState2.Trial, 3), states), 7);
         Assert.Equal(7, (int)trial["port"]!);
         Assert.Equal(13, (int)trial["days"]!);
@@ -98,7 +98,7 @@ public class UiTests
     [Fact]
     public void FullStateCarriesTheUpdateShownToTheUser()
     {
-        var empty = new ViewSnapshot(new App.ReadOnlyList<ViewState>(new()), 0);
+        var empty = new ViewSnapshot(new List<ViewState>().AsReadOnly(), 0);
         var options = new CaptureOptions(new[] { new SceneGroup(Strings.eP(), new[] { Scene("forest") }) }, _ => "tip", true, false, null, 30, null,
             false, new[] { "cam" }, "cam", null, null, null, ("1", "2", "3"), Update: App.UpdateInfo.Create("2.0.0", false, true, false, null, false));
         var state = StateSerializer.BuildSceneState(Snapshot(null, empty), options, 1);
