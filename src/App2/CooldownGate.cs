@@ -9,7 +9,7 @@ internal sealed class CooldownGate
 
 	public bool TryStart(EffectDefinition effect, long now, string sceneId)
 	{
-		if (this.IsActive(now))
+		if (IsActive(now))
 		{
 			return false;
 		}

@@ -136,7 +136,7 @@ internal static class IconRenderer
 
 		private bool InFrame(double x, double y) => _outer.Contains(x, y) && !_inner.Contains(x, y);
 
-		public System.Func<double, double, double> BaseSampler() => this.SampleBase;
+		public System.Func<double, double, double> BaseSampler() => SampleBase;
 
 		/// <summary>
 		/// The frame is tested first so it stays solid; inside, the figure is solid and a ring of
@@ -144,12 +144,12 @@ internal static class IconRenderer
 		/// </summary>
 		public System.Func<double, double, double> MakeStartingSampler(double headY)
 		{
-			Polygon shape = this.BuildPerson(8.0, headY, 0.88);
+			Polygon shape = BuildPerson(8.0, headY, 0.88);
 			double gap = System.Math.Max(1.0, System.Math.Round(_p));
 			
 			return (x, y) =>
 		{
-			if (this.InFrame(x, y))
+			if (InFrame(x, y))
 			{
 				return 1;
 			}
@@ -169,7 +169,7 @@ internal static class IconRenderer
 				return 0;
 			}
 
-			return this.Shade(y, false);
+			return Shade(y, false);
 		};
 		}
 
@@ -179,7 +179,7 @@ internal static class IconRenderer
 		/// </summary>
 		public System.Func<double, double, double> MakePresentingSampler()
 		{
-			Polygon shape = this.BuildPerson(7.0, 8.4, 1);
+			Polygon shape = BuildPerson(7.0, 8.4, 1);
 			double gap = System.Math.Max(1.0, System.Math.Round(1.15 * _p));
 			
 			return (x, y) =>
@@ -194,7 +194,7 @@ internal static class IconRenderer
 				return 0;
 			}
 
-			return this.InFrame(x, y) ? 1 : _inner.Contains(x, y) ? this.Shade(y, false) : 0.0;
+			return InFrame(x, y) ? 1 : _inner.Contains(x, y) ? Shade(y, false) : 0.0;
 		};
 		}
 
@@ -224,7 +224,7 @@ internal static class IconRenderer
 			
 			return new System.Func<double, double, double>((x, y) =>
 		{
-			if (this.InFrame(x, y))
+			if (InFrame(x, y))
 			{
 				return 1;
 			}
@@ -245,7 +245,7 @@ internal static class IconRenderer
 				return 0;
 			}
 
-			return this.Shade(y, false);
+			return Shade(y, false);
 		});
 		}
 
@@ -298,7 +298,7 @@ internal static class IconRenderer
 
 		private double SampleBase(double x, double y)
 		{
-			return this.InFrame(x, y) ? 1 : _inner.Contains(x, y) ? this.Shade(y, true) : 0.0;
+			return InFrame(x, y) ? 1 : _inner.Contains(x, y) ? Shade(y, true) : 0.0;
 		}
 	}
 	/// <summary>
@@ -361,7 +361,7 @@ internal static class IconRenderer
 				return false;
 			}
 			
-			if (this.Contains(x, y))
+			if (Contains(x, y))
 			{
 				return true;
 			}
@@ -517,7 +517,7 @@ internal static class IconRenderer
 			for (int k = 1; k <= 24; k++)
 			{
 				double t = k / 24.0, u = 1 - t;
-				this.LineTo(u * u * u * startX + 3 * u * u * t * c1x + 3 * u * t * t * c2x + t * t * t * x, u * u * u * startY + 3 * u * u * t * c1y + 3 * u * t * t * c2y + t * t * t * y);
+				LineTo(u * u * u * startX + 3 * u * u * t * c1x + 3 * u * t * t * c2x + t * t * t * x, u * u * u * startY + 3 * u * u * t * c1y + 3 * u * t * t * c2y + t * t * t * y);
 			}
 		}
 
@@ -527,7 +527,7 @@ internal static class IconRenderer
 			for (int k = 1; k <= 8; k++)
 			{
 				double t = k / 8.0, u = 1 - t;
-				this.LineTo(u * u * startX + 2 * u * t * cx + t * t * x, u * u * startY + 2 * u * t * cy + t * t * y);
+				LineTo(u * u * startX + 2 * u * t * cx + t * t * x, u * u * startY + 2 * u * t * cy + t * t * y);
 			}
 		}
 
@@ -539,7 +539,7 @@ internal static class IconRenderer
 			for (int k = 0; k <= steps; k++)
 			{
 				double angle = startAngle + (endAngle - startAngle) * k / steps;
-				this.LineTo(cx + radius * System.Math.Cos(angle), cy + radius * System.Math.Sin(angle));
+				LineTo(cx + radius * System.Math.Cos(angle), cy + radius * System.Math.Sin(angle));
 			}
 		}
 

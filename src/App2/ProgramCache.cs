@@ -115,7 +115,7 @@ internal sealed partial class ProgramCache {
       lock (_gate) {
         var r = new List<CacheEntry>();
         // Copied under the lock so later adds or removals never show through the returned list.
-        r.AddRange(this.Load().Where(e => !e.GivenUp));
+        r.AddRange(Load().Where(e => !e.GivenUp));
         return r.AsReadOnly();
       }
     }
@@ -130,7 +130,7 @@ internal sealed partial class ProgramCache {
     get {
       lock (_gate) {
         var r = new List<CacheEntry>();
-        r.AddRange(this.Load().Where(e => e.GivenUp));
+        r.AddRange(Load().Where(e => e.GivenUp));
         return r.AsReadOnly();
       }
     }
@@ -402,17 +402,17 @@ internal sealed partial class ProgramCache {
   /// </summary>
   private List<CacheEntry> Load() {
     // Read once per instance, so later changes to the file by anything else are not seen.
-    if (this._entries is not null) {
-      return this._entries;
+    if (_entries is not null) {
+      return _entries;
     }
 
     List<CacheEntry> r = new List<CacheEntry>();
     try {
       // A file over 16 MiB counts as empty.
-      if (File.Exists(this._path) && new FileInfo(this._path).Length <= 16 << 20) {
+      if (File.Exists(_path) && new FileInfo(_path).Length <= 16 << 20) {
         // Only the first 256 file entries are looked at, valid or not. Of duplicate keys the first
         // is kept.
-        foreach (CacheEntry? e in (System.Text.Json.JsonSerializer.Deserialize<CacheFile>(File.ReadAllText(this._path))?.Entries ?? new List<CacheEntry>()).Take(MaxFileEntries)) {
+        foreach (CacheEntry? e in (System.Text.Json.JsonSerializer.Deserialize<CacheFile>(File.ReadAllText(_path))?.Entries ?? new List<CacheEntry>()).Take(MaxFileEntries)) {
           if (IsValid(e) && !r.Any(x => x.Key == e!.Key)) {
             r.Add(e!);
           }
@@ -425,7 +425,7 @@ internal sealed partial class ProgramCache {
 
     // Trimmed on load, so a file written under larger caps is cut to the current ones.
     Trim(r);
-    return this._entries = r;
+    return _entries = r;
   }
 
   /// <summary>
@@ -461,13 +461,13 @@ internal sealed partial class ProgramCache {
   /// </summary>
   private void Save() {
     try {
-      _ = Directory.CreateDirectory(Path.GetDirectoryName(this._path)!);
-      string temp = this._path + Resources.Strings.ac();
+      _ = Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
+      string temp = _path + Resources.Strings.ac();
       // Every caller loads before saving, so _entries is set here.
-      File.WriteAllText(temp, JsonSerializer.Serialize(new CacheFile { Entries = this._entries!.ToList(), }, FileJson));
+      File.WriteAllText(temp, JsonSerializer.Serialize(new CacheFile { Entries = _entries!.ToList(), }, FileJson));
       // The full text is written to the temporary file first, then moved over the old one, so a
       // failed write leaves the previous file in place.
-      File.Move(temp, this._path, true);
+      File.Move(temp, _path, true);
     } catch (Exception x) when (x is IOException or UnauthorizedAccessException) {
     }
   }
@@ -498,8 +498,8 @@ internal sealed partial class ProgramCache {
   /// </param>
   /// <returns>The count taken.</returns>
   public int AddEntries(string scene, long version, IEnumerable<ProgramSpec> programs, long at, List<string>? addedKeys = null) {
-    lock (this._gate) {
-      List<CacheEntry> entries = this.Load();
+    lock (_gate) {
+      List<CacheEntry> entries = Load();
       int added = 0;
       foreach (ProgramSpec o in programs) {
         // The key comes from the caller's scene and version, so the same sources under a new
@@ -536,7 +536,7 @@ internal sealed partial class ProgramCache {
       // The count and addedKeys reflect what was added before trimming. Trim can then drop some of
       // those entries when they are the oldest.
       Trim(entries);
-      this.Save();
+      Save();
       return added;
     }
   }
@@ -571,8 +571,8 @@ internal sealed partial class ProgramCache {
   /// <param name="key">The key.</param>
   /// <param name="elapsedMs">The link time, ms.</param>
   public void RecordOutcome(string key, double elapsedMs) {
-    lock (this._gate) {
-      List<CacheEntry> entries = this.Load();
+    lock (_gate) {
+      List<CacheEntry> entries = Load();
       int i = entries.FindIndex(e => e.Key == key);
       // An unknown or given-up key changes nothing and writes nothing.
       if (i < 0 || entries[i].GivenUp) {
@@ -589,21 +589,21 @@ internal sealed partial class ProgramCache {
         entries[i] = entries[i] with { Tries = entries[i].Tries + 1 };
       }
 
-      this.Save();
+      Save();
     }
   }
 
   /// <param name="key">The key.</param>
   public void GiveUp(string key) {
-    lock (this._gate) {
-      List<CacheEntry> entries = this.Load();
+    lock (_gate) {
+      List<CacheEntry> entries = Load();
       int i = entries.FindIndex(e => e.Key == key);
       if (i < 0 || entries[i].GivenUp) {
         return;
       }
 
       entries[i] = MarkGivenUp(entries[i]);
-      this.Save();
+      Save();
     }
   }
 }

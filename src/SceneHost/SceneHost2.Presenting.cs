@@ -16,7 +16,7 @@ internal sealed partial class SceneHost2 : ISessionHost
         // Drops the previous registration first so at most one copy runs on each new document; a
         // failed removal is ignored and the id is still cleared.
         if (_othersScriptId is { } id) { try { wv.RemoveScriptToExecuteOnDocumentCreated(id); } catch { } _othersScriptId = null; }
-        if (this.options.Caller && !_devUrlScene)
+        if (options.Caller && !_devUrlScene)
         {
             _othersScriptId = await wv.AddScriptToExecuteOnDocumentCreatedAsync(Strings.VV() + (on ? Strings.HX() : Strings.jW()) + Strings.VU());
         }
@@ -26,12 +26,12 @@ internal sealed partial class SceneHost2 : ISessionHost
     {
         // Only the latest scene's settings reach documents created later.
         if (_placeScriptId is { } id) { try { wv.RemoveScriptToExecuteOnDocumentCreated(id); } catch { } _placeScriptId = null; }
-        var folder = this.Lib.GetSceneFolder(e);
+        var folder = Lib.GetSceneFolder(e);
         var manifest = _manifest;
         string? frontImageUrl = null;
         if (manifest.FrontImage is { } frontName && ContentResolver.Exists(Path.Combine(folder, frontName)))
         {
-            if (UrlPolicy.IsCustomUnlinked(e)) frontImageUrl = this.ResolveCustomFile(wv, folder, frontName, Strings.UW(), true);
+            if (UrlPolicy.IsCustomUnlinked(e)) frontImageUrl = ResolveCustomFile(wv, folder, frontName, Strings.UW(), true);
             else
             {
                 // Strips the query and keeps the path up to its last slash, so
@@ -41,24 +41,24 @@ internal sealed partial class SceneHost2 : ISessionHost
                 frontImageUrl = pagePath[..(pagePath.LastIndexOf('/') + 1)] + Uri.EscapeDataString(frontName);
             }
         }
-        var caller = this.CanRunFrontLayer(e);
-        var mouth = e.NeedsMouth && this.options.Caller && !_devUrlScene && !e.StillOnly;
-        var point = manifest.Point && this.options.Caller && !_devUrlScene && !e.StillOnly;
+        var caller = CanRunFrontLayer(e);
+        var mouth = e.NeedsMouth && options.Caller && !_devUrlScene && !e.StillOnly;
+        var point = manifest.Point && options.Caller && !_devUrlScene && !e.StillOnly;
         // Cloned so setting Live does not change the manifest's own light.
         var light = manifest.Light is { } copy ? copy with { Live = manifest.FollowsPageLight } : null;
         // Page-light capability is requested only when the manifest has no light block of its own.
-        var capability = light == null && manifest.FollowsPageLight && this.options.Caller && !_devUrlScene && !e.StillOnly;
+        var capability = light == null && manifest.FollowsPageLight && options.Caller && !_devUrlScene && !e.StillOnly;
         ConsoleLogger.WriteTimestamped($"{Strings.oj()}{e.Id}{Strings.Vv()}{(manifest.Place is { } place ? $"{place.Scale}{Strings.Cu()}{place.X}{Strings.Cu()}{place.Bottom}" : Strings.Gu())}{Strings.VW()}{(frontImageUrl == null ? Strings.FS() : frontImageUrl.StartsWith(Strings.Fq()) ? Strings.Vw() : frontImageUrl)}{Strings.VX()}{(light != null ? (light.Live ? Strings.DT() : Strings.Dv()) : capability ? Strings.uW() : Strings.FS())}{Strings.Vx()}{(caller ? Strings.Vy() : Strings.VY())}{Strings.VZ()}{(mouth ? Strings.Cl() : Strings.DU())}");
         var placeJson = new Dictionary<string, object?> { [Strings.Vz()] = manifest.Place is { } p ? new { scale = p.Scale, x = p.X, bottom = p.Bottom } : null, [Strings.cg()] = light?.ToDictionary(), [Strings.vA()] = frontImageUrl };
         // Lift is sent only together with a resolved front image.
         if (frontImageUrl != null && manifest.EffectiveLift is { } liftEff) placeJson[Strings.JG()] = new { headTop = liftEff.HeadTop, maxScale = liftEff.MaxScale };
         // Stands apply only to scenes without a Link.
-        if (manifest.Stands is { } stands && this.options.Caller && !_devUrlScene && !e.StillOnly && e.Link == null)
+        if (manifest.Stands is { } stands && options.Caller && !_devUrlScene && !e.StillOnly && e.Link == null)
         {
-            var treeUrl = this.ResolveLocalFile(wv, e, folder, stands.Tree.FrontImage, Strings.va(), manifest.FrontImage == null || frontImageUrl == null);
-            var hedgeUrl = this.ResolveLocalFile(wv, e, folder, stands.Hedge.FrontImage, Strings.vB(), false);
+            var treeUrl = ResolveLocalFile(wv, e, folder, stands.Tree.FrontImage, Strings.va(), manifest.FrontImage == null || frontImageUrl == null);
+            var hedgeUrl = ResolveLocalFile(wv, e, folder, stands.Hedge.FrontImage, Strings.vB(), false);
             placeJson[Strings.iP()] = new Dictionary<string, object?> { [Strings.vb()] = stands.ToDictionary(), [Strings.Hu()] = treeUrl, [Strings.HU()] = hedgeUrl };
-            ConsoleLogger.WriteTimestamped($"{Strings.oj()}{e.Id}{Strings.vC()}{(this.IsFrontLayerActive(e, null) || this.CanRunFrontLayer(e) ? Strings.vD() : Strings.vc())}{Strings.vd()}{(this.options.Licence != null && this.UnpaidMark ? Strings.vD() : Strings.vc())}{Strings.vE()}{(treeUrl != null && hedgeUrl != null ? Strings.vf() : treeUrl != null || hedgeUrl != null ? Strings.vF() : Strings.ve())}{Strings.bB()}{(manifest.Lift != null ? Strings.vG() : Strings.g())}");
+            ConsoleLogger.WriteTimestamped($"{Strings.oj()}{e.Id}{Strings.vC()}{(IsFrontLayerActive(e, null) || CanRunFrontLayer(e) ? Strings.vD() : Strings.vc())}{Strings.vd()}{(options.Licence != null && UnpaidMark ? Strings.vD() : Strings.vc())}{Strings.vE()}{(treeUrl != null && hedgeUrl != null ? Strings.vf() : treeUrl != null || hedgeUrl != null ? Strings.vF() : Strings.ve())}{Strings.bB()}{(manifest.Lift != null ? Strings.vG() : Strings.g())}");
         }
         // Each flag is added only when true, so the page sees the key missing otherwise.
         if (caller) placeJson[Strings.DT()] = true;
@@ -75,14 +75,14 @@ internal sealed partial class SceneHost2 : ISessionHost
     private async Task<string?> ReadControllerScriptAsync()
     {
         // Null until navigation finishes; script, JSON and COM failures also give null.
-        if (this.compositionController == null || !_live || !_navDone) return null;
-        try { return JsonSerializer.Deserialize<string>(await this.compositionController.CoreWebView2.ExecuteScriptAsync(Strings.vi()), (JsonSerializerOptions?)null); }
+        if (compositionController == null || !_live || !_navDone) return null;
+        try { return JsonSerializer.Deserialize<string>(await compositionController.CoreWebView2.ExecuteScriptAsync(Strings.vi())); }
         catch (Exception ex) when (ex is JsonException or InvalidOperationException or System.Runtime.InteropServices.COMException) { return null; }
     }
 
     private async Task<string?> PresentCaptureAsync(CaptureRequest show)
     {
-        if (this.compositionController == null || _compositor == null || _content == null || _devUrlScene) return Strings.lH();
+        if (compositionController == null || _compositor == null || _content == null || _devUrlScene) return Strings.lH();
         var prev = _show;
         // These layers are hidden before the capture is checked, so a request with no capture
         // still leaves them hidden.
@@ -94,24 +94,24 @@ internal sealed partial class SceneHost2 : ISessionHost
         // _show is replaced below.
         if (_screen == null || prev?.Capture != show.Capture)
         {
-            this.RemoveScreen();
+            RemoveScreen();
             try
             {
                 _screen = new WindowCaptureSession(_compositor, _dev, _ctx, _lock, _winrtDevice, show.Capture, CanvasWidth, CanvasHeight,
-                    this.RunOnHost, this.RaisePresentEnded);
+                    RunOnHost, RaisePresentEnded);
                 _content.Children.InsertAtTop(_screen.Visual);
             }
             catch (Exception ex)
             {
                 ConsoleLogger.WriteTimestamped(Strings.vJ() + ex.Message);
-                this.RemoveScreen();
+                RemoveScreen();
                 return Strings.lH();
             }
         }
         _backdrop!.IsVisible = true;
         _show = show;
         var cfgText = JsonSerializer.Serialize(new { corner = show.Corner, size = show.Size });
-        var wv = this.compositionController.CoreWebView2;
+        var wv = compositionController.CoreWebView2;
         if (_presentScriptId != null) { try { wv.RemoveScriptToExecuteOnDocumentCreated(_presentScriptId); } catch { } }
         _presentScriptId = await wv.AddScriptToExecuteOnDocumentCreatedAsync(Strings.vj() + cfgText + Strings.vI());
         // Already on the present page: the config is pushed to it without awaiting, and the
@@ -126,13 +126,13 @@ internal sealed partial class SceneHost2 : ISessionHost
         // tolerates a completion that happens at the same time.
         if (sd is { Task.IsCompleted: false })
         {
-            if (_switchEntry != null) this.Lib.SelectScene(_switchEntry.Id);
+            if (_switchEntry != null) Lib.SelectScene(_switchEntry.Id);
             sd.TrySetResult(Strings.hB());
         }
         // Removed so the scene settings are not injected into the present page.
         if (_placeScriptId is { } id) { try { wv.RemoveScriptToExecuteOnDocumentCreated(id); } catch { } _placeScriptId = null; }
         _onPresentPage = true;
-        this.compositionController.DefaultBackgroundColor = System.Drawing.Color.Transparent;
+        compositionController.DefaultBackgroundColor = System.Drawing.Color.Transparent;
         _events = new();
         ConsoleLogger.WriteTimestamped(Strings.vk());
         // When not live, the navigation is deferred through _pendingUrl.
@@ -142,7 +142,7 @@ internal sealed partial class SceneHost2 : ISessionHost
             // Cleared so the status reads return null or false until the new page finishes
             // loading.
             _navDone = false;
-            this.NavigateTo(Strings.Qf());
+            NavigateTo(Strings.Qf());
         }
         else
         {
@@ -154,17 +154,17 @@ internal sealed partial class SceneHost2 : ISessionHost
     private async Task<bool> IsScriptFlagSetAsync()
     {
         // Compares the raw script result text, which comes back JSON-encoded.
-        try { return this.compositionController != null && _live && _navDone && await this.compositionController.CoreWebView2.ExecuteScriptAsync(Strings.vL()) == Strings.HX(); }
+        try { return compositionController != null && _live && _navDone && await compositionController.CoreWebView2.ExecuteScriptAsync(Strings.vL()) == Strings.HX(); }
         catch (Exception ex) when (ex is InvalidOperationException or System.Runtime.InteropServices.COMException) { return false; }
     }
 
     private async Task<string> CallProtocolWithTimeoutAsync()
     {
-        var enabled = this.options.Caller && !_devUrlScene;
+        var enabled = options.Caller && !_devUrlScene;
         var expression = Strings.vl() + (enabled ? Strings.HX() : Strings.jW()) + Strings.vM();
         try
         {
-            var call = this.compositionController.CoreWebView2.CallDevToolsProtocolMethodAsync(Strings.Tt(), JsonSerializer.Serialize(new { expression, returnByValue = true, awaitPromise = true }));
+            var call = compositionController.CoreWebView2.CallDevToolsProtocolMethodAsync(Strings.Tt(), JsonSerializer.Serialize(new { expression, returnByValue = true, awaitPromise = true }));
             // Gives up after 9000 ms without waiting for the call to finish.
             if (await Task.WhenAny(call, Task.Delay(9000)) != call) return Strings.sl();
             using var doc = JsonDocument.Parse(await call);
