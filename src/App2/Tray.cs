@@ -112,7 +112,7 @@ static class Tray
     /// <summary>
     /// A null done counts as not done, e.g. (null, 2) appears and (false, 3) does not.
     /// </summary>
-    public static bool ShouldAppear(bool? done, int count) => ! (done ?? false) && count < 3;
+    public static bool ShouldAppear(bool? done, int count) => !(done ?? false) && count < MaxDone;
 
     /// <summary>Of the association entries, whether the icon is kept, or <c>null</c> if none names the file.</summary>
     public static bool? Verdict(IEnumerable<(string? Path, int? Behaviour)> entries, string file, Func<Guid, string?> knownFolder)
