@@ -129,7 +129,7 @@ internal sealed class ViewStateTracker {
 			if (double.IsFinite(end)) {
 				// An end at or before the start gives no line; otherwise it is capped, for example
 				// start 1000 and end 200000 give 121000.
-				return ((!(end <= (double)startMs)) ? new long?((long)System.Math.Min(end, (double)(startMs + MaxLineMs))) : ((long?)null));
+				return end > startMs ? (long)System.Math.Min(end, startMs + MaxLineMs) : null;
 			}
 		}
 		double? busy = request.BusyMs;
