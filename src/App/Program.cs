@@ -257,7 +257,7 @@ namespace App
 
             if (ui)
             {
-                App2.PopupMenu.SetMode(App2.PopupMenu.ModeFor((string)null), null, null);
+                App2.PopupMenu.SetMode(App2.PopupMenu.ModeFor(null), null, null);
             }
 
             // Camera start failures are only logged, and the start continues without it.
