@@ -80,7 +80,7 @@ internal sealed partial class SceneHost2 : ISessionHost
 
     private void ResetLoadState()
     {
-        FinishStart((string)null, true);
+        FinishStart(null, true);
     }
 
     private static void ApplyMmBoost(bool fine, ref FineFlag flag)

@@ -114,7 +114,7 @@ internal sealed partial class SceneHost2 : ISessionHost
 			uiHost = new TrayHost(this, _env, _compositor, options.UiOptions, uiSettings, ScenesRoot);
 			_eventsPoll = new Timer(OnEventsPollTick, null, 250, 250);
 		}
-		compositionController = await _env.CreateCoreWebView2CompositionControllerAsync((IntPtr)windowHandle);
+		compositionController = await _env.CreateCoreWebView2CompositionControllerAsync(windowHandle);
 		compositionController.RootVisualTarget = _page;
 		_pageBg = compositionController.DefaultBackgroundColor;
 		// Scale and bounds are pinned so the page always renders at exactly CanvasWidth×CanvasHeight, whatever the
