@@ -14,8 +14,8 @@ internal sealed record SignedCatalog(
     IReadOnlyList<SceneEntry> Scenes
 );
 
-/// <summary>签名分发物的规范化、签名、验签与解析。域分离前缀：<see cref="CompanyPrefix"/> 公司 /
-/// <see cref="CatalogPrefix"/> 目录。</summary>
+/// <summary>Canonical form, signing, verification and parsing of the signed feeds. Domain-separation prefixes:
+/// <see cref="CompanyPrefix"/> for the company feed, <see cref="CatalogPrefix"/> for the catalogue.</summary>
 internal static class CatalogCodec
 {
     public const string CompanyPrefix = "VCBS1";
@@ -24,7 +24,7 @@ internal static class CatalogCodec
     public const int MaxBody = 1048576;
     public const int MaxScenes = 5000;
 
-    /// <summary>规范 JSON：只收整数、键按 UTF-8 字节序排序、字符串内可打印 ASCII 以外的字符转义。</summary>
+    /// <summary>Canonical JSON: integers only, keys in UTF-8 byte order, and every character in a string outside printable ASCII escaped.</summary>
     public static string Serialize(object? v)
     {
         var sb = new StringBuilder();
@@ -92,12 +92,12 @@ internal static class CatalogCodec
         public int Compare(byte[]? a, byte[]? b) => a.AsSpan().SequenceCompareTo(b);
     }
 
-    /// <summary>签名输入字节 = <paramref name="prefix"/> + 规范化(tree)（域分离）。</summary>
+    /// <summary>The signed bytes: <paramref name="prefix"/> followed by the canonical tree (domain separation).</summary>
     public static byte[] ToSigningBytes(string prefix, object? treeWithoutSig)
         => Encoding.ASCII.GetBytes(prefix + Serialize(treeWithoutSig));
 
-    /// <summary>对 tree（不含 sig）签名；返回含 "sig" 字段的完整 JSON 文本：
-    /// 规范化文本去掉闭合括号 + ',"sig":"' + b64 + '"}'。</summary>
+    /// <summary>Signs the tree (without sig) and returns the whole JSON text with its "sig" member:
+    /// the canonical text without its closing brace + ',"sig":"' + b64 + '"}'.</summary>
     public static string SignCatalog(string prefix, byte[] key, IReadOnlyDictionary<string, object?> tree)
     {
         var pre = ToSigningBytes(prefix, tree);
@@ -137,8 +137,8 @@ internal static class CatalogCodec
         }
     }
 
-    /// <summary>签名分发物解析：1MB 上限 + 只收整数 + 域分离验签（在解析后的 tree 上） + 形状校验。
-    /// 全部失败返回 null。</summary>
+    /// <summary>Parses a signed feed: a 1 MB limit, integers only, the domain-separated signature checked on the parsed tree,
+    /// then the shape. Any failure returns null.</summary>
     public static SignedCatalog? ParseCatalog(string body, string prefix, bool requireOrgCode,
         IEnumerable<byte[]> keys)
     {
