@@ -67,7 +67,7 @@ namespace SceneHost
             // checked again after every later await for the same reason.
             if (done.Task.IsCompleted)
             {
-                // ウィンドウ破棄後に初期化が終わる経路 — 孤児にしない
+                // Setup can finish after the window is gone: leave no orphan behind
                 context.RemoveSiteVisual();
                 return Resources.Strings.hB();
             }
@@ -128,7 +128,7 @@ namespace SceneHost
                 }
                 catch (Exception)
                 {
-                    // 背景画面の破棄途中で Children が使えない場合
+                    // Children can be unusable while the background screen is being torn down
                 }
                 // Dispose runs even when removal from Children threw.
                 old.Dispose();
@@ -141,7 +141,7 @@ namespace SceneHost
                 }
                 catch (Exception)
                 {
-                    // 背景画面の破棄途中で Children が使えない場合
+                    // Children can be unusable while the background screen is being torn down
                 }
                 oldFront.Dispose();
             }
@@ -196,7 +196,7 @@ namespace SceneHost
             _content.Children.InsertAtBottom(context.site.Visual);
             if (done.Task.IsCompleted)
             {
-                // ウィンドウ破棄後に初期化が終わる経路 — 孤児にしない
+                // Setup can finish after the window is gone: leave no orphan behind
                 context.RemoveSiteVisual();
                 return Resources.Strings.hB();
             }
@@ -221,7 +221,7 @@ namespace SceneHost
                 }
                 catch (Exception)
                 {
-                    // 背景画面の破棄途中で Children が使えない場合
+                    // Children can be unusable while the background screen is being torn down
                 }
                 old.Dispose();
             }
@@ -383,7 +383,7 @@ namespace SceneHost
             }
             if (!_standBack && await site.PostJsonChecked(id, inf))
             {
-                _standBack = true;    // 配信できたときだけ閉じる
+                _standBack = true;    // closed only once it was delivered
                 ConsoleLogger.WriteTimestamped(Resources.Strings.ud() + id + Resources.Strings.ue()
                     + _loading?.Id + Resources.Strings.uF());
             }
