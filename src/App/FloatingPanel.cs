@@ -35,7 +35,7 @@ internal sealed class FloatingPanel
     private readonly double _forcedScale;
     private readonly string _page;
 
-    // 置き場を呼び出し側が決める場合の指定。戻り値は物理 px。
+    // Set when the caller decides where the panel goes; the result is in physical pixels.
     private readonly Func<int, int, double, (int x, int y)>? _anchor;
 
     private readonly Compositor _comp;
@@ -129,7 +129,7 @@ internal sealed class FloatingPanel
         _ctl.CoreWebView2.Navigate(Licensing.WebViewHost.Localize(_page));
     }
 
-    // 表示を予約し、ページの準備完了（TryReveal）か 400ms 後の予備タイマーで見せる。
+    // Asks for the panel to show: it shows once the page is ready (TryReveal), or from the fallback timer after 400 ms.
     public void ScheduleReveal(int seq)
     {
         // A pending reveal from an earlier call is replaced, and only its sequence number counts.
@@ -278,7 +278,7 @@ internal sealed class FloatingPanel
         return false;
     }
 
-    // ビューの外ではクリックを下の窓へ素通しする。戻すかどうかはタイマーでカーソル位置を見て決める。
+    // Outside the view, clicks pass through to the window below; a timer watches the cursor to decide when to take them back.
     private void SetClickThrough(bool on)
     {
         if (on == _through)
@@ -319,8 +319,8 @@ internal sealed class FloatingPanel
         _ctl.Bounds = new Rectangle(0, 0, rc.right - rc.left, rc.bottom - rc.top);
     }
 
-    // 見えている要素の矩形（CSS px・ビュー原点基準）にシーンのプレビューを重ねる。
-    // null か幅・高さ 8 未満ならプレビューを隠す。
+    // Lays the scene preview over the visible element's rectangle (CSS pixels, from the view's origin).
+    // Null, or a width or height under 8, hides the preview.
     public void UpdatePreview((double x, double y, double w, double h)? rect)
     {
         if (rect is not { } r || _scene == null || r.w < 8 || r.h < 8)
@@ -374,7 +374,7 @@ internal sealed class FloatingPanel
         // The page gets the button release first so it does not think the button is still held
         // during the move.
         _ctl.SendMouseInput(CoreWebView2MouseEventKind.LeftButtonUp, CoreWebView2MouseEventVirtualKeys.None, 0, new Point(pt.x, pt.y));
-        App2.NativeMethods.SendMessageW(Hwnd, 0x112, 61458, 0); // WM_SYSCOMMAND・SC_MOVE によるドラッグ移動
+        App2.NativeMethods.SendMessageW(Hwnd, 0x112, 61458, 0); // a drag move through WM_SYSCOMMAND and SC_MOVE
         // SendMessage returns only after the move loop ends, so the window rect here is the final
         // one.
         SyncPosition();
@@ -402,7 +402,7 @@ internal sealed class FloatingPanel
         _onMoved(_left.Value, _top.Value);
     }
 
-    // 非表示の間は窓をクロークしておく（DWMWA_CLOAK）。
+    // While hidden, the window stays cloaked (DWMWA_CLOAK).
     private void EnsurePreviewMask(bool blocked)
     {
         App2.NativeMethods.ApplyDpiPadding(Hwnd, 13, blocked ? 1 : 0);
@@ -440,7 +440,7 @@ internal sealed class FloatingPanel
         return true;
     }
 
-    // フォーカスを取る前に前面にあった窓へ返す。
+    // Hands focus back to the window that was in front before the panel took it.
     public void RestoreForeground()
     {
         var back = _back;
@@ -493,7 +493,7 @@ internal sealed class FloatingPanel
         return $"{label}{Resources.Strings.au()}{map.right - map.left}{Resources.Strings.Cr()}{map.bottom - map.top}{Resources.Strings.cc()}{App2.NativeMethods.GetDpiForWindow(Hwnd)}{Resources.Strings.CT()}{_ctl?.RasterizationScale.ToString(Resources.Strings.Ct())}{Resources.Strings.CU()}{map.left}{Resources.Strings.Cu()}{map.top}{Resources.Strings.CV()}{client.right - client.left}{Resources.Strings.Cr()}{client.bottom - client.top}{Resources.Strings.Cv()}{inScreen}{Resources.Strings.cD()}{_lastVw}{Resources.Strings.Cr()}{_lastVh}{Resources.Strings.CU()}{_left}{Resources.Strings.Cu()}{_top}{Resources.Strings.cd()}{_through}";
     }
 
-    // ---------- 窓メッセージ処理 ----------
+    // ---------- window messages ----------
     private nint WndProc(nint hwnd, uint msg, nint wp, nint lp)
     {
         // Exceptions must not unwind into the native caller; they are logged and the message
@@ -514,7 +514,7 @@ internal sealed class FloatingPanel
     {
         switch (msg)
         {
-            case 0x21: // WM_MOUSEACTIVATE は盗らせない
+            case 0x21: // WM_MOUSEACTIVATE: a click does not take activation
                 return 3;
             case 0x84: // WM_NCHITTEST
                 if (IsInsideView(App2.NativeMethods.GetLowWord(lp), App2.NativeMethods.GetHighWord(lp)))
@@ -584,7 +584,7 @@ internal sealed class FloatingPanel
 
                 break;
             // The panel cannot be closed by a close request; it is only hidden.
-            case 0x10: // WM_CLOSE は捨てる
+            case 0x10: // WM_CLOSE is ignored
                 return 0;
             case 0x3D: // WM_GETOBJECT
             {

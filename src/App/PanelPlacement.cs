@@ -4,7 +4,7 @@ internal static class PanelPlacement
 {
     public const double EdgeDip = 16;
 
-    // 置き場が未確定のうちは作業領域の右上（端から 16dp）へ置く。
+    // Until a place is saved, the panel goes to the top right of the work area, 16 dp from the edges.
     public static (int x, int y) GetAnchorPosition(NativeMethods.Rect wa, double s, int width)
     {
         // s=1.5 gives a 24 px edge; right=1920 and width=552 put x at 1344.
@@ -12,7 +12,7 @@ internal static class PanelPlacement
         return (wa.right - e - width, wa.top + e);
     }
 
-    // 作業領域からはみ出さないよう位置を引き戻す。
+    // Pulls the position back so the panel stays inside the work area.
     public static (int x, int y) ClampToWorkArea(int x, int y, NativeMethods.Rect wa, int w, int h)
     {
         // Max keeps the upper bound at or above the lower one, as Math.Clamp requires, so
