@@ -446,22 +446,22 @@ internal sealed partial class SceneHost2 : ISessionHost
         if (command == Strings.CommandNormal())
         {
             ShowWindow();
-            NativeMethods.ShowWindow(windowHandle, 9);
-            NativeMethods.SetWindowPos(windowHandle, 0, 100, 60, 0, 0, 21u);
+            NativeMethods.ShowWindow(windowHandle, NativeMethods.SW_RESTORE);
+            NativeMethods.SetWindowPos(windowHandle, 0, 100, 60, 0, 0, NativeMethods.SWP_NOSIZE | NativeMethods.SWP_NOZORDER | NativeMethods.SWP_NOACTIVATE);
             _state = Strings.CommandNormal();
             return;
         }
         if (command == Strings.CommandMinimize())
         {
-            NativeMethods.ShowWindow(windowHandle, 7);
+            NativeMethods.ShowWindow(windowHandle, NativeMethods.SW_SHOWMINNOACTIVE);
             _state = Strings.StateMinimized();
             return;
         }
         if (command == Strings.CommandOffscreen())
         {
             ShowWindow();
-            NativeMethods.ShowWindow(windowHandle, 9);
-            NativeMethods.SetWindowPos(windowHandle, 0, -3000, 0, 0, 0, 21u);
+            NativeMethods.ShowWindow(windowHandle, NativeMethods.SW_RESTORE);
+            NativeMethods.SetWindowPos(windowHandle, 0, -3000, 0, 0, 0, NativeMethods.SWP_NOSIZE | NativeMethods.SWP_NOZORDER | NativeMethods.SWP_NOACTIVATE);
             _state = Strings.CommandOffscreen();
             return;
         }

@@ -311,7 +311,7 @@ namespace SceneHost
             };
             NativeMethods.RegisterClassExW(ref wc);
 
-            const uint style = 0x00CA0000; // WS_CAPTION | WS_SYSMENU | WS_MINIMIZEBOX
+            const uint style = NativeMethods.WS_CAPTION | NativeMethods.WS_SYSMENU | NativeMethods.WS_MINIMIZEBOX;
             // AdjustWindowRectEx grows the rectangle by the frame and caption so the client area,
             // not the window, is 1280x720. Left and top become negative, hence right - left.
             var bb = new NativeMethods.Rect { right = CanvasWidth, bottom = CanvasHeight };
@@ -329,7 +329,7 @@ namespace SceneHost
                 _state = "background";
                 _live = false;
             }
-            NativeMethods.ShowWindow(windowHandle, 4); // SW_SHOWNOACTIVATE
+            NativeMethods.ShowWindow(windowHandle, NativeMethods.SW_SHOWNOACTIVATE);
             // Timer id 1 at 500 ms drives all WM_TIMER work in WndProc, including the 15 s startup
             // timeout.
             NativeMethods.SetTimer(windowHandle, 1, 500, IntPtr.Zero);

@@ -1573,7 +1573,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
         if (App.NativeMethods.RegisterClassExW(ref cls) == 0) DeleteObject(cls.hbrBackground);
         var area = App2.NativeMethods.GetMonitorWorkArea(0, 0).Item1;
         _backdrop = App.NativeMethods.CreateWindowExW(0x08000088u, Strings.SG(), Strings.g(), 0x80000000u, area.left, area.top, area.right - area.left, area.bottom - area.top, 0, 0, cls.hInstance, 0);
-        App.NativeMethods.ShowWindow(_backdrop, 4);
+        App.NativeMethods.ShowWindow(_backdrop, App.NativeMethods.SW_SHOWNOACTIVATE);
         if (_pin != null) App.NativeMethods.SetWindowPos(_pin.Hwnd, App2.NativeMethods.HWND_TOPMOST, 0, 0, 0, 0, 0x13u);
         if (_float != null) App.NativeMethods.SetWindowPos(_float.Hwnd, App2.NativeMethods.HWND_TOPMOST, 0, 0, 0, 0, 0x13u);
     }
