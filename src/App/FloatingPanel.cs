@@ -100,7 +100,7 @@ internal sealed class FloatingPanel
         _root.Children.InsertAtBottom(_web);
         _target.Root = _root;
         EnsurePreviewMask(true);
-        NativeMethods.ShowWindow(Hwnd, 4); // SW_SHOWNOACTIVATE
+        NativeMethods.ShowWindow(Hwnd, NativeMethods.SW_SHOWNOACTIVATE);
     }
 
     /// <summary>
@@ -263,7 +263,7 @@ internal sealed class FloatingPanel
         // The window extends past the view by the margins, so it is offset by them and sized up
         // with Ceiling to cover the whole layout.
         NativeMethods.SetWindowPos(Hwnd, App2.NativeMethods.HWND_TOPMOST, x - (int)Math.Round(_ml * s), y - (int)Math.Round(_mt * s),
-            (int)Math.Ceiling(_w * s), (int)Math.Ceiling(_h * s), 0x10u /* SWP_NOACTIVATE */);
+            (int)Math.Ceiling(_w * s), (int)Math.Ceiling(_h * s), NativeMethods.SWP_NOACTIVATE);
         UpdateBounds();
     }
 
