@@ -4,7 +4,7 @@ namespace App;
 
 internal static class ComBridge
 {
-    private static IDesktopComService? _list;
+    private static ITaskbarList? _list;
     private static bool _failed;
 
     public static void Forward(nint hwnd)
@@ -21,11 +21,11 @@ internal static class ComBridge
             // The instance is created and initialized once, then reused for every later window.
             if (_list == null)
             {
-                _list = (IDesktopComService)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid(Resources.Strings.CZ()))!)!;
-                _list.Initialize();
+                _list = (ITaskbarList)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid(Resources.Strings.CZ()))!)!;
+                _list.HrInit();
             }
 
-            _list.Register(hwnd);
+            _list.DeleteTab(hwnd);
         }
         catch (Exception ex) when (ex is COMException or InvalidCastException or ArgumentException)
         {
@@ -35,12 +35,12 @@ internal static class ComBridge
     }
 
     [ComImport, Guid("56FDF342-FD6D-11d0-958A-006097C9A090"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    private interface IDesktopComService
+    private interface ITaskbarList
     {
-        void Initialize();
-        void AttachWindow(nint hwnd);
-        void Register(nint hwnd);
-        void Unregister(nint hwnd);
-        void Process(nint hwnd);
+        void HrInit();
+        void AddTab(nint hwnd);
+        void DeleteTab(nint hwnd);
+        void ActivateTab(nint hwnd);
+        void SetActiveAlt(nint hwnd);
     }
 }
