@@ -405,7 +405,7 @@ internal sealed class FloatingPanel
     // While hidden, the window stays cloaked (DWMWA_CLOAK).
     private void EnsurePreviewMask(bool blocked)
     {
-        App2.NativeMethods.ApplyDpiPadding(Hwnd, 13, blocked ? 1 : 0);
+        App2.NativeMethods.SetWindowAttribute(Hwnd, 13, blocked ? 1 : 0);
     }
 
     public bool FocusWebView()

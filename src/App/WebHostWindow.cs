@@ -107,7 +107,7 @@ internal sealed class WebHostWindow
     // window to the client.
     var margins = new App2.NativeMethods.Margins { Top = 1 };
     App2.NativeMethods.DwmExtendFrameIntoClientArea(Hwnd, ref margins);
-    App2.NativeMethods.ApplyDpiPadding(Hwnd, 33, 2); // corner preference: round
+    App2.NativeMethods.SetWindowAttribute(Hwnd, 33, 2); // corner preference: round
     NativeMethods.SetWindowPos(Hwnd, 0, 0, 0, 0, 0, SWP_NOSIZE | SWP_NOMOVE | SWP_NOZORDER | SWP_NOACTIVATE | SWP_FRAMECHANGED); // frame recalc → WM_NCCALCSIZE removes the caption
     SetDarkMode(dark);
     if (page == Strings.BackgroundPage()) DragAcceptFiles(Hwnd, true);
@@ -198,8 +198,8 @@ internal sealed class WebHostWindow
 
   public void SetDarkMode(bool on)
   {
-    App2.NativeMethods.ApplyDpiPadding(Hwnd, 20, on ? 1 : 0); // immersive dark mode
-    App2.NativeMethods.ApplyDpiPadding(Hwnd, 34, on ? 0x403348 : 0xD6DDE6); // border colour
+    App2.NativeMethods.SetWindowAttribute(Hwnd, 20, on ? 1 : 0); // immersive dark mode
+    App2.NativeMethods.SetWindowAttribute(Hwnd, 34, on ? 0x403348 : 0xD6DDE6); // border colour
   }
 
   public void Show(int seq)
