@@ -25,7 +25,7 @@ internal static class VirtualCameraInterop
     private static extern int MFCreateVirtualCamera(
         int Type, int Lifetime, int Access, string FriendlyName,
         string SourceId, Guid[] Category,
-        uint CategoryCount, out IVirtualCameraHandle Camera);
+        uint CategoryCount, out IMFVirtualCamera Camera);
 
     /// <summary>
     /// Slot order must match the native interface exactly. The Reserved entries only hold vtable
@@ -34,7 +34,7 @@ internal static class VirtualCameraInterop
     [System.Runtime.InteropServices.ComImport]
     [System.Runtime.InteropServices.Guid("1C08A864-EF6C-4C75-AF59-5F2D68DA9563")]
     [System.Runtime.InteropServices.InterfaceType(System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIUnknown)]
-    private interface IVirtualCameraHandle
+    private interface IMFVirtualCamera
     {
         void Reserved01();
         void Reserved02();
