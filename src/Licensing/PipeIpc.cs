@@ -193,12 +193,12 @@ internal static partial class PipeIpc
 
     private sealed class PipeServerHandle : IDisposable
     {
-        private readonly CancellationTokenSource _c;
-        public PipeServerHandle(CancellationTokenSource c) => _c = c;
+        private readonly CancellationTokenSource _cancel;
+        public PipeServerHandle(CancellationTokenSource c) => _cancel = c;
         /// <summary>
         /// Only cancels; the loop itself disposes the server when it leaves.
         /// </summary>
-        public void Dispose() => _c.Cancel();
+        public void Dispose() => _cancel.Cancel();
     }
 
     private static async Task<string> ReadLineAsync(Stream s, CancellationToken ct)

@@ -12,7 +12,7 @@ namespace Licensing;
 /// (<see cref="TunnelOptions"/>); a tunnel that carries no data for the idle limit is torn down.
 /// </summary>
 internal sealed partial class TunnelProxy : IDisposable {
-	private readonly TcpListener _l = new(IPAddress.Loopback, 0);
+	private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
 	private readonly CancellationTokenSource _cts = new();
 
 	/// <summary>The page currently being rendered; null when there is none.</summary>
@@ -37,9 +37,9 @@ internal sealed partial class TunnelProxy : IDisposable {
 		_hostAllowed = hostAllowed;
 		_limits = limits ?? new();
 		_log = log ?? ConsoleLogger.WriteTimestamped;
-		_l.Start();
+		_listener.Start();
 		// Port 0 lets the system choose; the real port is known only after Start.
-		Port = ((IPEndPoint)_l.LocalEndpoint).Port;
+		Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
 		_ = AcceptLoopAsync();
 	}
 
@@ -63,7 +63,7 @@ internal sealed partial class TunnelProxy : IDisposable {
 	private async Task AcceptLoopAsync() {
 		while (!_cts.IsCancellationRequested) {
 			TcpClient c;
-			try { c = await _l.AcceptTcpClientAsync(_cts.Token); }
+			try { c = await _listener.AcceptTcpClientAsync(_cts.Token); }
 			catch (Exception ex) when (ex is OperationCanceledException or ObjectDisposedException or SocketException) { break; }
 			// Not awaited, so one slow client never holds up accepting the next.
 			_ = HandleClientAsync(c);
@@ -153,5 +153,5 @@ internal sealed partial class TunnelProxy : IDisposable {
 		return -1;
 	}
 
-	public void Dispose() { _cts.Cancel(); _l.Stop(); }
+	public void Dispose() { _cts.Cancel(); _listener.Stop(); }
 }

@@ -20,7 +20,7 @@ internal sealed partial class WindowCaptureSession : IDisposable
     private readonly ID3D11Device _dev;
     private readonly ID3D11DeviceContext _ctx;
     private readonly object _ctxLock;
-    private readonly CompositionGraphicsDevice _gd;
+    private readonly CompositionGraphicsDevice _graphicsDevice;
     private readonly CompositionDrawingSurface _surface;
     private readonly Action<Action> _post; // runs a continuation on the UI/dispatcher thread
     private readonly TypedEventHandler<GraphicsCaptureItem, object> _onClosed;
@@ -64,10 +64,10 @@ internal sealed partial class WindowCaptureSession : IDisposable
         _post = postToDispatcher;
         _size = item.Size;
 
-        _gd = CreateGraphicsDevice(compositor, device);
+        _graphicsDevice = CreateGraphicsDevice(compositor, device);
         // Sized to the item's size at start; later size changes go through Resize on the
         // dispatcher.
-        _surface = _gd.CreateDrawingSurface(new Windows.Foundation.Size(_size.Width, _size.Height),
+        _surface = _graphicsDevice.CreateDrawingSurface(new Windows.Foundation.Size(_size.Width, _size.Height),
             Windows.Graphics.DirectX.DirectXPixelFormat.B8G8R8A8UIntNormalized,
             Windows.Graphics.DirectX.DirectXAlphaMode.Premultiplied);
 
@@ -154,7 +154,7 @@ internal sealed partial class WindowCaptureSession : IDisposable
         try { _pool.Dispose(); } catch { }
         lock (_ctxLock) { _copy?.Dispose(); _copy = null; }
         _surface.Dispose();
-        _gd.Dispose();
+        _graphicsDevice.Dispose();
     }
 
     private struct Dimensions
