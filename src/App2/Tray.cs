@@ -7,7 +7,7 @@ namespace App2;
 /// <summary>Which window shows which of the two, and where a changed one goes.</summary>
 sealed class OneWindow
 {
-    private readonly IPresentationHost _s;
+    private readonly IPresentationHost _host;
     private readonly Func<Licensing.LicenseState> _licence;
     private readonly Action<PresentationSize> _save;
     /// <summary>
@@ -18,7 +18,7 @@ sealed class OneWindow
 
     public OneWindow(IPresentationHost s, PresentationSize mode, Func<Licensing.LicenseState> licence, Action<PresentationSize> save)
     {
-        _s = s;
+        _host = s;
         Last = mode;
         _licence = licence;
         _save = save;
@@ -55,7 +55,7 @@ sealed class OneWindow
     public void Reshow()
     {
         if (_on == null) Apply();
-        else if (_on == PresentationSize.Full && !_s.FullInFront) _s.Hide();
+        else if (_on == PresentationSize.Full && !_host.FullInFront) _host.Hide();
         else Settle();
     }
 
@@ -85,13 +85,13 @@ sealed class OneWindow
         // other modes goes straight to SetSize.
         if (_on is { } prev && Behind(prev) != Behind(want)) Send(prev);
 
-        if (want == PresentationSize.Full) _s.Hide(); else _s.SetSize(want);
+        if (want == PresentationSize.Full) _host.Hide(); else _host.SetSize(want);
         _on = want;
     }
 
     private void Send(PresentationSize mode)
     {
-        if (Behind(mode)) _s.Show(); else _s.Close();
+        if (Behind(mode)) _host.Show(); else _host.Close();
     }
 
     private static bool Behind(PresentationSize mode) => mode != PresentationSize.Full;
