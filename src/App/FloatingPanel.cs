@@ -45,13 +45,13 @@ internal sealed class FloatingPanel
     private readonly ContainerVisual _web;
     private SpriteVisual? _prev;
     private CoreWebView2CompositionController? _ctl;
-    private double _mt = 14, _ml = 16;
+    private double _marginTop = 14, _marginLeft = 16;
     private bool _tracking, _visible, _showing;
     private int _waitSeq;
     private Timer? _fallback;
     private int? _left, _top;
     private bool _anchorRight;
-    private double _w, _h;
+    private double _width, _height;
     private int _lastVw, _lastVh;
     private bool _through;
     private nint _back;
@@ -196,10 +196,10 @@ internal sealed class FloatingPanel
 
     public void SetLayout(double w, double h, double mt, double ml)
     {
-        _w = w;
-        _h = h;
-        _mt = mt;
-        _ml = ml;
+        _width = w;
+        _height = h;
+        _marginTop = mt;
+        _marginLeft = ml;
         if (_visible)
         {
             UpdatePlacement();
@@ -209,16 +209,16 @@ internal sealed class FloatingPanel
     private void UpdatePlacement()
     {
         // Width is zero until SetLayout is called; without a layout nothing can be placed.
-        if (_w <= 0)
+        if (_width <= 0)
         {
             return;
         }
 
         var s = Scale;
         // View size in physical px: w=400, ml=16, s=1.5 gives (400-32)*1.5 = 552.
-        var vw = (int)Math.Round((_w - 2 * _ml) * s);
+        var vw = (int)Math.Round((_width - 2 * _marginLeft) * s);
         // h=200, mt=14 at s=1.5 gives (200-14-22)*1.5 = 246.
-        var vh = (int)Math.Round((_h - _mt - BottomDip) * s);
+        var vh = (int)Math.Round((_height - _marginTop - BottomDip) * s);
         NativeMethods.Rect wa;
         int x, y;
         if (_anchor != null)
@@ -262,8 +262,8 @@ internal sealed class FloatingPanel
         _lastVh = vh;
         // The window extends past the view by the margins, so it is offset by them and sized up
         // with Ceiling to cover the whole layout.
-        NativeMethods.SetWindowPos(Hwnd, App2.NativeMethods.HWND_TOPMOST, x - (int)Math.Round(_ml * s), y - (int)Math.Round(_mt * s),
-            (int)Math.Ceiling(_w * s), (int)Math.Ceiling(_h * s), NativeMethods.SWP_NOACTIVATE);
+        NativeMethods.SetWindowPos(Hwnd, App2.NativeMethods.HWND_TOPMOST, x - (int)Math.Round(_marginLeft * s), y - (int)Math.Round(_marginTop * s),
+            (int)Math.Ceiling(_width * s), (int)Math.Ceiling(_height * s), NativeMethods.SWP_NOACTIVATE);
         UpdateBounds();
     }
 
@@ -385,8 +385,8 @@ internal sealed class FloatingPanel
         App2.NativeMethods.GetWindowRect(Hwnd, out var rc);
         var s = Scale;
         // Adds the margins back, the reverse of the offset applied in UpdatePlacement.
-        var l = rc.left + (int)Math.Round(_ml * s);
-        var t = rc.top + (int)Math.Round(_mt * s);
+        var l = rc.left + (int)Math.Round(_marginLeft * s);
+        var t = rc.top + (int)Math.Round(_marginTop * s);
         var screen = App2.NativeMethods.GetMonitorWorkArea(l + _lastVw / 2, t).Item2;
         // The side is updated even when the position did not change.
         _anchorRight = l + _lastVw / 2 > (screen.left + screen.right) / 2;

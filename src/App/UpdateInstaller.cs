@@ -44,7 +44,7 @@ internal sealed class UpdateInstaller {
 
     private string _installRoot;
     private string _currentVersion;
-    private readonly InstallerOptions _o;
+    private readonly InstallerOptions _options;
     /// <summary>
     /// This lock guards _ready, _installing and _page.
     /// </summary>
@@ -71,7 +71,7 @@ internal sealed class UpdateInstaller {
     public UpdateInstaller(string installRoot, string currentVersion, InstallerOptions options = null) {
         _installRoot = installRoot;
         _currentVersion = currentVersion;
-        _o = options ?? new InstallerOptions();
+        _options = options ?? new InstallerOptions();
         _gate = new object();
     }
 
@@ -81,7 +81,7 @@ internal sealed class UpdateInstaller {
     public string UpdatesDir => Path.Combine(_installRoot, Strings.bT());
     private string RefusedPath => Path.Combine(UpdatesDir, Strings.bl());
 
-    private bool Test => UpdateFeed.IsDisabled(_o.Test);
+    private bool Test => UpdateFeed.IsDisabled(_options.Test);
     /// <summary>The verified build waiting to be installed, or null if there is none or installing is currently blocked.</summary>
     public StagedUpdate Ready { get { lock (_gate) return GetBlockReason() == null ? _ready : null; } }
     /// <summary>The version of the verified build, whether or not installing is currently blocked.</summary>
@@ -95,10 +95,10 @@ internal sealed class UpdateInstaller {
     /// <summary>Why an install cannot be offered, or null if it can: the installer is off by policy, or this process cannot elevate.</summary>
     public string GetBlockReason() {
         // Option delegates replace the machine checks for tests.
-        if (_o.PolicyOff?.Invoke() ?? WindowsInstallerPolicyOff()) {
+        if (_options.PolicyOff?.Invoke() ?? WindowsInstallerPolicyOff()) {
             return Strings.bt();
         }
-        if (!(_o.CanElevate?.Invoke() ?? ProcessCanElevate())) {
+        if (!(_options.CanElevate?.Invoke() ?? ProcessCanElevate())) {
             return Strings.bU();
         }
         return null;
@@ -206,7 +206,7 @@ internal sealed class UpdateInstaller {
             if (kept == null) {
                 // This is asked only when a download is needed. A leftover file that still
                 // verifies is staged even on a metered connection.
-                if (_o.Metered?.Invoke() ?? ConnectionKnownMetered()) {
+                if (_options.Metered?.Invoke() ?? ConnectionKnownMetered()) {
                     page = Strings.bL();
                     ConsoleLogger.WriteTimestamped(Strings.SR());
                     return false;
@@ -321,14 +321,14 @@ internal sealed class UpdateInstaller {
             File.Copy(update.Msi, part, true);
             return true;
         }
-        using var http = new HttpClient(_o.Handler?.Invoke() ?? Licensing.LicenceService.CreateHttpHandler(), true) {
+        using var http = new HttpClient(_options.Handler?.Invoke() ?? Licensing.LicenceService.CreateHttpHandler(), true) {
             Timeout = Timeout.InfiniteTimeSpan,
         };
         http.DefaultRequestHeaders.UserAgent.ParseAdd(Strings.SL());
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         // The client timeout is infinite, so this limit (30 minutes by default) bounds the whole
         // transfer, headers and body together.
-        cts.CancelAfter(_o.DownloadLimit);
+        cts.CancelAfter(_options.DownloadLimit);
         using HttpResponseMessage response = await http.GetAsync(update.Msi, HttpCompletionOption.ResponseHeadersRead, cts.Token).ConfigureAwait(false);
         if (response.StatusCode != HttpStatusCode.OK) {
             ConsoleLogger.WriteTimestamped(Strings.Sn() + (int)response.StatusCode + Strings.SO());
@@ -383,7 +383,7 @@ internal sealed class UpdateInstaller {
                 return null;
             }
             if (!Test) {
-                int trust = (_o.Trust ?? GetTrustLevel)(path);
+                int trust = (_options.Trust ?? GetTrustLevel)(path);
                 if (!IsSuccessCode(trust)) {
                     ConsoleLogger.WriteTimestamped(Strings.by() + trust.ToString(Strings.bZ()) + Strings.bB());
                     if (reverify)
@@ -403,8 +403,8 @@ internal sealed class UpdateInstaller {
                     fs.Dispose();
                     return null;
                 }
-                string thumb = (_o.Signer ?? ReadSignerThumbprint)(path);
-                if (thumb == null || !(_o.Thumbprints ?? SceneHost.SignatureVerifier.Thumbprints).Contains(thumb, StringComparer.OrdinalIgnoreCase)) {
+                string thumb = (_options.Signer ?? ReadSignerThumbprint)(path);
+                if (thumb == null || !(_options.Thumbprints ?? SceneHost.SignatureVerifier.Thumbprints).Contains(thumb, StringComparer.OrdinalIgnoreCase)) {
                     ConsoleLogger.WriteTimestamped(Strings.CB());
                     if (reverify)
                         RecordRefusal(update);
@@ -412,7 +412,7 @@ internal sealed class UpdateInstaller {
                     return null;
                 }
             }
-            IReadOnlyDictionary<string, string> props = (_o.MsiProps ?? ReadMsiProperties)(path);
+            IReadOnlyDictionary<string, string> props = (_options.MsiProps ?? ReadMsiProperties)(path);
             // Both properties must be present. The version must equal the feed's version exactly,
             // compared ordinally.
             if (props == null || !props.TryGetValue(Strings.Cb(), out string upgradeCode) || !upgradeCode.Equals(Strings.CC(), StringComparison.OrdinalIgnoreCase)
@@ -459,8 +459,8 @@ internal sealed class UpdateInstaller {
     }
 
     /// <summary>The thumbprint of whoever signed the running binary.</summary>
-    private string OwnSignerThumbprint() => (_o.OwnExe ?? Environment.ProcessPath) is { } p
-        ? (_o.Signer ?? ReadSignerThumbprint)(p)
+    private string OwnSignerThumbprint() => (_options.OwnExe ?? Environment.ProcessPath) is { } p
+        ? (_options.Signer ?? ReadSignerThumbprint)(p)
         : null;
 
     /// <summary>
@@ -538,7 +538,7 @@ internal sealed class UpdateInstaller {
             };
             // With UseShellExecute off, a declined elevation surfaces as the cancelled error
             // handled below.
-            Process process = (_o.Launch ?? Process.Start)(launch);
+            Process process = (_options.Launch ?? Process.Start)(launch);
             if (process != null) {
                 started = true;
                 // EnableRaisingEvents must be set for Exited to fire. Changed is raised from that
