@@ -37,7 +37,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
     private readonly string _settingsFile;
     private readonly string _scenesRoot;
     private readonly App2.AppSettings _set;
-    private Localizer _s;
+    private Localizer _localizer;
     private readonly App.NativeMethods.WindowProcDelegate _proc;
     private nint _hwnd;
 
@@ -115,11 +115,11 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
         var updates = opt.Updates;
         if (updates != null) updates.Changed += OnUpdatesChanged;
         _set = App2.AppSettings.Load(settingsFile);
-        _s = Localizer.Load(WebViewHost.Folder, opt.Lang);
+        _localizer = Localizer.Load(WebViewHost.Folder, opt.Lang);
         _lang = opt.Lang;
         Console.WriteLine($"{Strings.RM()}{opt.Lang}{Strings.Rm()}{string.Join(Strings.Gl(), NativeApi.GetPreferredUILanguages())}{Strings.bB()}");
         WebViewHost.Lang = opt.Lang;
-        SceneExport.NameOf = _s.Translate;
+        SceneExport.NameOf = _localizer.Translate;
         SceneExport.Lang = opt.Lang;
         SceneExport.SavedOptions = _set.GetOptions;
         _proc = WindowProc;
@@ -384,7 +384,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
                 () => _set.Window,
                 w => { _set.Window = w; _set.Save(_settingsFile); }) { OpenAt = openAt };
             win.Resized += () => PushState();
-            if (page == Strings.Cj()) win.UpdateKeepOnTop(_set.KeepOnTop, _s[Strings.eN()]);
+            if (page == Strings.Cj()) win.UpdateKeepOnTop(_set.KeepOnTop, _localizer[Strings.eN()]);
             _wins[page] = win;
             await win.InitializeAsync(_env, _scenesRoot);
         }
@@ -471,7 +471,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
         _floatCreating = true;
         try
         {
-            _float = new FloatingPanel(_comp, _cam.SceneVisual, OnFloatMessage, SavePanelPosition, _opt.Scale, _opt.Capturable, _set.PanelX, _set.PanelY, _s[Strings.vU()], Strings.rr(), null);
+            _float = new FloatingPanel(_comp, _cam.SceneVisual, OnFloatMessage, SavePanelPosition, _opt.Scale, _opt.Capturable, _set.PanelX, _set.PanelY, _localizer[Strings.vU()], Strings.rr(), null);
             _float.Revealed += OnFloatRevealed;
             await _float.InitializeAsync(_env, _scenesRoot);
         }
@@ -540,7 +540,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
     {
         try
         {
-            _pin = new FloatingPanel(_comp, null, OnPinMessage, (x, y) => { }, _opt.Scale, _opt.Capturable, null, null, _s[Strings.vV()], Strings.rE(), PinPosition);
+            _pin = new FloatingPanel(_comp, null, OnPinMessage, (x, y) => { }, _opt.Scale, _opt.Capturable, null, null, _localizer[Strings.vV()], Strings.rE(), PinPosition);
             await _pin.InitializeAsync(_env, _scenesRoot);
         }
         catch (Exception e)
@@ -573,10 +573,10 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
         var status = SceneExport.LicenceStatusText(_cam.Licence);
         var running = _cam.Live && status != Strings.DP();
         if (!_cam.Live) _problem = null;
-        var tip = status == Strings.DP() ? _s[Strings.ra()]
-            : running && _pres.Showing ? _s.Format(Strings.rA(), Strings.hG(), _pres.Item.Name)
-            : running ? _s.Format(Strings.Rz(), Strings.Dv(), _s.Translate(_cam.Current))
-            : _s[Strings.RZ()];
+        var tip = status == Strings.DP() ? _localizer[Strings.ra()]
+            : running && _pres.Showing ? _localizer.Format(Strings.rA(), Strings.hG(), _pres.Item.Name)
+            : running ? _localizer.Format(Strings.Rz(), Strings.Dv(), _localizer.Translate(_cam.Current))
+            : _localizer[Strings.RZ()];
         var state = IconRenderer.ResolveState(running, !_cam.Starting, _pres.Showing, running && !_cam.Resting ? _problem : null);
         _tray.Show(state, IsSystemDark(), tip);
     }
@@ -844,7 +844,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
         {
             _set.KeepOnTop = WebHostWindow.IsMaximizeRequest(_set.KeepOnTop, value);
             _set.Save(_settingsFile);
-            if (_wins.TryGetValue(Strings.Cj(), out var main)) main.UpdateKeepOnTop(_set.KeepOnTop, _s[Strings.eN()]);
+            if (_wins.TryGetValue(Strings.Cj(), out var main)) main.UpdateKeepOnTop(_set.KeepOnTop, _localizer[Strings.eN()]);
         }
         else if (command == Strings.EC())
         {
@@ -972,7 +972,7 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
         }
         else if (command == Strings.EE())
         {
-            var file = NativeApi.ShowOpenFileDialog(OwnerFor(from), _s[Strings.rp()], _s[Strings.rQ()]);
+            var file = NativeApi.ShowOpenFileDialog(OwnerFor(from), _localizer[Strings.rp()], _localizer[Strings.rQ()]);
             if (file != null) ImportFile(file);
             return command;
         }
@@ -1280,12 +1280,12 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
         var scenesMenu = App2.NativeMethods.CreatePopupMenu();
         if (update != null)
         {
-            App2.NativeMethods.AppendMenuW(menu, 0, (nuint)MenuUpdate, MenuText(_s.Format(ready ? Strings.rx() : Strings.rX(), Strings.BW(), update.Version)));
+            App2.NativeMethods.AppendMenuW(menu, 0, (nuint)MenuUpdate, MenuText(_localizer.Format(ready ? Strings.rx() : Strings.rX(), Strings.BW(), update.Version)));
             App2.NativeMethods.AppendMenuW(menu, MF_SEPARATOR, 0, null);
         }
-        App2.NativeMethods.AppendMenuW(menu, locked ? MF_GRAYED : 0, (nuint)MenuPause, MenuText(_s[running ? Strings.ry() : Strings.rY()]));
-        App2.NativeMethods.AppendMenuW(menu, _set.GhostOut ? MF_CHECKED : 0, (nuint)MenuGhost, MenuText(_s[Strings.rZ()]));
-        App2.NativeMethods.AppendMenuW(menu, _set.IncludeOthers ? MF_CHECKED : 0, (nuint)MenuOthers, MenuText(_s[Strings.rz()]));
+        App2.NativeMethods.AppendMenuW(menu, locked ? MF_GRAYED : 0, (nuint)MenuPause, MenuText(_localizer[running ? Strings.ry() : Strings.rY()]));
+        App2.NativeMethods.AppendMenuW(menu, _set.GhostOut ? MF_CHECKED : 0, (nuint)MenuGhost, MenuText(_localizer[Strings.rZ()]));
+        App2.NativeMethods.AppendMenuW(menu, _set.IncludeOthers ? MF_CHECKED : 0, (nuint)MenuOthers, MenuText(_localizer[Strings.rz()]));
         var views = ResolveViews().Views;
         var quiet = _gate.IsActive(Environment.TickCount64);
         for (var i = 0; i < events.Count; i++)
@@ -1293,19 +1293,19 @@ internal sealed class TrayHost : IDisposable, IPresentationHost
             var (label, on, disabled) = SceneExport.EventButtonState(_cam.Current, _lang, events[i], views[i], quiet);
             App2.NativeMethods.AppendMenuW(eventsMenu, (on ? MF_CHECKED : 0) | (disabled ? MF_GRAYED : 0), (nuint)(MenuEvent + i), MenuText(label));
         }
-        App2.NativeMethods.AppendMenuW(menu, MF_POPUP | (pro && running && events.Count > 0 ? 0 : MF_GRAYED), (nuint)eventsMenu, MenuText(_s[Strings.SA()]));
+        App2.NativeMethods.AppendMenuW(menu, MF_POPUP | (pro && running && events.Count > 0 ? 0 : MF_GRAYED), (nuint)eventsMenu, MenuText(_localizer[Strings.SA()]));
         for (var i = 0; i < scenes.Count; i++)
-            App2.NativeMethods.AppendMenuW(scenesMenu, i == 0 ? MF_CHECKED : 0, (nuint)(MenuScene + i), MenuText(_s.Translate(scenes[i])));
+            App2.NativeMethods.AppendMenuW(scenesMenu, i == 0 ? MF_CHECKED : 0, (nuint)(MenuScene + i), MenuText(_localizer.Translate(scenes[i])));
         App2.NativeMethods.AppendMenuW(scenesMenu, MF_SEPARATOR, 0, null);
-        App2.NativeMethods.AppendMenuW(scenesMenu, 0, (nuint)MenuAll, MenuText(_s[Strings.Sa()]));
-        App2.NativeMethods.AppendMenuW(menu, MF_POPUP | (locked ? MF_GRAYED : 0), (nuint)scenesMenu, MenuText(_s[Strings.SB()]));
+        App2.NativeMethods.AppendMenuW(scenesMenu, 0, (nuint)MenuAll, MenuText(_localizer[Strings.Sa()]));
+        App2.NativeMethods.AppendMenuW(menu, MF_POPUP | (locked ? MF_GRAYED : 0), (nuint)scenesMenu, MenuText(_localizer[Strings.SB()]));
         App2.NativeMethods.AppendMenuW(menu, MF_SEPARATOR, 0, null);
-        App2.NativeMethods.AppendMenuW(menu, 0, (nuint)MenuOpen, MenuText(_s[Strings.Sb()]));
+        App2.NativeMethods.AppendMenuW(menu, 0, (nuint)MenuOpen, MenuText(_localizer[Strings.Sb()]));
         foreach (var (size, key) in new[] { (PresentationSize.Small, Strings.SC()), (PresentationSize.Medium, Strings.Sc()), (PresentationSize.Full, Strings.SD()) })
-            App2.NativeMethods.AppendMenuW(menu, (_one.Showing == size ? MF_CHECKED : 0) | (size == default && !pro ? MF_GRAYED : 0), (nuint)(MenuSize + (int)size), MenuText(_s[key]));
-        App2.NativeMethods.AppendMenuW(menu, _set.KeepOnTop ? MF_CHECKED : 0, (nuint)MenuKeepOnTop, MenuText(_s[Strings.eN()]));
+            App2.NativeMethods.AppendMenuW(menu, (_one.Showing == size ? MF_CHECKED : 0) | (size == default && !pro ? MF_GRAYED : 0), (nuint)(MenuSize + (int)size), MenuText(_localizer[key]));
+        App2.NativeMethods.AppendMenuW(menu, _set.KeepOnTop ? MF_CHECKED : 0, (nuint)MenuKeepOnTop, MenuText(_localizer[Strings.eN()]));
         App2.NativeMethods.AppendMenuW(menu, MF_SEPARATOR, 0, null);
-        App2.NativeMethods.AppendMenuW(menu, 0, (nuint)MenuQuit, MenuText(_s[Strings.Sd()]));
+        App2.NativeMethods.AppendMenuW(menu, 0, (nuint)MenuQuit, MenuText(_localizer[Strings.Sd()]));
         App2.NativeMethods.SetForegroundWindow(_hwnd);
         ConsoleLogger.WriteTimestamped($"{Strings.SE()}{x}{Strings.Cu()}{y}");
         var picked = App2.NativeMethods.TrackPopupMenuEx(menu, 0x128u, x, y, _hwnd, 0);
