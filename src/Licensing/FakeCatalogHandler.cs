@@ -141,15 +141,15 @@ namespace Licensing
         /// </summary>
         sealed class ForwardOnlyStream : Stream
         {
-            System.IO.Stream _s;
-            public ForwardOnlyStream(System.IO.Stream s) => _s = s;
+            System.IO.Stream _inner;
+            public ForwardOnlyStream(System.IO.Stream s) => _inner = s;
             public override bool CanRead => true;
             public override bool CanSeek => false;
             public override bool CanWrite => false;
             public override long Length => throw new NotSupportedException();
             public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
             public override void Flush() { }
-            public override int Read(byte[] buffer, int offset, int count) => _s.Read(buffer, offset, count);
+            public override int Read(byte[] buffer, int offset, int count) => _inner.Read(buffer, offset, count);
             public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
             public override void SetLength(long value) => throw new NotSupportedException();
             public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
