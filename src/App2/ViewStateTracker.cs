@@ -137,10 +137,8 @@ internal sealed class ViewStateTracker {
 		if (!busy.HasValue || !(busy.GetValueOrDefault() > 0)) {
 			return null;
 		}
-		long from = startMs;
-		busy = request.BusyMs;
-		// The cap equals MaxLineMs, so an infinite BusyMs gives 120 000 ms.
-		return new long?(from + (long)System.Math.Min(busy.Value, 120000));
+		// An infinite BusyMs is capped at MaxLineMs.
+		return startMs + (long)System.Math.Min(busy.Value, MaxLineMs);
 	}
 	/// <summary>
 	/// The whole strip.
