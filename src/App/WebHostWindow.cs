@@ -371,7 +371,7 @@ internal sealed class WebHostWindow
     {
       var surf = _comp.CreateVisualSurface();
       // The scene is sampled at 1280×720, and UniformToFill crops it to the rect's aspect ratio.
-      surf.SourceVisual = _scene; surf.SourceSize = new Vector2(1280, 720);
+      surf.SourceVisual = _scene; surf.SourceSize = new Vector2(FrameHeader.Width, FrameHeader.Height);
       var fill = _comp.CreateSurfaceBrush(surf); fill.Stretch = CompositionStretch.UniformToFill;
       _prev = _comp.CreateSpriteVisual();
       _prev.Brush = fill;
