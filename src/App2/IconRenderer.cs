@@ -57,13 +57,13 @@ internal static class IconRenderer
 	public static uint[] RenderPixels(PresentationState state, int frame, int size, bool dark)
 	{
 		IconShapes shapes = new(size);
-		System.Func<double, double, double> sample;
+		Func<double, double, double> sample;
 
 		// Frames past the last starting pose hold the last pose; negative frames hold the first.
 		sample = state switch
 		{
 			PresentationState.Live => shapes.MakeStartingSampler(InWindowY),
-			PresentationState.Starting => shapes.MakeStartingSampler(StartingY[System.Math.Clamp(frame, 0, StartingY.Length - 1)]),
+			PresentationState.Starting => shapes.MakeStartingSampler(StartingY[Math.Clamp(frame, 0, StartingY.Length - 1)]),
 			PresentationState.Presenting => shapes.MakePresentingSampler(),
 			PresentationState.Paused => shapes.BaseSampler(),
 			_ => shapes.MakeActionSampler(),
@@ -87,7 +87,7 @@ internal static class IconRenderer
 
 				// Coverage is the fraction of the 64 samples inside; e.g. 32 hits give 255*0.5 =
 				// 127.5, which rounds to 128.
-				uint alpha = (uint)System.Math.Round(255 * System.Math.Clamp(coverage / 64, 0, 1));
+				uint alpha = (uint)Math.Round(255 * Math.Clamp(coverage / 64, 0, 1));
 				// Uncovered pixels stay 0, so fully transparent pixels carry no colour bits.
 				pixels[y * size + x] = alpha == 0 ? 0 : (alpha << 24) | color;
 			}
@@ -111,15 +111,15 @@ internal static class IconRenderer
 			// E.g. size 32: _p 2, border 3, left 1, top 2, bottom 26, radius 6.3.
 			_p = size / 16.0;
 			// At 16 px and below the border is fixed at 1 pixel; rounding 1.5 would give 2 there.
-			int border = size <= 16 ? 1 : (int)System.Math.Round(1.5 * _p);
-			double left = System.Math.Round(0.5 * _p);
-			double top = System.Math.Round(1 * _p);
-			double bottom = System.Math.Round(13.1 * _p);
+			int border = size <= 16 ? 1 : (int)Math.Round(1.5 * _p);
+			double left = Math.Round(0.5 * _p);
+			double top = Math.Round(1 * _p);
+			double bottom = Math.Round(13.1 * _p);
 			double radius = 3.15 * _p;
 			_outer = Polygon.RoundedRect(left, top, size - left, bottom, radius);
 			// The inner radius never drops below 0.6 units, so the inside keeps rounded corners
 			// when the border reaches the outer radius.
-			_inner = Polygon.RoundedRect(left + border, top + border, size - left - border, bottom - border, System.Math.Max(radius - border, 0.6 * _p));
+			_inner = Polygon.RoundedRect(left + border, top + border, size - left - border, bottom - border, Math.Max(radius - border, 0.6 * _p));
 			_innerTop = top + border;
 			_innerBottom = bottom - border;
 		}
@@ -130,22 +130,22 @@ internal static class IconRenderer
 		/// </summary>
 		private double Shade(double y, bool dim)
 		{
-			double t = System.Math.Clamp((y - _innerTop) / (_innerBottom - _innerTop), 0, 1);
+			double t = Math.Clamp((y - _innerTop) / (_innerBottom - _innerTop), 0, 1);
 			return dim ? 0.10 + 0.24 * t : 0.18 + 0.44 * t;
 		}
 
 		private bool InFrame(double x, double y) => _outer.Contains(x, y) && !_inner.Contains(x, y);
 
-		public System.Func<double, double, double> BaseSampler() => SampleBase;
+		public Func<double, double, double> BaseSampler() => SampleBase;
 
 		/// <summary>
 		/// The frame is tested first so it stays solid; inside, the figure is solid and a ring of
 		/// width gap around it is cleared to separate it from the shaded fill.
 		/// </summary>
-		public System.Func<double, double, double> MakeStartingSampler(double headY)
+		public Func<double, double, double> MakeStartingSampler(double headY)
 		{
 			Polygon shape = BuildPerson(8.0, headY, 0.88);
-			double gap = System.Math.Max(1.0, System.Math.Round(_p));
+			double gap = Math.Max(1.0, Math.Round(_p));
 			
 			return (x, y) =>
 		{
@@ -177,10 +177,10 @@ internal static class IconRenderer
 		/// Here the figure is tested before the frame, so the figure and its cleared halo cut
 		/// through the frame.
 		/// </summary>
-		public System.Func<double, double, double> MakePresentingSampler()
+		public Func<double, double, double> MakePresentingSampler()
 		{
 			Polygon shape = BuildPerson(7.0, 8.4, 1);
-			double gap = System.Math.Max(1.0, System.Math.Round(1.15 * _p));
+			double gap = Math.Max(1.0, Math.Round(1.15 * _p));
 			
 			return (x, y) =>
 		{
@@ -198,31 +198,31 @@ internal static class IconRenderer
 		};
 		}
 
-		public System.Func<double, double, double> MakeActionSampler()
+		public Func<double, double, double> MakeActionSampler()
 		{
 			// An odd stroke shifts the centre half a pixel so the bar covers whole pixels; e.g.
 			// size 16: stroke 1, centre 7.5, bar 7 to 8.
-			int stroke = System.Math.Max(1, (int)System.Math.Round(1.33 * _p));
-			double centerX = System.Math.Round(8 * _p) - (stroke % 2 == 1 ? 0.5 : 0);
+			int stroke = Math.Max(1, (int)Math.Round(1.33 * _p));
+			double centerX = Math.Round(8 * _p) - (stroke % 2 == 1 ? 0.5 : 0);
 			double width = 9 * _p;
 			// 0.867 is close to the square root of 3 over 2, making the triangle nearly
 			// equilateral.
 			double height = 0.867 * width;
-			double baseY = System.Math.Round(11 * _p);
+			double baseY = Math.Round(11 * _p);
 			double apexY = baseY - height;
 			Polygon triangle = Polygon.RoundedTriangle(centerX, apexY, width, baseY, 0.6 * _p);
 			// Height is split into 7.8 units: the bar spans 2.6 to 4.8 units below the apex and
 			// the dot sits at least one pixel below it.
 			double unit = height / 7.8;
-			double barTop = System.Math.Round(apexY + 2.6 * unit);
-			double barBottom = System.Math.Round(apexY + 4.8 * unit);
-			double dotTop = barBottom + System.Math.Max(1.0, System.Math.Round(0.9 * unit));
+			double barTop = Math.Round(apexY + 2.6 * unit);
+			double barBottom = Math.Round(apexY + 4.8 * unit);
+			double dotTop = barBottom + Math.Max(1.0, Math.Round(0.9 * unit));
 			double dotBottom = dotTop + stroke;
 			Polygon bar = Polygon.RoundedRect(centerX - stroke / 2.0, barTop, centerX + stroke / 2.0, barBottom, stroke > 2 ? stroke / 2.0 : 0);
 			Polygon dot = Polygon.RoundedRect(centerX - stroke / 2.0, dotTop, centerX + stroke / 2.0, dotBottom, stroke > 2 ? stroke / 2.0 : 0);
-			double gap = System.Math.Max(1.0, System.Math.Round(0.7 * _p));
+			double gap = Math.Max(1.0, Math.Round(0.7 * _p));
 			
-			return new System.Func<double, double, double>((x, y) =>
+			return new Func<double, double, double>((x, y) =>
 		{
 			if (InFrame(x, y))
 			{
@@ -255,14 +255,14 @@ internal static class IconRenderer
 		/// </summary>
 		private Polygon BuildPerson(double centerX, double headY, double scale)
 		{
-			double headSize = System.Math.Max(3.0, System.Math.Round(4.5 * scale * _p));
+			double headSize = Math.Max(3.0, Math.Round(4.5 * scale * _p));
 			double headRadius = headSize / 2;
 			// An odd-width head is centred on a half pixel and an even one on a whole pixel, so
 			// its edges land on pixel boundaries.
-			static double Snap(double value, double size) => size % 2 != 0 ? System.Math.Floor(value) + 0.5 : System.Math.Round(value);
+			static double Snap(double value, double size) => size % 2 != 0 ? Math.Floor(value) + 0.5 : Math.Round(value);
 			double cx = Snap(centerX * _p, headSize);
 			double cy = Snap(headY * _p, headSize);
-			double neck = System.Math.Max(1.0, System.Math.Round(2.3 * scale * _p));
+			double neck = Math.Max(1.0, Math.Round(2.3 * scale * _p));
 			
 			// The neck gets the same parity as the head so it centres evenly beneath it.
 			if ((neck - headSize) % 2 != 0)
@@ -272,22 +272,22 @@ internal static class IconRenderer
 			
 			// neckHalf stays under the head radius so the square root below is real and the neck
 			// meets the circle.
-			double neckHalf = System.Math.Min(neck / 2, headRadius - 0.25);
+			double neckHalf = Math.Min(neck / 2, headRadius - 0.25);
 			double flare = 0.55 * scale * _p;
-			double shoulderY = System.Math.Round(cy + 3.3 * scale * _p);
-			double halfWidth = System.Math.Round(cx + 4.1 * scale * _p) - cx;
+			double shoulderY = Math.Round(cy + 3.3 * scale * _p);
+			double halfWidth = Math.Round(cx + 4.1 * scale * _p) - cx;
 			double sideY = cy + 7.6 * scale * _p;
-			double angle = System.Math.Atan2(System.Math.Sqrt(headRadius * headRadius - neckHalf * neckHalf), neckHalf);
+			double angle = Math.Atan2(Math.Sqrt(headRadius * headRadius - neckHalf * neckHalf), neckHalf);
 			PathBuilder path = new();
 
 			path.MoveTo(cx - halfWidth, sideY + 4 * _p);
 			path.LineTo(cx - halfWidth, sideY);
 			path.CubicTo(cx - halfWidth, cy + 4.8 * scale * _p, cx - 2.7 * scale * _p, shoulderY, cx - neckHalf - flare, shoulderY);
 			path.QuadTo(cx - neckHalf, shoulderY, cx - neckHalf, shoulderY - flare);
-			path.LineTo(cx - neckHalf, cy + System.Math.Sin(angle) * headRadius);
+			path.LineTo(cx - neckHalf, cy + Math.Sin(angle) * headRadius);
 			// Sweeping from pi minus angle up to angle plus 2 pi passes 3 pi/2, the top of the
 			// head with y growing downward.
-			path.ArcTo(cx, cy, headRadius, (System.Math.PI - angle), angle + (2 * System.Math.PI));
+			path.ArcTo(cx, cy, headRadius, (Math.PI - angle), angle + (2 * Math.PI));
 			path.LineTo(cx + neckHalf, shoulderY - flare);
 			path.QuadTo(cx + neckHalf, shoulderY, cx + neckHalf + flare, shoulderY);
 			path.CubicTo(cx + 2.7 * scale * _p, shoulderY, cx + halfWidth, cy + 4.8 * scale * _p, cx + halfWidth, sideY);
@@ -314,10 +314,10 @@ internal static class IconRenderer
 		{
 			_xs = xs;
 			_ys = ys;
-			_minX = System.Linq.Enumerable.Min(_xs);
-			_maxX = System.Linq.Enumerable.Max(_xs);
-			_minY = System.Linq.Enumerable.Min(_ys);
-			_maxY = System.Linq.Enumerable.Max(_ys);
+			_minX = Enumerable.Min(_xs);
+			_maxX = Enumerable.Max(_xs);
+			_minY = Enumerable.Min(_ys);
+			_maxY = Enumerable.Max(_ys);
 		}
 
 		public bool Contains(double x, double y)
@@ -387,7 +387,7 @@ internal static class IconRenderer
 		{
 			double dx = bx - ax, dy = by - ay;
 			double lengthSquared = dx * dx + dy * dy;
-			double t = lengthSquared == 0 ? 0 : System.Math.Clamp(((px - ax) * dx + (py - ay) * dy) / lengthSquared, 0, 1);
+			double t = lengthSquared == 0 ? 0 : Math.Clamp(((px - ax) * dx + (py - ay) * dy) / lengthSquared, 0, 1);
 			
 			return (ax + t * dx - px) * (ax + t * dx - px) + (ay + t * dy - py) * (ay + t * dy - py);
 		}
@@ -397,7 +397,7 @@ internal static class IconRenderer
 		/// </summary>
 		public static Polygon RoundedRect(double left, double top, double right, double bottom, double radius)
 		{
-			radius = System.Math.Min(radius, System.Math.Min(right - left, bottom - top) / 2);
+			radius = Math.Min(radius, Math.Min(right - left, bottom - top) / 2);
 			PathBuilder path = new();
 
 			if (radius <= 0)
@@ -412,13 +412,13 @@ internal static class IconRenderer
 			
 			path.MoveTo(left + radius, top);
 			path.LineTo(right - radius, top);
-			path.ArcTo(right - radius, top + radius, radius, -System.Math.PI / 2, 0);
+			path.ArcTo(right - radius, top + radius, radius, -Math.PI / 2, 0);
 			path.LineTo(right, bottom - radius);
-			path.ArcTo(right - radius, bottom - radius, radius, 0, System.Math.PI / 2);
+			path.ArcTo(right - radius, bottom - radius, radius, 0, Math.PI / 2);
 			path.LineTo(left + radius, bottom);
-			path.ArcTo(left + radius, bottom - radius, radius, System.Math.PI / 2, System.Math.PI);
+			path.ArcTo(left + radius, bottom - radius, radius, Math.PI / 2, Math.PI);
 			path.LineTo(left, top + radius);
-			path.ArcTo(left + radius, top + radius, radius, System.Math.PI, System.Math.PI * 1.5);
+			path.ArcTo(left + radius, top + radius, radius, Math.PI, Math.PI * 1.5);
 			
 			return path.Build();
 		}
@@ -449,27 +449,27 @@ internal static class IconRenderer
 				
 				double inX = prevX - curX, inY = prevY - curY;
 				double outX = nextX - curX, outY = nextY - curY;
-				double inLength = System.Math.Sqrt(inX * inX + inY * inY);
-				double outLength = System.Math.Sqrt(outX * outX + outY * outY);
+				double inLength = Math.Sqrt(inX * inX + inY * inY);
+				double outLength = Math.Sqrt(outX * outX + outY * outY);
 				
 				inX /= inLength;
 				inY /= inLength;
 				outX /= outLength;
 				outY /= outLength;
 				
-				double halfAngle = System.Math.Acos(System.Math.Clamp(inX * outX + inY * outY, -1, 1)) / 2;
-				double offset = radius / System.Math.Tan(halfAngle);
+				double halfAngle = Math.Acos(Math.Clamp(inX * outX + inY * outY, -1, 1)) / 2;
+				double offset = radius / Math.Tan(halfAngle);
 				double startX = curX + inX * offset, startY = curY + inY * offset, endX = curX + outX * offset, endY = curY + outY * offset;
 				
 				double bisectorX = inX + outX, bisectorY = inY + outY;
-				double bisectorLength = System.Math.Sqrt(bisectorX * bisectorX + bisectorY * bisectorY);
-				double centerX = curX + bisectorX / bisectorLength * (radius / System.Math.Sin(halfAngle)), centerY = curY + bisectorY / bisectorLength * (radius / System.Math.Sin(halfAngle));
+				double bisectorLength = Math.Sqrt(bisectorX * bisectorX + bisectorY * bisectorY);
+				double centerX = curX + bisectorX / bisectorLength * (radius / Math.Sin(halfAngle)), centerY = curY + bisectorY / bisectorLength * (radius / Math.Sin(halfAngle));
 				
-				double startAngle = System.Math.Atan2(startY - centerY, startX - centerX), endAngle = System.Math.Atan2(endY - centerY, endX - centerX);
+				double startAngle = Math.Atan2(startY - centerY, startX - centerX), endAngle = Math.Atan2(endY - centerY, endX - centerX);
 				// Keeps endAngle above startAngle so each arc sweeps with increasing angle.
 				while (endAngle < startAngle)
 				{
-					endAngle += 2 * System.Math.PI;
+					endAngle += 2 * Math.PI;
 				}
 				
 				if (i == 0)
@@ -494,7 +494,7 @@ internal static class IconRenderer
 	/// </summary>
 	private sealed class PathBuilder
 	{
-		private readonly System.Collections.Generic.List<double> _x = [], _y = [];
+		private readonly List<double> _x = [], _y = [];
 
 		private double LastX => _x[^1];
 		private double LastY => _y[^1];
@@ -535,11 +535,11 @@ internal static class IconRenderer
 		{
 			// One step per 1/64 turn, at least 4, with both endpoints emitted; e.g. a quarter turn
 			// gives 16 steps and 17 points.
-			int steps = System.Math.Max(4, (int)System.Math.Ceiling(System.Math.Abs(endAngle - startAngle) / ((2 * System.Math.PI) / 64)));
+			int steps = Math.Max(4, (int)Math.Ceiling(Math.Abs(endAngle - startAngle) / ((2 * Math.PI) / 64)));
 			for (int k = 0; k <= steps; k++)
 			{
 				double angle = startAngle + (endAngle - startAngle) * k / steps;
-				LineTo(cx + radius * System.Math.Cos(angle), cy + radius * System.Math.Sin(angle));
+				LineTo(cx + radius * Math.Cos(angle), cy + radius * Math.Sin(angle));
 			}
 		}
 

@@ -129,7 +129,7 @@ internal sealed class ViewStateTracker {
 			if (double.IsFinite(end)) {
 				// An end at or before the start gives no line; otherwise it is capped, for example
 				// start 1000 and end 200000 give 121000.
-				return end > startMs ? (long)System.Math.Min(end, startMs + MaxLineMs) : null;
+				return end > startMs ? (long)Math.Min(end, startMs + MaxLineMs) : null;
 			}
 		}
 		double? busy = request.BusyMs;
@@ -138,7 +138,7 @@ internal sealed class ViewStateTracker {
 			return null;
 		}
 		// An infinite BusyMs is capped at MaxLineMs.
-		return startMs + (long)System.Math.Min(busy.Value, MaxLineMs);
+		return startMs + (long)Math.Min(busy.Value, MaxLineMs);
 	}
 	/// <summary>
 	/// The whole strip.
