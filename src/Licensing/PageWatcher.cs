@@ -20,8 +20,8 @@ sealed class PageWatcher : System.IDisposable
     /// <summary>How long one question to the page may take before the poll moves on.</summary>
     public const int AskTimeoutMs = 400;
 
-    private readonly System.Func<string, System.Threading.Tasks.Task<string>> _run;
-    private readonly System.Func<bool> _hasPage;
+    private readonly Func<string, System.Threading.Tasks.Task<string>> _run;
+    private readonly Func<bool> _hasPage;
     /// <summary>
     /// The last script sent to the page. It outlives a poll that timed out, so a new question is
     /// sent only after the previous one has finished, which keeps at most one in flight.
@@ -38,7 +38,7 @@ sealed class PageWatcher : System.IDisposable
 
     /// <param name="run">Runs a script in the page and returns its result.</param>
     /// <param name="hasPage">Whether a page exists at all. Checked on every poll.</param>
-    public PageWatcher(System.Func<string, System.Threading.Tasks.Task<string>> run, System.Func<bool> hasPage)
+    public PageWatcher(Func<string, System.Threading.Tasks.Task<string>> run, Func<bool> hasPage)
     {
         _run = run;
         _hasPage = hasPage;
@@ -51,11 +51,11 @@ sealed class PageWatcher : System.IDisposable
     /// <param name="tick">Run on every poll that finds an active page, before the light is read.</param>
     /// <param name="onEvents">Receives the events the page reported for the ids from <paramref name="eventIds"/>.</param>
     public void Start(
-        System.Func<string, System.Threading.Tasks.Task> toPage, System.Func<bool> active,
-        System.Func<bool>? readLight = null,
-        System.Func<System.Threading.Tasks.Task>? tick = null,
-        System.Func<System.Collections.Generic.IReadOnlyList<string>>? eventIds = null,
-        System.Action<System.Collections.Generic.IReadOnlyDictionary<string, global::App2.TimeWindow>>? onEvents = null
+        Func<string, System.Threading.Tasks.Task> toPage, Func<bool> active,
+        Func<bool>? readLight = null,
+        Func<System.Threading.Tasks.Task>? tick = null,
+        Func<System.Collections.Generic.IReadOnlyList<string>>? eventIds = null,
+        Action<System.Collections.Generic.IReadOnlyDictionary<string, global::App2.TimeWindow>>? onEvents = null
     )
     {
         // Runs detached and nothing awaits the returned task, so the only error handling is the
@@ -64,11 +64,11 @@ sealed class PageWatcher : System.IDisposable
     }
 
     private async System.Threading.Tasks.Task PollLoop(
-        System.Func<string, System.Threading.Tasks.Task> toPage, System.Func<bool> active,
-        System.Func<bool>? readLight,
-        System.Func<System.Threading.Tasks.Task>? tick,
-        System.Func<System.Collections.Generic.IReadOnlyList<string>>? eventIds,
-        System.Action<System.Collections.Generic.IReadOnlyDictionary<string, global::App2.TimeWindow>>? onEvents
+        Func<string, System.Threading.Tasks.Task> toPage, Func<bool> active,
+        Func<bool>? readLight,
+        Func<System.Threading.Tasks.Task>? tick,
+        Func<System.Collections.Generic.IReadOnlyList<string>>? eventIds,
+        Action<System.Collections.Generic.IReadOnlyDictionary<string, global::App2.TimeWindow>>? onEvents
     )
     {
         while (!_cts.IsCancellationRequested)
@@ -220,7 +220,7 @@ static class ZipExtractor
         }
         // The record lies within the last 22 + 65535 bytes because its comment length is 16-bit. A
         // 100-byte file is read whole.
-        int tailLength = (int)System.Math.Min(length, 22 + 65535);
+        int tailLength = (int)Math.Min(length, 22 + 65535);
         byte[] tail = new byte[tailLength];
         stream.Seek(-tailLength, System.IO.SeekOrigin.End);
         stream.ReadExactly(tail);
@@ -413,31 +413,31 @@ static class ZipExtractor
           }
         }
         // This is the first write to disk, and every check above has already passed.
-        System.IO.Directory.CreateDirectory(destination);
+        Directory.CreateDirectory(destination);
         char separator;
-        separator = System.IO.Path.DirectorySeparatorChar;
+        separator = Path.DirectorySeparatorChar;
         // The trailing separator keeps a sibling such as "dest2" from passing the prefix test for
         // "dest".
-        string root = System.IO.Path.GetFullPath(destination).TrimEnd(separator) + separator;
+        string root = Path.GetFullPath(destination).TrimEnd(separator) + separator;
         long budget = maxBytes;
         foreach (System.IO.Compression.ZipArchiveEntry entry in entries)
         {
           string path = EntryPath(entry);
           // GetFullPath resolves "..", so the containment check sees the final location.
-          string target = System.IO.Path.GetFullPath(System.IO.Path.Combine(root, path.Replace('/', separator)));
+          string target = Path.GetFullPath(Path.Combine(root, path.Replace('/', separator)));
           if (!target.StartsWith(root, System.StringComparison.OrdinalIgnoreCase))
           {
             return FileIssue.UnsafePath;
           }
           if (path.EndsWith('/'))
           {
-            System.IO.Directory.CreateDirectory(target);
+            Directory.CreateDirectory(target);
             continue;
           }
-          System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(target)!);
+          Directory.CreateDirectory(Path.GetDirectoryName(target)!);
           uint crc = uint.MaxValue;
           long written = 0L;
-          using System.IO.Stream input = entry.Open();
+          using Stream input = entry.Open();
           using System.IO.FileStream output = new System.IO.FileStream(target, System.IO.FileMode.CreateNew, System.IO.FileAccess.Write, System.IO.FileShare.None);
           byte[] buffer = new byte[81920];
           int read;
@@ -529,7 +529,7 @@ internal static class KeyVerifier
     /// Logs once, the first time nothing unlocks, so that a locked build
     /// can be told apart from one whose key did not take.
     /// </summary>
-    public static bool Verify(System.Func<System.Collections.Generic.IReadOnlyList<string>> readKeys, System.Func<bool> fallback, System.Action<string>? log = null)
+    public static bool Verify(Func<System.Collections.Generic.IReadOnlyList<string>> readKeys, Func<bool> fallback, Action<string>? log = null)
     {
         bool unlocked = false;
         try
