@@ -529,7 +529,7 @@ internal static class KeyVerifier
     /// Logs once, the first time nothing unlocks, so that a locked build
     /// can be told apart from one whose key did not take.
     /// </summary>
-    public static bool Verify(Func<System.Collections.Generic.IReadOnlyList<string>> readKeys, Func<bool> fallback, Action<string>? log = null)
+    public static bool Verify(System.Func<System.Collections.Generic.IReadOnlyList<string>> readKeys, System.Func<bool> fallback, System.Action<string>? log = null)
     {
         bool unlocked = false;
         try
